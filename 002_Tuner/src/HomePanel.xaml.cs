@@ -9,7 +9,6 @@ using System.Windows.Threading;
 using System.Windows.Automation;
 
 using Tuner.Settings;
-using languageKeys = Tuner.Common.Constants.Language;
 
 namespace Tuner
 {

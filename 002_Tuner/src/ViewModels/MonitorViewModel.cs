@@ -1,4 +1,3 @@
-using Tuner.Helpers;
 using Tuner.Models;
 
 namespace Tuner.ViewModels
