@@ -13,7 +13,7 @@ using Microsoft.Win32;
 using Tuner.Models;
 using Tuner.Properties;
 
-namespace Tuner {
+namespace Tuner { using Settings = Tuner.Properties.Settings;
     /// <summary>
     /// Samples system load on timers, keeps windowed averages per component and device, raises
     /// alerts and hands averages to the main window. The single instance is Default.
@@ -435,7 +435,7 @@ namespace Tuner {
             if (e.PropertyName == "MonStorDevice")
                 _updateStorCounters = true;
 
-            if (e.PropertyName == "MonGPUDevice")
+            if (e.PropertyName == "MonGPUAdapter")
                 _updateGPUCounters = true;
 
             if (e.PropertyName == "CPUUsageSpan" || e.PropertyName == "PerfUpdFreq")

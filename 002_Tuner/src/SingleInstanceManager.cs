@@ -1,0 +1,80 @@
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Windows;
+
+namespace Tuner
+{
+    /// <summary>
+    /// Lets one process per GUID run. The first holds a named mutex and listens on a named pipe;
+    /// a later process finds the mutex taken, knocks on the pipe and is refused, and the first
+    /// raises OtherInstanceStarted.
+    /// </summary>
+    static class SingleInstanceManager
+    {
+        /// <summary>
+        /// Raised on a pipe thread. StartupEventArgs has no public constructor, so e is null.
+        /// </summary>
+        public static event EventHandler<StartupEventArgs> OtherInstanceStarted;
+
+        /// <summary>
+        /// Held for the life of the process, so the name stays taken.
+        /// </summary>
+        private static Mutex _mutex;
+
+        public static bool VerifySingleInstance(Guid id)
+        {
+            string name = "Tuner-" + id.ToString("N");
+            Mutex mutex = new Mutex(true, name, out bool createdNew);
+            if (!createdNew)
+            {
+                mutex.Dispose();
+                try
+                {
+                    using (NamedPipeClientStream client = new NamedPipeClientStream(".", name, PipeDirection.Out))
+                    {
+                        client.Connect(3000);
+                    }
+                }
+                catch (Exception ex) when (ex is TimeoutException || ex is IOException)
+                {
+                }
+                return false;
+            }
+            _mutex = mutex;
+            Thread listener = new Thread(() => Listen(name)) { IsBackground = true, Name = "SingleInstance" };
+            listener.Start();
+            return true;
+        }
+
+        private static void Listen(string name)
+        {
+            while (true)
+            {
+                using (NamedPipeServerStream server = new NamedPipeServerStream(name, PipeDirection.In))
+                {
+                    server.WaitForConnection();
+                }
+                try
+                {
+                    RaiseOtherInstanceStarted();
+                }
+                catch (Exception ex)
+                {
+                    Log.Instance.Error("OtherInstanceStarted", ex);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Kept apart from Listen, so a handler's failure leaves the listener running.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void RaiseOtherInstanceStarted()
+        {
+            OtherInstanceStarted?.Invoke(null, null);
+        }
+    }
+}
