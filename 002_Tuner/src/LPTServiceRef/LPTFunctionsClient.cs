@@ -17,18 +17,6 @@ namespace Tuner.LPTServiceRef {
         public LPTFunctionsClient() {
         }
         
-        public LPTFunctionsClient(string endpointConfigurationName) : 
-                base(endpointConfigurationName) {
-        }
-        
-        public LPTFunctionsClient(string endpointConfigurationName, string remoteAddress) : 
-                base(endpointConfigurationName, remoteAddress) {
-        }
-        
-        public LPTFunctionsClient(string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) : 
-                base(endpointConfigurationName, remoteAddress) {
-        }
-        
         public LPTFunctionsClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
                 base(binding, remoteAddress) {
         }
