@@ -181,7 +181,7 @@ internal class VisualEffectsSettings : IOptimization
     }
 
     /// <summary>
-    /// Writes only settings whose bit seems to differ, then broadcasts WM_SETTINGCHANGE. Returns
+    /// Writes only settings whose bit differs, then broadcasts WM_SETTINGCHANGE. Returns
     /// true when no exception occurs, whatever the individual calls return.
     /// </summary>
     public bool SetVisualEffectsFlags(int veFlags)
@@ -192,37 +192,35 @@ internal class VisualEffectsSettings : IOptimization
         var successFull = false;
         try
         {
-            // & binds tighter than ^, so this tests veFlags ^ (ovFX & 8192), which is non-zero for
-            // most inputs; the same applies to each test below.
-            if ((veFlags ^ ovFX & 8192) > 0)
+            if (((veFlags ^ ovFX) & 8192) > 0)
                 Registry.SetValue(
                     @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "ListviewShadow",
                     (veFlags & 8192) > 0 ? 1 : 0, RegistryValueKind.DWord);
 
-            if ((veFlags ^ ovFX & 16384) > 0)
+            if (((veFlags ^ ovFX) & 16384) > 0)
                 Registry.SetValue(
                     @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced",
                     "TaskbarAnimations", (veFlags & 16384) > 0 ? 1 : 0, RegistryValueKind.DWord);
-            if ((veFlags ^ ovFX & 32768) > 0)
+            if (((veFlags ^ ovFX) & 32768) > 0)
                 Registry.SetValue(
                     @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced",
                     "ListviewAlphaSelect", (veFlags & 32768) > 0 ? 1 : 0, RegistryValueKind.DWord);
 
-            if ((veFlags ^ ovFX & 65536) > 0)
+            if (((veFlags ^ ovFX) & 65536) > 0)
                 Registry.SetValue(
                     @"HKEY_CURRENT_USER\Software\Microsoft\Windows\DWM", "AlwaysHibernateThumbnails",
                     (veFlags & 65536) > 0 ? 1 : 0, RegistryValueKind.DWord);
 
-            if ((veFlags ^ ovFX & 131072) > 0)
+            if (((veFlags ^ ovFX) & 131072) > 0)
                 Registry.SetValue(
                     @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\ThemeManager",
                     "ThemeActive", (veFlags & 131072) > 0 ? ONE : ZERO, RegistryValueKind.String);
 
-            if ((veFlags ^ ovFX & 1) > 0)
+            if (((veFlags ^ ovFX) & 1) > 0)
                 successFull = SystemParametersInfo.Invoke(SPI_SETCLIENTAREAANIMATION, 0, (uint)((veFlags & 1) > 0 ? 1 : 0),
                     SPIF_SENDCHANGE);
 
-            if ((veFlags ^ ovFX & 2) > 0)
+            if (((veFlags ^ ovFX) & 2) > 0)
             {
                 var animInfo = new ANIMATIONINFO();
                 animInfo.cbSize = Marshal.SizeOf(animInfo);
@@ -232,48 +230,48 @@ internal class VisualEffectsSettings : IOptimization
                     SystemParametersInfoAnimInfo.Invoke(SPI_SETANIMATION, animInfo.cbSize, ref animInfo, SPIF_SENDCHANGE);
             }
 
-            if ((veFlags ^ ovFX & 4) > 0)
+            if (((veFlags ^ ovFX) & 4) > 0)
                 successFull = SystemParametersInfo.Invoke(SPI_SETMENUANIMATION, 0, (uint)((veFlags & 4) > 0 ? 1 : 0),
                     SPIF_SENDCHANGE);
 
-            if ((veFlags ^ ovFX & 8) > 0)
+            if (((veFlags ^ ovFX) & 8) > 0)
                 successFull = SystemParametersInfo.Invoke(SPI_SETTOOLTIPANIMATION, 0, (uint)((veFlags & 8) > 0 ? 1 : 0),
                     SPIF_SENDCHANGE);
 
-            if ((veFlags ^ ovFX & 16) > 0)
+            if (((veFlags ^ ovFX) & 16) > 0)
                 successFull = SystemParametersInfo.Invoke(SPI_SETSELECTIONFADE, 0, (uint)((veFlags & 16) > 0 ? 1 : 0),
                     SPIF_SENDCHANGE);
 
-            if ((veFlags ^ ovFX & 32) > 0)
+            if (((veFlags ^ ovFX) & 32) > 0)
                 successFull = SystemParametersInfo.Invoke(SPI_SETCURSORSHADOW, 0, (uint)((veFlags & 32) > 0 ? 1 : 0),
                     SPIF_SENDCHANGE);
 
-            if ((veFlags ^ ovFX & 64) > 0)
+            if (((veFlags ^ ovFX) & 64) > 0)
                 successFull = SystemParametersInfo.Invoke(SPI_SETDROPSHADOW, 0, (uint)((veFlags & 64) > 0 ? 1 : 0),
                     SPIF_SENDCHANGE);
 
             // Drag-full-windows and font smoothing take their value in the uiParam argument, not
             // pvParam.
-            if ((veFlags ^ ovFX & 128) > 0)
+            if (((veFlags ^ ovFX) & 128) > 0)
                 successFull =
                     SystemParametersInfo.Invoke(SPI_SETDRAGFULLWINDOWS, (uint)((veFlags & 128) > 0 ? 1 : 0), 0, SPIF_SENDCHANGE);
 
-            if ((veFlags ^ ovFX & 256) > 0)
+            if (((veFlags ^ ovFX) & 256) > 0)
                 successFull = SystemParametersInfo.Invoke(SPI_SETCOMBOBOXANIMATION, 0, (uint)((veFlags & 256) > 0 ? 1 : 0),
                     SPIF_SENDCHANGE);
 
-            if ((veFlags ^ ovFX & 512) > 0)
+            if (((veFlags ^ ovFX) & 512) > 0)
                 successFull = SystemParametersInfo.Invoke(SPI_SETLISTBOXSMOOTHSCROLLING, 0, (uint)((veFlags & 512) > 0 ? 1 : 0),
                     SPIF_SENDCHANGE);
 
-            if ((veFlags ^ ovFX & 1024) > 0)
+            if (((veFlags ^ ovFX) & 1024) > 0)
                 successFull = SystemParametersInfo.Invoke(SPI_SETCLEARTYPE, 0, (uint)((veFlags & 1024) > 0 ? 1 : 0), SPIF_SENDCHANGE);
 
-            if ((veFlags ^ ovFX & 2048) > 0)
+            if (((veFlags ^ ovFX) & 2048) > 0)
                 successFull =
                     SystemParametersInfo.Invoke(SPI_SETFONTSMOOTHING, (uint)((veFlags & 2048) > 0 ? 1 : 0), 0, SPIF_SENDCHANGE);
 
-            if ((veFlags ^ ovFX & 262144) > 0)
+            if (((veFlags ^ ovFX) & 262144) > 0)
                 DwmEnableComposition.Invoke((uint)((veFlags & 262144) > 0 ? 1 : 0));
 
             var broadcast = SendNotifyMessage.Invoke(new IntPtr(HWND_BROADCAST), WM_SETTINGCHANGE, UIntPtr.Zero, IntPtr.Zero);

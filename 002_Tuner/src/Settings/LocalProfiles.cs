@@ -215,7 +215,7 @@ namespace Tuner.Settings {
                 foreach (var availProfile in item.GetProfiles()) {
                     IProfileDetails foundProfile = app.GetProfileDetails(availProfile.Id);
                     if (foundProfile == null) {
-                        app.AddProfile(new MutableProfile(availProfile));
+                        app.AddProfile(new MutableProfile((ProfileDetails)availProfile));
                     }
                 }
             }

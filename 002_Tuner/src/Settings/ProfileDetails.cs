@@ -45,6 +45,10 @@ namespace Tuner.Settings
         /// </summary>
         [Obsolete]
         Multi,
+        /// <summary>
+        /// Uses the profile's TargetAffinity and OtherAffinity masks.
+        /// </summary>
+        Custom,
     }
     /// <summary>
     /// For tri-state settings... so far only used for HyperThreading and NUMA radio buttons
@@ -58,7 +62,9 @@ namespace Tuner.Settings
         Default = 0,
         On,
         Off,
-        Unknown
+        Unknown,
+        Enabled = On,
+        Disabled = Off
     }
 
     /// <summary>
@@ -88,154 +94,12 @@ namespace Tuner.Settings
         Default = 0,
         HiResClock,
         OS,
-        Appcontrol
-    }
-
-    /// <summary>
-    /// Interface to read profile details. Can be used by non-UI classes
-    /// </summary>
-    public interface IProfileDetails
-    {
-        /// <summary>
-        /// Command line to add when launching the app
-        /// </summary>
-        string CmdLine { get; }
-        /// <summary>
-        /// Graphics mask - this is a profile for visuals piplelines, used with
-        /// visuals to maintain frame rate targets and such
-        /// 
-        /// value = -1 (default) indicates no defaults are selected.
-        /// </summary>
-        int Graphics { get; }
-        /// <summary>
-        /// HyperThreading setting for this application
-        /// Default indicates it doesn't matter if HyperThreading is On or Off
-        /// For HyperThreadEditor widget Default, On and Off are used and for everything
-        /// else         Default and Off only
-        /// </summary>
-        STATE HyperT { get; }
-        /// <summary>
-        /// Unique ID of the profile
-        /// </summary>
-        Guid Id { get; }
-        /// <summary>
-        /// Indicates if profile is currently active
-        /// </summary>
-        bool IsActive { get; }
-        /// <summary>
-        /// Is this the global profile?
-        /// </summary>
-        bool IsGlobal { get; }
-        /// <summary>
-        /// NUMA node preference for this application to be pinned to
-        /// </summary>
-        STATE NUMA { get; }
-        /// <summary>
-        /// CPU affinity mask of all other processes executing while application is
-        /// being run.
-        /// </summary>
-        ulong OtherAffinity { get; }
-        /// <summary>
-        /// Power scheme guid used when app is "active"
-        /// </summary>
-        Guid PowerScheme { get; }
-        /// <summary>
-        /// Profile name
-        /// </summary>
-        string ProfileName { get; }
-        /// <summary>
-        /// Working directory of the application. UNUSED!
-        /// </summary>
-        string StartDir { get; }
-        /// <summary>
-        /// CPU affinity of the target application
-        /// </summary>
-        ulong TargetAffinity { get; }
-        /// <summary>
-        /// Single or Multi threaded application profile
-        /// </summary>
-        THREADMODEL ThreadModel { get; }
-        /// <summary>
-        /// Priority of the app's threads while process is active
-        /// </summary>
-        THREADPRIORITY ThreadPriority { get; }
-        /// <summary>
-        /// Visuals pipeline frame rate method
-        /// </summary>
-        VISMODE VisualMode { get; }
-        /// <summary>
-        /// Visuals target frame rate
-        /// 
-        /// value = -1 (default)
-        /// </summary>
-        int Visuals { get; }
-    }
-    /// <summary>
-    /// Profile information read-write interface. Can be used by non-UI classes
-    /// </summary>
-    public interface IMutableProfileDetails : IProfileDetails
-    {
-        /// <summary>
-        /// Command line to use
-        /// </summary>
-        new string CmdLine { get; set; }
-        /// <summary>
-        /// Graphics profile mask
-        /// </summary>
-        new int Graphics { get; set; }
-        /// <summary>
-        /// HT setting
-        /// </summary>
-        new STATE HyperT { get; set; }
-        /// <summary>
-        /// Unique profile ID
-        /// </summary>
-        new Guid Id { get; set; }
-        /// <summary>
-        /// Indicates if profile is active or not
-        /// </summary>
-        new bool IsActive { get; set; }
-        /// <summary>
-        /// NUMA setting
-        /// </summary>
-        new STATE NUMA { get; set; }
-        /// <summary>
-        /// CPU affinity of all other profiles not being used when
-        /// target application is active
-        /// </summary>
-        new ulong OtherAffinity { get; set; }
-        /// <summary>
-        /// Power scheme GUID used when app is active
-        /// </summary>
-        new Guid PowerScheme { get; set; }
-        /// <summary>
-        /// Profile name
-        /// </summary>
-        new string ProfileName { get; set; }
-        /// <summary>
-        /// Working directory of the app. NOT USED YET!!
-        /// </summary>
-        new string StartDir { get; set; }
-        /// <summary>
-        /// CPU affinity of the target app
-        /// </summary>
-        new ulong TargetAffinity { get; set; }
-        /// <summary>
-        /// Single or Multi thread profile
-        /// </summary>
-        new THREADMODEL ThreadModel { get; set; }
-        /// <summary>
-        /// Priority of the app's threads
-        /// </summary>
-        new THREADPRIORITY ThreadPriority { get; set; }
-        /// <summary>
-        /// Visuals mode
-        /// </summary>
-        new VISMODE VisualMode { get; set; }
-        /// <summary>
-        /// Visuals target FPS
-        /// </summary>
-        new int Visuals { get; set; }
+        Appcontrol,
+        // The same slots under the names of Windows' VisualFXSetting values 0-3.
+        LetWindowsDecide = Default,
+        BestAppearance = HiResClock,
+        BestPerformance = OS,
+        Custom = Appcontrol
     }
 
     /// <summary>
@@ -496,73 +360,6 @@ namespace Tuner.Settings
             // Discards local edits and reloads every property from source.
             Init(source, this);
         }
-    }
-
-    /// <summary>
-    /// Interface for reading application details
-    /// </summary>
-    public interface IAppDetails
-    {
-        IProfileDetails ActiveProfile { get; set; }
-        bool AffinityOptimized { get; set; }
-        string ExeFilename { get; set; }
-        /// <summary>
-        /// Note: this requires SQLite to be installed or won't be used
-        /// </summary>
-        Guid Id { get; set; }
-        BitmapSource Image { get; }
-        string ImageName { get; set; }
-        /// <summary>
-        /// Indicates if Regkeys are copied to applications current exe name
-        /// </summary>
-        bool IsDisabled { get; set; }
-        bool IsInstalled { get; set; }
-        /// <summary>
-        /// Cached result of GetLaunchPath(...)
-        /// </summary>
-        string LaunchPath { get; set; }
-        string MinPathComp { get; set; }
-        string Name { get; set; }
-        string RegKeyName { get; set; }
-        string RegKeyPath { get; set; }
-        string RegKeyPathOld { get; set; }
-        string RegPathAdd { get; set; }
-        string Version { get; set; }
-    }
-
-    /// <summary>
-    /// Interface for reading/writing application details. DataBinding classes.
-    /// </summary>
-    public interface IMutableAppDetails : IAppDetails
-    {
-        new IProfileDetails ActiveProfile { get; set; }
-        new bool AffinityOptimized { get; set; }
-        new bool CanUpdateLaunchPath { get; set; }
-        new string ExeFilename { get; set; }
-        /// <summary>
-        /// Note: this requires SQLite to be installed or won't be used
-        /// </summary>
-        new Guid Id { get; set; }
-        new string ImageName { get; set; }
-        /// <summary>
-        /// Indicates if Regkeys are copied to applications current exe name
-        /// </summary>
-        new bool IsDisabled { get; set; }
-        new bool IsInstalled { get; set; }
-        /// <summary>
-        /// Cached result of GetLaunchPath(...)
-        /// </summary>
-        new string LaunchPath { get; set; }
-        new string MinPathComp { get; set; }
-        IMutableProfileDetails MutableActiveProfile { get; set; }
-        new string Name { get; set; }
-        new string RegKeyName { get; set; }
-        new string RegKeyPath { get; set; }
-        new string RegKeyPathOld { get; set; }
-        new string RegPathAdd { get; set; }
-        new string Version { get; set; }
-        new string InstallFolder { get; }
-        new bool Optimized { get; set; }
     }
 
     /// <summary>
