@@ -68,10 +68,9 @@ namespace Tuner
                     var list = await LPTDBContext.FetchAndCleanAsync(
                         typeId: typeId,
                         isSystem: true,
-                        planId: 1,
-                        testRunId: 999,
-                        earliestDate: DateRange.EnsureUtc(_dateRange.StartDate),
-                        nowUTC: DateRange.EnsureUtc(_dateRange.EndDate)
+                        maxSamples: int.Parse(Properties.Settings.Default.DownSampleCount),
+                        startDate: DateRange.EnsureUtc(_dateRange.StartDate),
+                        endDate: DateRange.EnsureUtc(_dateRange.EndDate)
                     );
 
                     // convert each measurement to local minute
@@ -511,10 +510,9 @@ namespace Tuner
                     var list = await LPTDBContext.FetchAndCleanAsync(
                         typeId: typeId,
                         isSystem: false,
-                        planId: 1,
-                        testRunId: 999,
-                        earliestDate: DateRange.EnsureUtc(_dateRange.StartDate),
-                        nowUTC: DateRange.EnsureUtc(_dateRange.EndDate)
+                        maxSamples: int.Parse(Properties.Settings.Default.DownSampleCount),
+                        startDate: DateRange.EnsureUtc(_dateRange.StartDate),
+                        endDate: DateRange.EnsureUtc(_dateRange.EndDate)
                     );
 
                     // group them by minute => add up usage
@@ -1119,6 +1117,90 @@ namespace Tuner
 
             // Return the hidden data sheet plus the last row for chart references
             return (dataSheet, row - 1);
+        }
+
+        /// <summary>
+        /// Charts the app picked in the J1 drop-down on AppsData: the *_Select columns and their
+        /// threshold that CreateHelperColumns lays out after the per-app details.
+        /// </summary>
+        public void BuildAppsCharts(ExcelWorksheet appsDataSheet, ExcelPackage package)
+        {
+            int selectCol = 1;
+            while (appsDataSheet.Cells[1, selectCol].Text != "Timestamp_Select") selectCol++;
+            int lastRow = appsDataSheet.Dimension.End.Row;
+            string Range(int col) => $"{appsDataSheet.Name}!${GetExcelColumnLetter(col)}$2:${GetExcelColumnLetter(col)}${lastRow}";
+
+            // Columns A..R hold no data, so the chart goes there, under the J1 drop-down's row.
+            var chart = appsDataSheet.Drawings.AddChart("TimeSeries_SelectedApp", eChartType.Line);
+            chart.SetPosition(2, 0, 0, 0);
+            chart.SetSize(750, 300);
+            chart.Title.Text = "Selected App Usage Over Time";
+            chart.Legend.Position = eLegendPosition.Bottom;
+            chart.YAxis.Title.Text = "Usage (%)";
+            chart.YAxis.MinValue = 0;
+
+            string[] headers = { "CPU", "RAM", "Disk", "Network", "GPU", "80% Threshold" };
+            for (int i = 0; i < headers.Length; i++)
+            {
+                chart.Series.Add(Range(selectCol + 1 + i), Range(selectCol)).Header = headers[i];
+            }
+        }
+
+        /// <summary>
+        /// The apps side of BuildSystemCharts2x2plus1, right of the system charts: time series,
+        /// histogram and spikes over the Dashboard helper columns AL..AV, then the apps pie.
+        /// </summary>
+        public void BuildAppsCharts2x2plus1(
+            ExcelWorksheet dashboard,
+            ExcelWorksheet appsDataSheet,
+            ExcelPackage package)
+        {
+            dashboard.Cells["S2"].Style.Numberformat.Format = "@";
+            dashboard.Cells["S2"].Value = "Apps Utilization Graphs";
+            dashboard.Cells["S2"].Style.Font.Size = 14;
+            dashboard.Cells["S2"].Style.Font.Bold = true;
+            dashboard.Cells["S2"].Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
+
+            int chartRow = 3;
+            int chartCol = 13;
+
+            // CreateHelperColumns fills AL from row 2 down to the last AppsData time.
+            int lastRow = 2;
+            while (!string.IsNullOrEmpty(dashboard.Cells[lastRow + 1, 38].Formula)) lastRow++;
+            string xRange = $"{dashboard.Name}!$AL$2:$AL${lastRow}";
+
+            // Values summed over apps can pass 100, so unlike the system charts no maximum is set.
+            string[] resources = { "CPU", "RAM", "Disk", "Network", "GPU" };
+            var charts = new (string Name, eChartType Type, string Title, int FirstCol)[]
+            {
+                ("TimeSeries_Apps", eChartType.Line, "Apps Usage Over Time", 39),          // AM..AQ
+                ("HistogramChart_Apps", eChartType.ColumnClustered, "Apps Histogram", 39), // AM..AQ
+                ("SpikeChart_Apps", eChartType.Line, "Apps Spikes", 44)                    // AR..AV
+            };
+            for (int c = 0; c < charts.Length; c++)
+            {
+                var chart = dashboard.Drawings.AddChart(charts[c].Name, charts[c].Type);
+                chart.SetPosition(chartRow + 16 * c, 0, chartCol, 0);
+                chart.SetSize(750, 300);
+                chart.Title.Text = charts[c].Title;
+                chart.Legend.Position = eLegendPosition.Bottom;
+                chart.XAxis.Format = "yyyy-MM-dd hh:mm";
+                chart.YAxis.Title.Text = "Usage (%)";
+                chart.YAxis.MinValue = 0;
+                for (int i = 0; i < resources.Length; i++)
+                {
+                    string col = GetExcelColumnLetter(charts[c].FirstCol + i);
+                    chart.Series.Add($"{dashboard.Name}!${col}$2:${col}${lastRow}", xRange).Header = resources[i];
+                }
+            }
+
+            var (appsPieDataSheet, pieLastRow) = BuildAppsPieDataHidden(package, dashboard).Result;
+            var pieChart = dashboard.Drawings.AddChart("Pie_Apps", eChartType.Pie);
+            pieChart.SetPosition(chartRow + 48, 0, chartCol, 0);
+            pieChart.SetSize(750, 300);
+            pieChart.Title.Text = "Apps CPU Usage Pie Chart";
+            pieChart.Legend.Position = eLegendPosition.Bottom;
+            pieChart.Series.Add($"{appsPieDataSheet.Name}!$C$2:$C${pieLastRow}", $"{appsPieDataSheet.Name}!$A$2:$A${pieLastRow}");
         }
 
         /// <summary>

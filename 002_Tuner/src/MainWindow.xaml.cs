@@ -795,9 +795,10 @@ namespace Tuner
         {
             try
             {
-                // Measurement types are matched by name, so all measurements of one type share a
-                // single row.
+                // Measurement types are matched by name, among the ones added since the last save
+                // too, so all measurements of one type share a single row.
                 MeasurementType existingMeasurementType =
+                    _dbContext.MeasurementType.Local.FirstOrDefault(mt => mt.Name.Equals(measurement.Type.Name)) ??
                     _dbContext.MeasurementType.Where(mt => mt.Name.Equals(measurement.Type.Name)).FirstOrDefault();
                 if (existingMeasurementType == null)
                 {

@@ -43,6 +43,25 @@ namespace Tuner.Controls
         public Axis[] StatsHistorySeriesXAxis { get; set; }
         public Axis[] StatsHistorySeriesYAxis { get; set; }
 
+        /// <summary>
+        /// The five series the fetch methods fill by position, and the axes, exist before the XAML
+        /// binds to them.
+        /// </summary>
+        public StatsHistoryControl()
+        {
+            StatsHistorySeries = new ISeries[]
+            {
+                new LineSeries<double> { Name = "CPU Temperature", Values = new List<double>() },
+                new LineSeries<double> { Name = "CPU Usage", Values = new List<double>() },
+                new LineSeries<double> { Name = "GPU Temperature", Values = new List<double>() },
+                new LineSeries<double> { Name = "GPU Usage", Values = new List<double>() },
+                new LineSeries<double> { Name = "Memory", Values = new List<double>() }
+            };
+            StatsHistorySeriesXAxis = new[] { new Axis() };
+            StatsHistorySeriesYAxis = new[] { new Axis { MinLimit = 0 } };
+            InitializeComponent();
+        }
+
         // Property binding pour changer l'axe X en fonction de la période d'affichage
         private string xLabel;
         /// <summary>
@@ -175,28 +194,22 @@ namespace Tuner.Controls
                     // rows. Grouping by date below happens in memory, after the context is
                     // disposed.
                     measure = dbc.Measurement.Where(e => e.CreatedAt >= StartDateSelected && e.CreatedAt <= EndDateSelected && e.IsSystem == 1).ToList();
-                    // Each measurement lands in at most one list. Types below 1 are dropped.
+                    // Each measurement lands in at most one list, by the type ids the monitor writes
+                    // (1 CPU, 2 RAM, 5 GPU usage); no temperature is written, so those lists stay
+                    // empty.
                     foreach (Measurement measurement in measure)
                     {
                         if (measurement.TypeId == 1)
                         {
-                            cpuTempMeasure.Add(measurement);
+                            cpuUsageMeasure.Add(measurement);
                         }
                         if (measurement.TypeId == 2)
                         {
-                            cpuUsageMeasure.Add(measurement);
-                        }
-                        if (measurement.TypeId == 3)
-                        {
-                            gpuUsageMeasure.Add(measurement);
-                        }
-                        if (measurement.TypeId == 4)
-                        {
                             ramUsageMeasure.Add(measurement);
                         }
-                        if (measurement.TypeId >= 5)
+                        if (measurement.TypeId == 5)
                         {
-                            gpuTempMeasure.Add(measurement);
+                            gpuUsageMeasure.Add(measurement);
                         }
                     }
                 }
@@ -338,25 +351,17 @@ namespace Tuner.Controls
                     measure = dbc.Measurement.Where(e => e.CreatedAt >= StartDateSelected && e.CreatedAt <= EndDateSelected && e.IsSystem == 1).ToList();
                     foreach (Measurement measurement in measure)
                     {
-                        if (measurement.TypeId == 2)
-                        {
-                            cpuTempMeasure.Add(measurement);
-                        }
-                        if (measurement.TypeId == 3)
+                        if (measurement.TypeId == 1)
                         {
                             cpuUsageMeasure.Add(measurement);
                         }
-                        if (measurement.TypeId == 4)
-                        {
-                            gpuUsageMeasure.Add(measurement);
-                        }
-                        if (measurement.TypeId == 5)
+                        if (measurement.TypeId == 2)
                         {
                             ramUsageMeasure.Add(measurement);
                         }
-                        if (measurement.TypeId == 6)
+                        if (measurement.TypeId == 5)
                         {
-                            gpuTempMeasure.Add(measurement);
+                            gpuUsageMeasure.Add(measurement);
                         }
                     }
                 }

@@ -107,7 +107,9 @@ internal static class DownSampler
         // Example: 105 points, threshold 12 gives 103/10 = 10, not 10.3.
         double pps = (data.Count - 2) / (threshold - 2);
         var ind = 0;
-        for (var ib = 1; ib < threshold - 1; ib++)
+        // Middle bucket ib spans indices ib * pps + 1 up to (ib + 1) * pps, so the first middle
+        // bucket starts right after the first point and the last one ends before the last point.
+        for (var ib = 0; ib < threshold - 2; ib++)
         {
             // The next bucket's range, clamped to the data length below, is averaged as the third
             // triangle vertex.
@@ -131,7 +133,7 @@ internal static class DownSampler
             // bucket.
             var mbr = (int)(Math.Floor(ib * pps) + 1);
             var men = (int)(Math.Floor((ib + 1) * pps) + 1);
-            men = Math.Min(men, data.Count);
+            men = Math.Min(men, data.Count - 1);
 
             var D0 = ind;
             var M0 = data[ind].Value;

@@ -77,8 +77,8 @@ namespace Tuner.ViewModels
 			SetDateFilterDisplayStatus();
 		}
 		/// <summary>
-		/// When no filter is set, EndDateFilter becomes now, so the MinValue check in AlertFilter
-		/// no longer matches and later filtering compares against that time.
+		/// With no filter set both bounds stay MinValue, so AlertFilter lets every alert through,
+		/// including the ones raised later.
 		/// </summary>
 		private void SetDateFilterDisplayStatus()
 		{
@@ -87,7 +87,6 @@ namespace Tuner.ViewModels
 			if(StartDateFilter == DateTime.MinValue && EndDateFilter == DateTime.MinValue)
 			{
 				DateFilterDisplayStatus = "Any Date";
-				EndDateFilter = DateTime.Now.ToLocalTime();
 			}
 			else
             {
@@ -286,7 +285,8 @@ namespace Tuner.ViewModels
 		/// </summary>
 		private async Task<byte[]> DownloadReport()
 		{
-			var dateRange = new DateRange(StartDateFilter, EndDateFilter);
+			// With no date filter the report runs up to the moment of the download.
+			var dateRange = new DateRange(StartDateFilter, EndDateFilter == DateTime.MinValue ? DateTime.Now : EndDateFilter);
 			var exportControl = new ExportToExcelControl(dateRange);
 
 			using (var package = new ExcelPackage())
@@ -300,6 +300,13 @@ namespace Tuner.ViewModels
 			    var appsDataSheet = package.Workbook.Worksheets.Add("AppsData");
 			    var appsHasData = await exportControl.PopulateAppsData(appsDataSheet);
 
+				// If there's no data at all then stop the download process
+				if (!sysHasData && !appsHasData)
+				{
+					var emptyData = new byte[] { };
+					return emptyData;
+				}
+				
 			    // IMPORTANT: always prepare data layout first
 			    exportControl.CreateHelperColumns(dashboard, systemDataSheet, appsDataSheet, appsHasData);
 
@@ -310,13 +317,6 @@ namespace Tuner.ViewModels
 			        exportControl.AddAppDropdowns(appsDataSheet);
 			    }
 
-				// If there's no data at all then stop the download process
-				if (!sysHasData && !appsHasData)
-				{
-					var emptyData = new byte[] { };
-					return emptyData;
-				}
-				
 			    // ---------------- CHARTS ----------------
 			    exportControl.BuildSystemCharts2x2plus1(dashboard, systemDataSheet, package);
 

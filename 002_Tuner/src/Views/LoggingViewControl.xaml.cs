@@ -40,6 +40,7 @@ namespace Tuner.Views
                 column.Width = column.ActualWidth;
             }
             loggingViewViewModel = App.ServiceProvider.GetRequiredService<LoggingViewViewModel>();
+            DataContext = loggingViewViewModel;
             // The event source keeps this control subscribed for as long as it lives, because the
             // handler is never removed.
             EventManagerService.ChangeSystemFontSizeEvent += ChangeSystemFontSizeEvent;
@@ -86,9 +87,9 @@ namespace Tuner.Views
                 // Only one sort key is ever active, and clicking a column replaces any earlier
                 // key.
                 dataView.SortDescriptions.Clear();
-                // The "Date" header shows CreatedAt, so it maps to that property name. "Name" and
-                // "Type" already match their bound properties.
-                sColumn = sColumn == "Date" ? "CreatedAt" : sColumn;
+                // The "Date" header shows CreatedAt and the "Type" header Severity, so they map to
+                // those property names. "Name" already matches its bound property.
+                sColumn = sColumn == "Date" ? "CreatedAt" : sColumn == "Type" ? "Severity" : sColumn;
                 dataView.SortDescriptions.Add(new SortDescription(sColumn, direction));
                 dataView.Refresh();
 
