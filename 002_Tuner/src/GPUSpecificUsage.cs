@@ -382,13 +382,15 @@ namespace Tuner
                     }
 
                     double totalCapacity = gpuNameToCapacity.Values.Sum();
-                    // Only keys present in the capacity map count, each weighted by its share of
-                    // total adapter memory. For example, 8192 MB at 40% plus 2048 MB at 10% gives
-                    // 40*0.8 + 10*0.2 = 34. Keys absent from the capacity map add nothing here but
-                    // are still listed in GpuSpecificUsage.
+                    // Readings are keyed by LUID and capacities by adapter name, so each LUID is
+                    // looked up through its name and weighted by its share of total adapter
+                    // memory. For example, 8192 MB at 40% plus 2048 MB at 10% gives 40*0.8 + 10*0.2
+                    // = 34. LUIDs whose name has no capacity add nothing here but are still listed
+                    // in GpuSpecificUsage.
+                    Func<string, string> nameOf = luid => gpuLuidToNameMap.TryGetValue(luid, out string name) ? name : "";
                     double weightedTotalUsage = totalCapacity > 0 ?
-                        gpuSpecificSamples.Where(kvp => gpuNameToCapacity.ContainsKey(kvp.Key))
-                            .Sum(kvp => kvp.Value.Average() * (gpuNameToCapacity[kvp.Key] / totalCapacity)) : 0;
+                        gpuSpecificSamples.Where(kvp => gpuNameToCapacity.ContainsKey(nameOf(kvp.Key)))
+                            .Sum(kvp => kvp.Value.Average() * (gpuNameToCapacity[nameOf(kvp.Key)] / totalCapacity)) : 0;
 
                     var gpuSpecificAverages = gpuSpecificSamples
                         .Select(kvp => (kvp.Key, kvp.Value.Average()))
@@ -629,12 +631,12 @@ namespace Tuner
         /// Returns the second hex group after "luid_", the part matched against the adapter map.
         /// Any other input, including "", gives "Not Found".
         /// </summary>
-        private static string ExtractLuidPart(string input)
+        internal static string ExtractLuidPart(string input)
         {
             Match match = Regex.Match(input, @"luid_0x\d+_(0x[\da-fA-F]+)_phys_\d+");
             return match.Success ? match.Groups[1].Value : "Not Found";
         }
-        private static string ExtractGpuId(string instanceName)
+        internal static string ExtractGpuId(string instanceName)
         {
             Match match = Regex.Match(instanceName, @"(luid_0x[\da-fA-F]+_0x[\da-fA-F]+_phys_\d+)");
             // Group 0 is the whole match. With no match this returns "", which ExtractLuidPart

@@ -109,6 +109,13 @@ public class SystemMonitoringData
         _netAvg = netAvg;
         _gpuAvg = gpuAvg;
     }
+    /// <summary>
+    /// Takes PerfMonitor's current system averages.
+    /// </summary>
+    public void UpdateSystemUsageAverage(double cpuAvg, double memAvg, double storAvg, double netAvg, double gpuAvg)
+    {
+        ValidateAndSetValues(cpuAvg, memAvg, storAvg, netAvg, gpuAvg);
+    }
     public void Reset()
     {
         try
@@ -318,12 +325,15 @@ public class AppMonitoringData
         // takes the same lock sees totals and count from the same sample.
         lock (dataLock)
         {
-            // Each total goes through its validating setter, so an accumulated total is held to
-            // the 0 to 100 range like a single sample.
-            TotalCpuUsage += cpuUsage;
-            TotalMemUsage += memUsage;
-            TotalStorUsage += storUsage;
-            TotalNetPercentageUsage += netPercentageUsage;
+            // Each sample is held to the 0 to 100 range; the totals are sums and are not.
+            ValidationHelper.ValidateValue(nameof(cpuUsage), ref cpuUsage);
+            ValidationHelper.ValidateValue(nameof(memUsage), ref memUsage);
+            ValidationHelper.ValidateValue(nameof(storUsage), ref storUsage);
+            ValidationHelper.ValidateValue(nameof(netPercentageUsage), ref netPercentageUsage);
+            _totalCpuUsage += cpuUsage;
+            _totalMemUsage += memUsage;
+            _totalStorUsage += storUsage;
+            _totalNetPercentageUsage += netPercentageUsage;
             // Network byte totals and the network average are cleared on every sample, while the
             // percentage total keeps accumulating.
             ResetNetUsage();

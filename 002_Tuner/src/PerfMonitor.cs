@@ -182,7 +182,7 @@ namespace Tuner {
         }
         private ObservableCollection<GPUAdapterInfo> _gpulist;
         private readonly Regex StorRegex = new Regex(@"(\d+)\s+(.*)");
-        public SystemMeasurement systemMeasurement { get; set; } = new SystemMeasurement();
+        public SystemMonitoringData systemMeasurement { get; set; } = new SystemMonitoringData();
         public GPUSpecificUsage systemLevelGPU;
         /// <summary>
         /// Keys are LUIDs and values are adapter names; filled once in the constructor.
@@ -1023,9 +1023,9 @@ namespace Tuner {
 
 
                     // Update in-use memory percentage performance counter
-                    MemAvg.Add(100 * PerformanceInfo.GetPercentAvailable());
-                    // The value added above is the call's result times 100, so a return of 0.42 is
-                    // stored as 42.
+                    MemAvg.Add(100 * (1 - PerformanceInfo.GetPercentAvailable()));
+                    // The value added above is the share in use times 100, so 0.42 available is
+                    // stored as 58.
                     if (!_clearAll && Settings.Default.EnableAlerts && MemAvg.IsFull && MemAvg.Average > Settings.Default.RAMUsageThres)
                     {
                         if (MemAvg.Average > 70)

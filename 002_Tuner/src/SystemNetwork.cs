@@ -1,0 +1,8 @@
+namespace Tuner
+{
+    public class SystemNetwork
+    {
+        public string Name { get; set; }
+        public string Id { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Tuner
+{
+    public class SystemProcessor
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+    }
+}
