@@ -31,19 +31,15 @@ namespace Tuner
                         UInt64 mask = client.GetGroupMask(groupIndex);
                         ProcessorGroup procGroup = new ProcessorGroup(groupIndex, mask, processorIndex);
                         ProcessorGroups.Add(procGroup);
-                        // Advances by core count minus one, so with groups of 4 cores the second
-                        // group starts at index 3, not 4.
-                        processorIndex += procGroup.Cores.Count-1;
 
                         UInt32[] numaNodes = client.GetNUMANodes(groupIndex);
                         foreach(UInt32 node in numaNodes)
                         {
                             UInt64 mask2 = client.GetNUMAMask(groupIndex, (int)node);
-                            // Every node in a group gets the index already advanced past that
-                            // group's cores.
                             NUMANode numa = new NUMANode((int)node, mask2, processorIndex);
                             procGroup.NUMANodes.Add(numa);
                         }
+                        processorIndex += procGroup.Cores.Count;
                     }
                 }
                 else

@@ -1,5 +1,4 @@
 using Tuner.Settings;
-using Tuner.Optimization.Systems;
 
 namespace Tuner.Optimization
 {

@@ -38,7 +38,7 @@ internal class GroupPlan : Plan
         _performanceMasks.TargetMask = _mask;
         // Cores from max/4 up to max. Example: 8 cores gives 256 - 4 = 252, cores 2 to 7.
         // Single-threaded apps get the full group and others this range; Multi swaps the roles.
-        var mask = (ulong)Math.Pow(2, max) - (ulong)Math.Pow(2, max / 4);
+        var mask = (ulong.MaxValue >> (64 - max)) & (ulong.MaxValue << (max / 4));
         _performanceMasks.OtherMask = mask;
         _backgroundMasks.TargetMask = mask;
         _backgroundMasks.OtherMask = _mask;
@@ -125,7 +125,7 @@ internal class GroupPlan : Plan
 
                 var lptService = Optimizer.GetInstance().GetLPTService();
                 lptService?.OptimizeApplication(_required.Process.Group, _required.Process.Pid, targetMask, otherMask,
-                    (int)_required.Settings.ActiveProfile.ThreadPriority);
+                    PriorityLevel(_required.Settings.ActiveProfile.ThreadPriority));
             }
 
             // Records whether affinity was actually applied this pass.
@@ -136,6 +136,23 @@ internal class GroupPlan : Plan
             var lptService = Optimizer.GetInstance().GetLPTService();
             lptService?.RestoreGroupAffinity(_id);
             _stopped = true;
+        }
+    }
+
+    /// <summary>
+    /// The service's priority level for a profile's priority: 1 Idle, 2 BelowNormal, 3 Normal,
+    /// 4 AboveNormal, 5 High, 6 RealTime.
+    /// </summary>
+    internal static int PriorityLevel(THREADPRIORITY priority)
+    {
+        switch (priority)
+        {
+            case THREADPRIORITY.Higher:
+                return 4;
+            case THREADPRIORITY.Normal:
+            case THREADPRIORITY.Default:
+            default:
+                return 3;
         }
     }
 
