@@ -148,7 +148,7 @@ internal class GroupPlan : Plan
         switch (priority)
         {
             case THREADPRIORITY.Higher:
-                return 4;
+                return 5;
             case THREADPRIORITY.Normal:
             case THREADPRIORITY.Default:
             default:

@@ -53,8 +53,7 @@ internal class Optimizer : IFocusListener, IRespondToPolicy
         _newClient = newClient;
         _focusMonitor.Listener = this;
         _passTimer = new Timer(_ => Pass());
-        _optimizations = new IOptimization[]
-            { new VisualEffectsSettings(), GFXSettings.GetInstance().GetOptimization(), PowerSettings.Instance };
+        _optimizations = new IOptimization[] { new VisualEffectsSettings(), GFXSettings.GetInstance().GetOptimization() };
         try
         {
             var client = GetLPTService();
@@ -158,6 +157,8 @@ internal class Optimizer : IFocusListener, IRespondToPolicy
             }
         }
 
+        ApplyPowerScheme(LocalProfiles.Instance.GlobalSettings);
+
         _passTimer.Change(0, PassPeriodMs);
     }
 
@@ -248,6 +249,17 @@ internal class Optimizer : IFocusListener, IRespondToPolicy
                 Log.Instance.Error("Error applying the profile of " + ticket.Settings.Name + ".", e);
             }
         }
+
+        if (!ticket.Settings.IsDisabled) ApplyPowerScheme(ticket.Settings.ActiveProfile);
+    }
+
+    /// <summary>
+    /// The power part of a profile, beside the IOptimization parts: its plan becomes the active one.
+    /// </summary>
+    private static void ApplyPowerScheme(IProfileDetails profile)
+    {
+        if (ManagedSettings.Instance.PowerOptimization && profile != null && profile.PowerScheme != Guid.Empty)
+            PowerSettings.Instance.SetActivePowerSchemeGuid(profile.PowerScheme);
     }
 
     private void StopPlan()
