@@ -31,6 +31,10 @@ namespace Tuner
             enableOptimization.IsChecked = ManagedSettings.Instance.ActiveOptimization;
             enableOptimization.IsEnabled = !ManagedSettings.Instance.HasPolicyActiveOptimization;
             refreshOptions();
+            enableAlerts.IsChecked = Tuner.Properties.Settings.Default.EnableAlerts;
+            Controls.CustomComboBox.FillAlertBoxes(TotalCPUcomboBox, TotalCPUcTimeComboBox, SingleProcessComboBox, SingleProcessTimeComboBox,
+                MemoryComboBox, MemoryTimeComboBox, HDDComboBox, HDDTimeComboBox,
+                GraphicsComboBox, GraphicsTimeComboBox, NetComboBox, NetTimeComboBox);
         }
 
         /// <summary>

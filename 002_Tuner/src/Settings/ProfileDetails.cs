@@ -22,7 +22,10 @@ namespace Tuner.Settings
         /// zero-initialised field therefore reads as Normal, not Default.
         /// </summary>
         Normal,
-        Higher
+        Higher,
+        Low,
+        BelowNormal,
+        AboveNormal
     }
     /// <summary>
     /// Thread Model of the application

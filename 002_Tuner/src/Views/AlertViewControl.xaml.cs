@@ -101,6 +101,10 @@ namespace Tuner.Views
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
+            enableAlerts.IsChecked = Settings.Default.EnableAlerts;
+            CustomComboBox.FillAlertBoxes(TotalCPUcomboBox, TotalCPUcTimeComboBox, SingleProcessComboBox, SingleProcessTimeComboBox,
+                MemoryComboBox, MemoryTimeComboBox, HDDComboBox, HDDTimeComboBox,
+                GraphicsComboBox, GraphicsTimeComboBox, NetComboBox, NetTimeComboBox);
         }
 
         private void ComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -303,9 +303,7 @@ namespace Tuner.Views
                         GenericModalWindow.ModalResult.OK });
 
                 dialog.Owner = System.Windows.Application.Current.MainWindow;
-                // HasValue is true for any closed dialog result, so the update is applied whether
-                // OK or Cancel was chosen.
-                if (dialog.ShowDialog().HasValue)
+                if (dialog.ShowDialog() == true)
                 {
                     LocalProfiles.Instance.UpdateProfiles(profiles);
                 }
