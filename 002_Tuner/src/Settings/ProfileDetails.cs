@@ -23,9 +23,9 @@ namespace Tuner.Settings
         /// </summary>
         Normal,
         Higher,
-        Low,
+        Idle,
         BelowNormal,
-        AboveNormal
+        High
     }
     /// <summary>
     /// Thread Model of the application
