@@ -20,6 +20,12 @@ namespace Tuner
         public static event EventHandler<StartupEventArgs> OtherInstanceStarted;
 
         /// <summary>
+        /// Raised on the pipe thread just before OtherInstanceStarted. It names no WPF type, so
+        /// code that cannot load WPF (the tests on Linux) can watch the same notification.
+        /// </summary>
+        internal static event Action OtherInstanceSignalled;
+
+        /// <summary>
         /// Held for the life of the process, so the name stays taken.
         /// </summary>
         private static Mutex _mutex;
@@ -57,6 +63,7 @@ namespace Tuner
                 {
                     server.WaitForConnection();
                 }
+                OtherInstanceSignalled?.Invoke();
                 try
                 {
                     RaiseOtherInstanceStarted();
@@ -69,7 +76,7 @@ namespace Tuner
         }
 
         /// <summary>
-        /// Kept apart from Listen, so a handler's failure leaves the listener running.
+        /// Kept apart from Listen, so a handler's failure, or WPF missing, leaves the listener running.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void RaiseOtherInstanceStarted()
