@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.IO.Pipes;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -44,8 +43,9 @@ namespace Tuner
                         client.Connect(3000);
                     }
                 }
-                catch (Exception ex) when (ex is TimeoutException || ex is IOException)
+                catch (Exception)
                 {
+                    // Told or not, this process does not start.
                 }
                 return false;
             }

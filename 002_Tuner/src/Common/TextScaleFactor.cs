@@ -34,29 +34,33 @@ namespace Tuner.Common
         }
 
         /// <summary>
-        /// Replaces the block's layout transform, so calling it again does not scale twice.
+        /// Each call replaces the block's layout transform, so scaling again does not compound.
         /// </summary>
-        public static void ScaleTransform(TextBlock textBlock)
-        {
-            double factor = GetFactor();
-            textBlock.LayoutTransform = new ScaleTransform(factor, factor);
-        }
+        public static void ScaleTransform(TextBlock textBlock) => Scale(textBlock, GetFactor());
 
-        public static void ScaleTransformTextBlocks(DependencyObject parent)
-        {
-            foreach (TextBlock textBlock in UtilityVisual.FindVisualChildren<TextBlock>(parent))
-                ScaleTransform(textBlock);
-        }
+        public static void ScaleTransformTextBlocks(DependencyObject parent) => ScaleAll(parent, GetFactor());
 
         public static void ScaleTransformTextBlocksInUIElementCollection(UIElementCollection elements)
         {
+            double factor = GetFactor();
             foreach (UIElement element in elements)
             {
                 if (element is TextBlock textBlock)
-                    ScaleTransform(textBlock);
+                    Scale(textBlock, factor);
                 else
-                    ScaleTransformTextBlocks(element);
+                    ScaleAll(element, factor);
             }
+        }
+
+        private static void ScaleAll(DependencyObject parent, double factor)
+        {
+            foreach (TextBlock textBlock in UtilityVisual.FindVisualChildren<TextBlock>(parent))
+                Scale(textBlock, factor);
+        }
+
+        private static void Scale(TextBlock textBlock, double factor)
+        {
+            textBlock.LayoutTransform = new ScaleTransform(factor, factor);
         }
     }
 }
