@@ -4,7 +4,6 @@ namespace Tuner.Properties
     /// The Tuner's user settings, stored per user by the default settings provider. Default is
     /// the one synchronized instance; PropertyChanged fires on every set.
     /// </summary>
-    [global::System.Configuration.SettingsSerializeAsAttribute(global::System.Configuration.SettingsSerializeAs.String)]
     internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase
     {
         private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
