@@ -155,6 +155,7 @@ namespace LPTService
 
         public void SetPriorityEnabled(bool enabled)
         {
+            SetPriority = enabled;
         }
 
         private static void ThreadProc(object inst)
