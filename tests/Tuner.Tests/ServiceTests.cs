@@ -141,6 +141,7 @@ namespace Tuner.Tests
             var others = group == target ? group : group & ~target;
             var (a, aPid, aInner) = _service.StartChild();
             var (b, bPid, _) = _service.StartChild();
+            Process later = null;
             try
             {
                 var found = Affinity(aPid);
@@ -154,6 +155,13 @@ namespace Tuner.Tests
                 Assert.Equal(others, Affinity(bPid));
                 Assert.True(Nice(aPid) < 0);
 
+                // A process that starts later is caught on the next pass, which the Tuner's next call wakes.
+                var (c, cPid, _) = _service.StartChild();
+                later = c;
+                Assert.True(_client.OptimizeApplication(0, aInner, target, others, 5));
+                WaitFor(() => Affinity(cPid) == others);
+                Assert.Equal(others, Affinity(cPid));
+
                 _client.StopOptimization();
                 Assert.Equal(found, Affinity(aPid));
                 Assert.Equal(found, Affinity(bPid));
@@ -163,6 +171,7 @@ namespace Tuner.Tests
             {
                 a.Kill(true);
                 b.Kill(true);
+                later?.Kill(true);
             }
         }
 
