@@ -121,8 +121,8 @@ namespace Tuner.Tests
             var cpuinfo = File.ReadAllLines("/proc/cpuinfo");
             var processors = cpuinfo.Count(l => l.StartsWith("processor"));
             var packages = Math.Max(1, cpuinfo.Where(l => l.StartsWith("physical id")).Distinct().Count());
-            var nodes = Directory.GetDirectories("/sys/devices/system/node", "node*")
-                .Select(d => uint.Parse(Path.GetFileName(d)[4..])).OrderBy(n => n).ToArray();
+            var nodes = !Directory.Exists("/sys/devices/system/node") ? new uint[] { 0 } : Directory
+                .GetDirectories("/sys/devices/system/node", "node*").Select(d => uint.Parse(Path.GetFileName(d)[4..])).OrderBy(n => n).ToArray();
 
             Assert.Equal(processors, _client.GetLogicalProcessorCount());
             Assert.Equal(1, _client.GetProcessorGroupCount());
