@@ -393,7 +393,7 @@ namespace Tuner
 
         private void OpenFeedbackEvent(object sender, EventArgs e)
         {
-            Process.Start(new ProcessStartInfo(Properties.Settings.Default.FeedbackUrl));
+            Process.Start(new ProcessStartInfo(Properties.Settings.Default.FeedbackUrl) { UseShellExecute = true });
         }
 
         private void OpenAboutWindowEvent(object sender, EventArgs e)
@@ -426,7 +426,7 @@ namespace Tuner
             {
                 // The per-user Run key is opened writable. If it is missing, nothing changes, and
                 // it is written only when its state differs from RunAtStartup. The value stored is
-                // the executing assembly's path.
+                // the program's path.
                 using (RegistryKey key = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true))
                 {
                     if (key != null)
@@ -434,7 +434,7 @@ namespace Tuner
                         bool isSet = (key.GetValue("EvritraPerformanceTuner", null) != null);
                         if (ManagedSettings.Instance.RunAtStartup && !isSet)
                         {
-                            key.SetValue("EvritraPerformanceTuner", Assembly.GetExecutingAssembly().Location, RegistryValueKind.String);
+                            key.SetValue("EvritraPerformanceTuner", Environment.ProcessPath, RegistryValueKind.String);
                         }
                         else if (!ManagedSettings.Instance.RunAtStartup & isSet)
                         {
@@ -833,7 +833,7 @@ namespace Tuner
         /// </summary>
         private void FeedbackLink(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            Process.Start(new ProcessStartInfo(Properties.Settings.Default.FeedbackUrl));
+            Process.Start(new ProcessStartInfo(Properties.Settings.Default.FeedbackUrl) { UseShellExecute = true });
             e.Handled = true;
         }
 

@@ -139,7 +139,7 @@ Tuner.Properties.Settings.Default.NetworkUsageThres = (int)NetComboBox.SelectedI
             {
                 RegistryKey key = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
                 // The Run value is written or deleted only when its presence differs from the
-                // checkbox. It holds this assembly's path.
+                // checkbox. It holds the program's path.
                 if (key != null) {
                     using (key)
                     {
@@ -147,7 +147,7 @@ Tuner.Properties.Settings.Default.NetworkUsageThres = (int)NetComboBox.SelectedI
 
                         if (startupLaunch.IsChecked == true && !running)
                         {
-                            key.SetValue("EvritraPerformanceTuner", Assembly.GetExecutingAssembly().Location, RegistryValueKind.String);
+                            key.SetValue("EvritraPerformanceTuner", Environment.ProcessPath, RegistryValueKind.String);
                         }
                         else if (startupLaunch.IsChecked != true && running)
                         {

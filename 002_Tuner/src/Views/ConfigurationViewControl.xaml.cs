@@ -247,9 +247,9 @@ namespace Tuner.Views
                         bool exists = key.GetValue("EvritraPerformanceTuner") != null;
                         if (startupLaunch.IsChecked.GetValueOrDefault() && !exists)
                         {
-                            // The entry stores the path of the executing assembly, so the launch
+                            // The entry stores the path of the program, so the launch
                             // at sign-in follows wherever the program currently lives.
-                            key.SetValue("EvritraPerformanceTuner", System.Reflection.Assembly.GetExecutingAssembly().Location, Microsoft.Win32.RegistryValueKind.String);
+                            key.SetValue("EvritraPerformanceTuner", Environment.ProcessPath, Microsoft.Win32.RegistryValueKind.String);
                         }
                         else if (!startupLaunch.IsChecked.GetValueOrDefault() && exists)
                         {

@@ -65,9 +65,8 @@ namespace Tuner.Views
 
                 await webView2.EnsureCoreWebView2Async(env);
 
-                // Help pages resolve against the current working directory, not the executable's
-                // folder, so launching from another directory finds no Help folder.
-                string helpPath = Path.Combine(Directory.GetCurrentDirectory(), "Help");
+                // Help pages are copied beside the program, wherever it is started from.
+                string helpPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Help");
 
                 webView2.CoreWebView2.SetVirtualHostNameToFolderMapping(
                     "app.local",
