@@ -25,7 +25,7 @@ namespace Tuner.Settings
         Higher,
         Idle,
         BelowNormal,
-        High
+        AboveNormal
     }
     /// <summary>
     /// Thread Model of the application
