@@ -74,6 +74,18 @@ namespace LiveChartsCore.SkiaSharpView.WPF
 
     public class PieChart : ChartImage
     {
+        /// <summary>
+        /// The series' values change in place (the Tuner's gauges write ObservableValue.Value), which
+        /// no dependency property sees, so the picture is drawn again each second while shown.
+        /// </summary>
+        public PieChart()
+        {
+            var timer = new System.Windows.Threading.DispatcherTimer { Interval = System.TimeSpan.FromSeconds(1) };
+            timer.Tick += (s, e) => InvalidateVisual();
+            Loaded += (s, e) => timer.Start();
+            Unloaded += (s, e) => timer.Stop();
+        }
+
         protected override InMemorySkiaSharpChart CreateChart(int width, int height) =>
             new SKPieChart { Width = width, Height = height, Series = Series };
     }
