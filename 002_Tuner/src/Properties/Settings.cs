@@ -274,5 +274,140 @@ namespace Tuner.Properties
             get { return ((string)(this["FeedbackUrl"])); }
             set { this["FeedbackUrl"] = value; }
         }
+
+        /// <summary>
+        /// The user's options behind ManagedSettings, which a policy value overrides.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        public bool ActiveOptimization
+        {
+            get { return ((bool)(this["ActiveOptimization"])); }
+            set { this["ActiveOptimization"] = value; }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        public bool VisualOptimization
+        {
+            get { return ((bool)(this["VisualOptimization"])); }
+            set { this["VisualOptimization"] = value; }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        public bool GraphicsOptimization
+        {
+            get { return ((bool)(this["GraphicsOptimization"])); }
+            set { this["GraphicsOptimization"] = value; }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        public bool BIOSOptimization
+        {
+            get { return ((bool)(this["BIOSOptimization"])); }
+            set { this["BIOSOptimization"] = value; }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        public bool PowerOptimization
+        {
+            get { return ((bool)(this["PowerOptimization"])); }
+            set { this["PowerOptimization"] = value; }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        public bool AffinityOptimization
+        {
+            get { return ((bool)(this["AffinityOptimization"])); }
+            set { this["AffinityOptimization"] = value; }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        public bool PriorityOptimization
+        {
+            get { return ((bool)(this["PriorityOptimization"])); }
+            set { this["PriorityOptimization"] = value; }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        public bool OptimizeForeground
+        {
+            get { return ((bool)(this["OptimizeForeground"])); }
+            set { this["OptimizeForeground"] = value; }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        public bool RunAtStartup
+        {
+            get { return ((bool)(this["RunAtStartup"])); }
+            set { this["RunAtStartup"] = value; }
+        }
+
+        /// <summary>
+        /// Days between automatic checks for a new Tuner version; 0 is never.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("7")]
+        public int UpdateCheck
+        {
+            get { return ((int)(this["UpdateCheck"])); }
+            set { this["UpdateCheck"] = value; }
+        }
+
+        /// <summary>
+        /// Days between automatic checks for new profiles; 0 is never.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("7")]
+        public int UpdateProfiles
+        {
+            get { return ((int)(this["UpdateProfiles"])); }
+            set { this["UpdateProfiles"] = value; }
+        }
+
+        /// <summary>
+        /// 1 dark, 2 light, anything else follows Windows.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("3")]
+        public int ThemeColor
+        {
+            get { return ((int)(this["ThemeColor"])); }
+            set { this["ThemeColor"] = value; }
+        }
+
+        /// <summary>
+        /// Where the newest published version is read: an http(s) address, or a file relative to the program's folder.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("UpdateLocation/LatestVersion.txt")]
+        public string UpdateLocation
+        {
+            get { return ((string)(this["UpdateLocation"])); }
+            set { this["UpdateLocation"] = value; }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("0001-01-01T00:00:00")]
+        public global::System.DateTime LastUpdateCheck
+        {
+            get { return ((global::System.DateTime)(this["LastUpdateCheck"])); }
+            set { this["LastUpdateCheck"] = value; }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("0001-01-01T00:00:00")]
+        public global::System.DateTime LastProfileCheck
+        {
+            get { return ((global::System.DateTime)(this["LastProfileCheck"])); }
+            set { this["LastProfileCheck"] = value; }
+        }
     }
 }
