@@ -46,7 +46,9 @@ namespace Tuner
 
             String programDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evritra\\Evritra Performance Tuner");
             Directory.CreateDirectory(programDataPath);
-            return $"Data Source={Path.Combine(programDataPath, DataSource)}";
+            // Times are stored in UTC; DateTimeKind=Utc reads them back as UTC too, where the
+            // default would turn them into local clock values of unspecified kind.
+            return $"Data Source={Path.Combine(programDataPath, DataSource)};DateTimeKind=Utc";
         }
 
         private readonly long _SCHEMA_VERSION = 1;

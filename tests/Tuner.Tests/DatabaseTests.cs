@@ -123,7 +123,7 @@ namespace Tuner.Tests
                 var window = new DateRange(start, start.AddMinutes(59.5));
                 var system = LPTDBContext.FetchAndCleanAsync((int)cpu.ID, true, 10, startDate: window.StartDate, endDate: window.EndDate).Result;
                 Assert.Equal(10, system.Count);
-                Assert.All(system, m => Assert.Equal((1L, cpu.ID), (m.IsSystem, m.TypeId)));
+                Assert.All(system, m => Assert.Equal((1L, cpu.ID, DateTimeKind.Utc), (m.IsSystem, m.TypeId, m.CreatedAt.Kind)));
                 Assert.Equal(inWindow.Last().ID, system[0].ID);
                 Assert.Equal(inWindow.First().ID, system[9].ID);
                 Assert.Equal(system.Select(m => m.ID).OrderByDescending(id => id), system.Select(m => m.ID));

@@ -110,8 +110,9 @@ namespace Tuner.ViewModels
 			{
 				var alert = obj as Alert;
 				// Both ends inclusive; an end date at midnight drops the alerts from later that
-				// same day.
-				return (alert.CreatedAt >= StartDateFilter && alert.CreatedAt <= EndDateFilter);
+				// same day. Alerts are stamped in UTC and the picked dates are local.
+				var createdAt = alert.CreatedAt.ToLocalTime();
+				return (createdAt >= StartDateFilter && createdAt <= EndDateFilter);
 			}
 		}
 		/// <summary>
@@ -328,12 +329,16 @@ namespace Tuner.ViewModels
 			}
 		}
 
+		private bool alertsLoaded;
+
 		/// <summary>
-		/// Loads only the 20 newest alerts; the method adds rows without clearing, so calling it
-		/// twice duplicates them.
+		/// Loads only the 20 newest alerts, once: the page's view is made anew on each visit and
+		/// calls this every time, and later alerts arrive through AddAlertEvent.
 		/// </summary>
 		public async Task LoadAlertsAsync()
 		{
+			if (alertsLoaded) return;
+			alertsLoaded = true;
 			using (var context = new LPTDBContext(false, false))
 			{
 				var alerts = await context.Alert
