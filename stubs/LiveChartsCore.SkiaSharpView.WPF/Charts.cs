@@ -86,7 +86,23 @@ namespace LiveChartsCore.SkiaSharpView.WPF
             Unloaded += (s, e) => timer.Stop();
         }
 
-        protected override InMemorySkiaSharpChart CreateChart(int width, int height) =>
-            new SKPieChart { Width = width, Height = height, Series = Series };
+        public static readonly DependencyProperty MaxValueProperty = DependencyProperty.Register(nameof(MaxValue), typeof(double), typeof(PieChart),
+            new FrameworkPropertyMetadata(double.NaN, FrameworkPropertyMetadataOptions.AffectsRender));
+
+        /// <summary>
+        /// The value a full turn stands for, as gauges need; NaN (the default) lets the values share the turn.
+        /// </summary>
+        public double MaxValue
+        {
+            get => (double)GetValue(MaxValueProperty);
+            set => SetValue(MaxValueProperty, value);
+        }
+
+        protected override InMemorySkiaSharpChart CreateChart(int width, int height)
+        {
+            var chart = new SKPieChart { Width = width, Height = height, Series = Series };
+            if (!double.IsNaN(MaxValue)) chart.MaxValue = MaxValue;
+            return chart;
+        }
     }
 }
