@@ -14,6 +14,9 @@ namespace Tuner
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool GetProcessGroupAffinity(IntPtr hProcess, ref ushort groupCount, [Out] ushort[] groupArray);
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool GetProcessAffinityMask(IntPtr hProcess, out UIntPtr processMask, out UIntPtr systemMask);
+
         private ulong _affinity;
 
         public int Pid { get; }
@@ -24,6 +27,10 @@ namespace Tuner
         /// The processor group of the process's first thread; 0 when it can't be read.
         /// </summary>
         public int Group { get; }
+        /// <summary>
+        /// The processors of the process's group; 0 when it can't be read.
+        /// </summary>
+        public ulong GroupAffinity { get; }
         public bool InAppList { get; }
         public ulong Affinity
         {
@@ -45,6 +52,7 @@ namespace Tuner
                 ushort count = 1;
                 var groups = new ushort[1];
                 if (GetProcessGroupAffinity(process.Handle, ref count, groups)) Group = groups[0];
+                if (GetProcessAffinityMask(process.Handle, out _, out var system)) GroupAffinity = (ulong)system;
             }
             catch (Exception) { }
             ReadAffinity(process);
