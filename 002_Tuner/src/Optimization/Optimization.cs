@@ -147,6 +147,12 @@ internal class GroupPlan : Plan
     {
         switch (priority)
         {
+            case THREADPRIORITY.Idle:
+                return 1;
+            case THREADPRIORITY.BelowNormal:
+                return 2;
+            case THREADPRIORITY.AboveNormal:
+                return 4;
             case THREADPRIORITY.Higher:
                 return 5;
             case THREADPRIORITY.Normal:
