@@ -8,6 +8,7 @@ using System.Windows.Threading;
 
 using System.Windows.Automation;
 
+using Tuner.Events;
 using Tuner.Settings;
 
 namespace Tuner
@@ -79,6 +80,19 @@ namespace Tuner
             e.Handled = true;
         }
 
+
+        /// <summary>
+        /// Choosing an app opens its settings. The selection is cleared so that the same app can
+        /// be chosen again.
+        /// </summary>
+        private void LauncherList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (LauncherList.SelectedItem is IMutableAppDetails app)
+            {
+                LauncherList.SelectedItem = null;
+                EventManagerService.RaiseAppSettingsEvent(this, new AppSettingsEventArgs(app));
+            }
+        }
 
         private void OnGlobalButtonClick(object sender, RoutedEventArgs e)
         {

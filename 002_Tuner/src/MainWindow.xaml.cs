@@ -218,6 +218,7 @@ namespace Tuner
             EventManagerService.OpenFeedbackEvent += OpenFeedbackEvent;
             EventManagerService.AddAlertEvent += AddAlertEvent;
             EventManagerService.ThemeChangeEvent += ThemeChangeEvent;
+            EventManagerService.AppSettingsEvent += AppSettingsEvent;
 
             sp.Close();
             _hostWindow.Close();
@@ -389,6 +390,25 @@ namespace Tuner
         private void AddAlertEvent(object sender, AlertEventArgs eventArgs)
         {
             AddAlert(eventArgs.Alert);
+        }
+
+        /// <summary>
+        /// A new application is added to the profiles and saved. Either way the applications page
+        /// shows the app's settings; a page that this navigation makes hears the event again once
+        /// it is laid out.
+        /// </summary>
+        private void AppSettingsEvent(object sender, AppSettingsEventArgs e)
+        {
+            if (e is AddApplicationEventArgs)
+            {
+                LocalProfiles.Instance.AddNewApp(e.App);
+                LocalProfiles.Instance.Save();
+            }
+            if (!(MainWindowViewModel.NavigationService.CurrentView is ApplicationViewViewModel))
+            {
+                MainWindowViewModel.ApplicationViewCommand.Execute(null);
+                Dispatcher.BeginInvoke(new Action(() => EventManagerService.RaiseAppSettingsEvent(sender, new AppSettingsEventArgs(e.App))), DispatcherPriority.Loaded);
+            }
         }
 
         private void OpenFeedbackEvent(object sender, EventArgs e)

@@ -53,6 +53,11 @@ namespace Tuner.Windows
             NewApp.Name = name;
             NewApp.LaunchPath = path;
             NewApp.ExeFilename = Path.GetFileName(path);
+            // The app's settings page opens on its first profile, so it gets one.
+            IMutableProfileDetails profile = LocalProfiles.Instance.CreateProfile();
+            profile.ProfileName = "Default";
+            profile.SaveChanges();
+            NewApp.AddProfile(profile);
             DialogResult = true;
         }
     }
