@@ -13,5 +13,7 @@ namespace Tuner.Events
         /// A new application is shown through the application settings event.
         /// </summary>
         public static void RaiseAddApplication(object sender, AddApplicationEventArgs e) => AppSettingsEvent?.Invoke(sender, e);
+
+        public static void RaiseAppSettingsEvent(object sender, AppSettingsEventArgs e) => AppSettingsEvent?.Invoke(sender, e);
     }
 }
