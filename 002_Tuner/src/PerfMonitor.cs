@@ -13,12 +13,14 @@ using Microsoft.Win32;
 using Tuner.Models;
 using Tuner.Properties;
 
-namespace Tuner { using Settings = Tuner.Properties.Settings;
+namespace Tuner {
     /// <summary>
     /// Samples system load on timers, keeps windowed averages per component and device, raises
     /// alerts and hands averages to the main window. The single instance is Default.
     /// </summary>
     class PerfMonitor : INotifyPropertyChanged, IDisposable {
+        // In namespace Tuner a bare Settings is the namespace Tuner.Settings; this names the user settings.
+        private static class Settings { public static Properties.Settings Default => Properties.Settings.Default; }
         /// <summary>
         /// Guards _clearAll and the sampling block in Monitor.
         /// </summary>
