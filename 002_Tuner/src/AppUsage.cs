@@ -76,7 +76,9 @@ namespace Tuner
             }
             catch (Exception)
             {
-                // Not started, so there is nothing to stop.
+                // Not started, so there is nothing to stop; its finalizer would try and throw.
+                if (netSession != null)
+                    GC.SuppressFinalize(netSession);
                 netSession = null;
             }
         }
