@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Windows.Controls;
-using Tuner.Properties;
 
 namespace Tuner.Controls
 {
@@ -25,7 +24,7 @@ namespace Tuner.Controls
         /// </summary>
         public static void FillAlertBoxes(params ComboBox[] boxes)
         {
-            var s = Settings.Default;
+            var s = Properties.Settings.Default;
             int[] current =
             {
                 s.CPUUsageThres, s.CPUUsageSpan, s.SingleCoreUsageThres, s.SingleCoreUsageSpan,
