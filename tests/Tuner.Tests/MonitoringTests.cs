@@ -1,7 +1,9 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tuner.Tests
@@ -22,6 +24,34 @@ namespace Tuner.Tests
             Assert.Equal(50, data.TotalNetPercentageUsage / data.SamplingCount);
             Assert.Equal(80.0, (double)data.TotalGpuUsage["TotalGpuUsage"]);
             Assert.Equal(new List<(string, double)> { ("A", 40) }, (List<(string Name, double Usage)>)data.TotalGpuUsage["GpuSpecificUsage"]);
+        }
+
+        [Fact]
+        public async Task AppUsage_SamplesThisProcess_AndAveragesInTheShapeCommitAppUsageReads()
+        {
+            using var usage = new AppUsage();
+            await usage.SampleAppAsync("Tests", new[] { Process.GetCurrentProcess() });
+
+            var averages = usage.CalculateHourlyAverage()["Tests"];
+            Assert.InRange((double)averages["AverageCpuUsage"], double.Epsilon, 100);
+            Assert.InRange((double)averages["AverageMemUsage"], double.Epsilon, 100);
+            Assert.InRange((double)averages["AverageStorUsage"], 0, 100);
+            Assert.InRange((double)averages["AverageNetUsage"], 0, 100);
+            var gpu = (Dictionary<string, object>)averages["AverageGpuUsage"];
+            Assert.IsType<double>(gpu["TotalGpuUsage"]);
+            Assert.IsType<List<(string, double)>>(gpu["GpuSpecificUsage"]);
+
+            usage.ResetStats();
+            Assert.Empty(usage.CalculateHourlyAverage());
+        }
+
+        [Fact]
+        public void GPUSpecificUsage_TakesTheLuidFromACounterInstanceName()
+        {
+            string id = GPUSpecificUsage.ExtractGpuId("pid_1234_luid_0x00000000_0x0000D1A6_phys_0_eng_0_engtype_3D");
+            Assert.Equal("luid_0x00000000_0x0000D1A6_phys_0", id);
+            Assert.Equal("0x0000D1A6", GPUSpecificUsage.ExtractLuidPart(id));
+            Assert.Equal("Not Found", GPUSpecificUsage.ExtractLuidPart(GPUSpecificUsage.ExtractGpuId("_Total")));
         }
 
         [Fact]
