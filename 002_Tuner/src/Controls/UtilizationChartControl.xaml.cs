@@ -128,6 +128,8 @@ namespace Tuner.Controls
                         point => String.Empty;
                     series.Fill = new SolidColorPaint(SKColor.Parse(GraphicsLiveChartUtil.GetBrushColor("Pink400").ToString()));
                 }));
+            // The chart read Series when DataContext was set above, before it was built.
+            OnPropertyChanged(nameof(Series));
 
             // Each source drives exactly one ring. CPU feeds ObservableValue1, memory feeds 2, GPU
             // feeds 3, storage feeds 4 and network feeds 5.
