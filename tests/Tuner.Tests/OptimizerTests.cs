@@ -132,6 +132,24 @@ namespace Tuner.Tests
         }
 
         [Fact]
+        public void Optimizer_WithTheMasterSwitchOffTurnsAffinityAndPriorityOffAndRestoresTheGroups()
+        {
+            UseFakeService();
+            _service.Calls.Clear();
+            ManagedSettings.Instance.ActiveOptimization = false;
+            try
+            {
+                Optimizer.GetInstance().UpdateSettings();
+            }
+            finally
+            {
+                ManagedSettings.Instance.ActiveOptimization = true;
+            }
+
+            Assert.Equal(new[] { "Affinity False", "Priority False", "Restore 0" }, _service.Calls);
+        }
+
+        [Fact]
         public void Optimizer_WithNoServiceReportsServiceFailure()
         {
             var address = Properties.Settings.Default.LPTServiceAddress;
