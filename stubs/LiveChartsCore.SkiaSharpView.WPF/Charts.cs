@@ -28,6 +28,19 @@ namespace LiveChartsCore.SkiaSharpView.WPF
             set => SetValue(SeriesProperty, value);
         }
 
+        /// <summary>
+        /// The series' values change in place (the Tuner's gauges write ObservableValue.Value, the stats
+        /// history replaces Values), which no dependency property sees, so the picture is drawn again
+        /// each second while shown.
+        /// </summary>
+        protected ChartImage()
+        {
+            var timer = new System.Windows.Threading.DispatcherTimer { Interval = System.TimeSpan.FromSeconds(1) };
+            timer.Tick += (s, e) => InvalidateVisual();
+            Loaded += (s, e) => timer.Start();
+            Unloaded += (s, e) => timer.Stop();
+        }
+
         protected abstract InMemorySkiaSharpChart CreateChart(int width, int height);
 
         protected override void OnRender(DrawingContext drawingContext)
@@ -74,18 +87,6 @@ namespace LiveChartsCore.SkiaSharpView.WPF
 
     public class PieChart : ChartImage
     {
-        /// <summary>
-        /// The series' values change in place (the Tuner's gauges write ObservableValue.Value), which
-        /// no dependency property sees, so the picture is drawn again each second while shown.
-        /// </summary>
-        public PieChart()
-        {
-            var timer = new System.Windows.Threading.DispatcherTimer { Interval = System.TimeSpan.FromSeconds(1) };
-            timer.Tick += (s, e) => InvalidateVisual();
-            Loaded += (s, e) => timer.Start();
-            Unloaded += (s, e) => timer.Stop();
-        }
-
         public static readonly DependencyProperty MaxValueProperty = DependencyProperty.Register(nameof(MaxValue), typeof(double), typeof(PieChart),
             new FrameworkPropertyMetadata(double.NaN, FrameworkPropertyMetadataOptions.AffectsRender));
 
