@@ -117,6 +117,8 @@ namespace Tuner
                 System.Windows.MessageBox.Show("Evritra Performance Tuner is only supported on ThinkStation and ThinkPad P series computers.",
                     "Unsupported Hardware", MessageBoxButton.OK, MessageBoxImage.Hand);
                 System.Windows.Application.Current.Shutdown();
+                // Shutdown only queues the exit: the return keeps the rest of the constructor from running.
+                return;
             }
 
             //Update the in-memory profiles settings from the managedsettings profile file.
@@ -413,7 +415,8 @@ namespace Tuner
 
         private void OpenFeedbackEvent(object sender, EventArgs e)
         {
-            Process.Start(new ProcessStartInfo(Properties.Settings.Default.FeedbackUrl) { UseShellExecute = true });
+            // A relative FeedbackUrl is a page beside the program; an absolute one is used as it is.
+            Process.Start(new ProcessStartInfo(new Uri(new Uri(AppContext.BaseDirectory), Properties.Settings.Default.FeedbackUrl).AbsoluteUri) { UseShellExecute = true });
         }
 
         private void OpenAboutWindowEvent(object sender, EventArgs e)

@@ -268,7 +268,7 @@ namespace Tuner.Properties
         }
 
         [global::System.Configuration.UserScopedSettingAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        [global::System.Configuration.DefaultSettingValueAttribute("Feedback/index.html")]
         public string FeedbackUrl
         {
             get { return ((string)(this["FeedbackUrl"])); }
