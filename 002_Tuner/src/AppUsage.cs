@@ -173,7 +173,10 @@ namespace Tuner
                 { "TotalGpuUsage", totalGpu },
                 { "GpuSpecificUsage", gpuSpecific.GroupBy(g => g.Name).Select(g => (g.Key, g.Sum(x => x.Usage))).ToList() }
             };
-            apps.GetOrAdd(appName, _ => new AppMonitoringData()).UpdateMetrics(cpu, mem, stor, net, gpuUsageSum);
+            // Each app's data is locked while sampled, averaged or reset: the commit timer reads it
+            // while the sampling timer writes it.
+            AppMonitoringData appData = apps.GetOrAdd(appName, _ => new AppMonitoringData());
+            lock (appData) appData.UpdateMetrics(cpu, mem, stor, net, gpuUsageSum);
         }
 
         /// <summary>
@@ -201,26 +204,29 @@ namespace Tuner
             foreach (var pair in apps)
             {
                 AppMonitoringData data = pair.Value;
-                int count = data.SamplingCount;
-                if (count == 0)
-                    continue;
-                data.CPUAvg = data.TotalCpuUsage / count;
-                data.MemAvg = data.TotalMemUsage / count;
-                data.StorAvg = data.TotalStorUsage / count;
-                data.NetAvg = data.TotalNetPercentageUsage / count;
-                data.GPUAvg = new Dictionary<string, object>
+                lock (data)
                 {
-                    { "TotalGpuUsage", (double)data.TotalGpuUsage["TotalGpuUsage"] / count },
-                    { "GpuSpecificUsage", ((List<(string Name, double Usage)>)data.TotalGpuUsage["GpuSpecificUsage"]).Select(g => (g.Name, g.Usage / count)).ToList() }
-                };
-                averages[pair.Key] = new Dictionary<string, object>
-                {
-                    { "AverageCpuUsage", data.CPUAvg },
-                    { "AverageMemUsage", data.MemAvg },
-                    { "AverageStorUsage", data.StorAvg },
-                    { "AverageNetUsage", data.NetAvg },
-                    { "AverageGpuUsage", data.GPUAvg }
-                };
+                    int count = data.SamplingCount;
+                    if (count == 0)
+                        continue;
+                    data.CPUAvg = data.TotalCpuUsage / count;
+                    data.MemAvg = data.TotalMemUsage / count;
+                    data.StorAvg = data.TotalStorUsage / count;
+                    data.NetAvg = data.TotalNetPercentageUsage / count;
+                    data.GPUAvg = new Dictionary<string, object>
+                    {
+                        { "TotalGpuUsage", (double)data.TotalGpuUsage["TotalGpuUsage"] / count },
+                        { "GpuSpecificUsage", ((List<(string Name, double Usage)>)data.TotalGpuUsage["GpuSpecificUsage"]).Select(g => (g.Name, g.Usage / count)).ToList() }
+                    };
+                    averages[pair.Key] = new Dictionary<string, object>
+                    {
+                        { "AverageCpuUsage", data.CPUAvg },
+                        { "AverageMemUsage", data.MemAvg },
+                        { "AverageStorUsage", data.StorAvg },
+                        { "AverageNetUsage", data.NetAvg },
+                        { "AverageGpuUsage", data.GPUAvg }
+                    };
+                }
             }
             return averages;
         }
@@ -228,7 +234,7 @@ namespace Tuner
         public void ResetStats()
         {
             foreach (AppMonitoringData data in apps.Values)
-                data.Reset();
+                lock (data) data.Reset();
         }
 
         public void Dispose()

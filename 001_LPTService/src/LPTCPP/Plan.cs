@@ -32,7 +32,8 @@ namespace LPTCPP
                 if (target == null) return;
                 if (!livePids.Contains(target.Id))
                 {
-                    ActiveTarget = null;
+                    // With the target gone, the group gets back the affinity it had.
+                    RestoreGroupAffinity();
                     return;
                 }
                 AddProcess(target);

@@ -118,7 +118,6 @@ internal static class DownSampler
             nen = Math.Min(nen, data.Count);
             double avgD = 0, avgM = 0;
 
-            // If the next range is empty, cnt is 0 and the averages become NaN.
             var cnt = nen - nbr;
             for (var j = nbr; j < nen; j++)
             {
