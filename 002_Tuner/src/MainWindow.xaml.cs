@@ -395,9 +395,8 @@ namespace Tuner
         }
 
         /// <summary>
-        /// A new application is added to the profiles and saved. Either way the applications page
-        /// shows the app's settings; a page that this navigation makes hears the event again once
-        /// it is laid out.
+        /// A new application is added to the profiles and saved. Either way the applications page,
+        /// which shows the app's settings on the same event, is brought up.
         /// </summary>
         private void AppSettingsEvent(object sender, AppSettingsEventArgs e)
         {
@@ -407,10 +406,7 @@ namespace Tuner
                 LocalProfiles.Instance.Save();
             }
             if (!(MainWindowViewModel.NavigationService.CurrentView is ApplicationViewViewModel))
-            {
                 MainWindowViewModel.ApplicationViewCommand.Execute(null);
-                Dispatcher.BeginInvoke(new Action(() => EventManagerService.RaiseAppSettingsEvent(sender, new AppSettingsEventArgs(e.App))), DispatcherPriority.Loaded);
-            }
         }
 
         private void OpenFeedbackEvent(object sender, EventArgs e)

@@ -332,8 +332,8 @@ namespace Tuner.ViewModels
 		private bool alertsLoaded;
 
 		/// <summary>
-		/// Loads only the 20 newest alerts, once: the page's view is made anew on each visit and
-		/// calls this every time, and later alerts arrive through AddAlertEvent.
+		/// Loads only the 20 newest alerts, once: the page calls this each time it is loaded, and
+		/// later alerts arrive through AddAlertEvent.
 		/// </summary>
 		public async Task LoadAlertsAsync()
 		{
