@@ -28,11 +28,24 @@ namespace Tuner
         }
 
         /// <summary>
-        /// "% Disk Time" can pass 100 with queued requests, so each value is held to 0 to 100.
+        /// "% Disk Time" can pass 100 with queued requests, so each value is held to 0 to 100. A drive
+        /// removed since start reads 0, so the other drives and the keys stay as they were.
         /// </summary>
         public Dictionary<string, float> GetUsagePerDrive()
         {
-            return counters.ToDictionary(pair => pair.Key, pair => Math.Max(0, Math.Min(100, pair.Value.NextValue())));
+            return counters.ToDictionary(pair => pair.Key, pair => Math.Max(0, Math.Min(100, Read(pair.Value))));
+        }
+
+        private static float Read(PerformanceCounter counter)
+        {
+            try
+            {
+                return counter.NextValue();
+            }
+            catch (InvalidOperationException)
+            {
+                return 0;
+            }
         }
     }
 }
