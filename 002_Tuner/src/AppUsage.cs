@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Threading.Tasks;
 using Tuner.Settings;
 
@@ -88,27 +89,40 @@ namespace Tuner
             netBytes.AddOrUpdate(pid, size, (_, sum) => sum + size);
         }
 
+        private int sampling;
+
         /// <summary>
         /// One sample of every application of the profile list that has a running process.
         /// Bases and network bytes of processes not seen in this round are dropped.
         /// </summary>
         public async Task updateAppResourceUtilizationAsync()
         {
-            ReadDiskCounters();
-            var seen = new HashSet<int>();
-            foreach (IAppDetails app in LocalProfiles.Instance.AppListSnapshot())
+            // The timer doesn't wait for a round, and GPU sampling can outlast its period: a round
+            // that finds the last one still running is skipped.
+            if (Interlocked.Exchange(ref sampling, 1) == 1)
+                return;
+            try
             {
-                if (string.IsNullOrEmpty(app.ExeFilename))
-                    continue;
-                Process[] processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(app.ExeFilename));
-                seen.UnionWith(processes.Select(p => p.Id));
-                if (processes.Length > 0)
-                    await SampleAppAsync(app.Name, processes);
+                ReadDiskCounters();
+                var seen = new HashSet<int>();
+                foreach (IAppDetails app in LocalProfiles.Instance.AppListSnapshot())
+                {
+                    if (string.IsNullOrEmpty(app.ExeFilename))
+                        continue;
+                    Process[] processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(app.ExeFilename));
+                    seen.UnionWith(processes.Select(p => p.Id));
+                    if (processes.Length > 0)
+                        await SampleAppAsync(app.Name, processes);
+                }
+                foreach (int pid in last.Keys.Union(netBytes.Keys).Where(pid => !seen.Contains(pid)).ToList())
+                {
+                    last.TryRemove(pid, out _);
+                    netBytes.TryRemove(pid, out _);
+                }
             }
-            foreach (int pid in last.Keys.Union(netBytes.Keys).Where(pid => !seen.Contains(pid)).ToList())
+            finally
             {
-                last.TryRemove(pid, out _);
-                netBytes.TryRemove(pid, out _);
+                sampling = 0;
             }
         }
 
