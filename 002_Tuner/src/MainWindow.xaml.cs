@@ -799,6 +799,8 @@ namespace Tuner
                     // DragMove requires the left button to be down, which the check above ensures.
                     DragMove();
                 }
+                // The banner's grid and the top bar both run this handler: one press acts once.
+                eventArgs.Handled = true;
             }
         }
 
