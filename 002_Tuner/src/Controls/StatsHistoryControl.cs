@@ -193,7 +193,9 @@ namespace Tuner.Controls
                     // ToList runs the query here, with both bounds inclusive and only IsSystem
                     // rows. Grouping by date below happens in memory, after the context is
                     // disposed.
-                    measure = dbc.Measurement.Where(e => e.CreatedAt >= StartDateSelected && e.CreatedAt <= EndDateSelected && e.IsSystem == 1).ToList();
+                    // Measurements are stored in UTC, so the local bounds are converted first.
+                    DateTime startUtc = DateRange.EnsureUtc(StartDateSelected), endUtc = DateRange.EnsureUtc(EndDateSelected);
+                    measure = dbc.Measurement.Where(e => e.CreatedAt >= startUtc && e.CreatedAt <= endUtc && e.IsSystem == 1).ToList();
                     // Each measurement lands in at most one list, by the type ids the monitor writes
                     // (1 CPU, 2 RAM, 5 GPU usage); no temperature is written, so those lists stay
                     // empty.
@@ -207,7 +209,8 @@ namespace Tuner.Controls
                         {
                             ramUsageMeasure.Add(measurement);
                         }
-                        if (measurement.TypeId == 5)
+                        // Only the total's rows: the others are one adapter each.
+                        if (measurement.TypeId == 5 && measurement.GpuName == "TotalGpuUsage")
                         {
                             gpuUsageMeasure.Add(measurement);
                         }
@@ -215,15 +218,15 @@ namespace Tuner.Controls
                 }
 
                 // Calculer la moyenne pour chaque jour
-                var cpuTempMeasureToDays = cpuTempMeasure.GroupBy(e => e.CreatedAt.Date)
+                var cpuTempMeasureToDays = cpuTempMeasure.GroupBy(e => e.CreatedAt.ToLocalTime().Date)
                                                    .ToDictionary(g => g.Key, g => g.Average(m => m.Value));
-                var cpuUsageMeasureToDays = cpuUsageMeasure.GroupBy(e => e.CreatedAt.Date)
+                var cpuUsageMeasureToDays = cpuUsageMeasure.GroupBy(e => e.CreatedAt.ToLocalTime().Date)
                                                    .ToDictionary(g => g.Key, g => g.Average(m => m.Value));
-                var gpuUsageMeasureToDays = gpuUsageMeasure.GroupBy(e => e.CreatedAt.Date)
+                var gpuUsageMeasureToDays = gpuUsageMeasure.GroupBy(e => e.CreatedAt.ToLocalTime().Date)
                                                    .ToDictionary(g => g.Key, g => g.Average(m => m.Value));
-                var ramUsageMeasureToDays = ramUsageMeasure.GroupBy(e => e.CreatedAt.Date)
+                var ramUsageMeasureToDays = ramUsageMeasure.GroupBy(e => e.CreatedAt.ToLocalTime().Date)
                                                    .ToDictionary(g => g.Key, g => g.Average(m => m.Value));
-                var gpuTempMeasureToDays = gpuTempMeasure.GroupBy(e => e.CreatedAt.Date)
+                var gpuTempMeasureToDays = gpuTempMeasure.GroupBy(e => e.CreatedAt.ToLocalTime().Date)
                                                    .ToDictionary(g => g.Key, g => g.Average(m => m.Value));
 
 
@@ -348,7 +351,9 @@ namespace Tuner.Controls
 
                 using (var dbc = new LPTDBContext(false, false))
                 {
-                    measure = dbc.Measurement.Where(e => e.CreatedAt >= StartDateSelected && e.CreatedAt <= EndDateSelected && e.IsSystem == 1).ToList();
+                    // Measurements are stored in UTC, so the local bounds are converted first.
+                    DateTime startUtc = DateRange.EnsureUtc(StartDateSelected), endUtc = DateRange.EnsureUtc(EndDateSelected);
+                    measure = dbc.Measurement.Where(e => e.CreatedAt >= startUtc && e.CreatedAt <= endUtc && e.IsSystem == 1).ToList();
                     foreach (Measurement measurement in measure)
                     {
                         if (measurement.TypeId == 1)
@@ -359,7 +364,8 @@ namespace Tuner.Controls
                         {
                             ramUsageMeasure.Add(measurement);
                         }
-                        if (measurement.TypeId == 5)
+                        // Only the total's rows: the others are one adapter each.
+                        if (measurement.TypeId == 5 && measurement.GpuName == "TotalGpuUsage")
                         {
                             gpuUsageMeasure.Add(measurement);
                         }
@@ -369,15 +375,15 @@ namespace Tuner.Controls
                 // Grouping is by hour only, not by date. This relies on the caller passing a range
                 // within a single day, or hours from different days would merge. For Today, hours
                 // after the current one have no data and become 0.
-                var cpuTempMeasureToHours = cpuTempMeasure.GroupBy(e => e.CreatedAt.Hour)
+                var cpuTempMeasureToHours = cpuTempMeasure.GroupBy(e => e.CreatedAt.ToLocalTime().Hour)
                                                    .ToDictionary(g => g.Key, g => g.Average(m => m.Value));
-                var cpuUsageMeasureToHours = cpuUsageMeasure.GroupBy(e => e.CreatedAt.Hour)
+                var cpuUsageMeasureToHours = cpuUsageMeasure.GroupBy(e => e.CreatedAt.ToLocalTime().Hour)
                                                    .ToDictionary(g => g.Key, g => g.Average(m => m.Value));
-                var gpuUsageMeasureToHours = gpuUsageMeasure.GroupBy(e => e.CreatedAt.Hour)
+                var gpuUsageMeasureToHours = gpuUsageMeasure.GroupBy(e => e.CreatedAt.ToLocalTime().Hour)
                                                    .ToDictionary(g => g.Key, g => g.Average(m => m.Value));
-                var ramUsageMeasureToHours = ramUsageMeasure.GroupBy(e => e.CreatedAt.Hour)
+                var ramUsageMeasureToHours = ramUsageMeasure.GroupBy(e => e.CreatedAt.ToLocalTime().Hour)
                                                    .ToDictionary(g => g.Key, g => g.Average(m => m.Value));
-                var gpuTempMeasureToHours = gpuTempMeasure.GroupBy(e => e.CreatedAt.Hour)
+                var gpuTempMeasureToHours = gpuTempMeasure.GroupBy(e => e.CreatedAt.ToLocalTime().Hour)
                                                    .ToDictionary(g => g.Key, g => g.Average(m => m.Value));
 
                 // Each hourly list starts with an extra 0, so a series holds 25 points. Hour h is

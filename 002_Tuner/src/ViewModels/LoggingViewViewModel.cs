@@ -237,8 +237,8 @@ namespace Tuner.ViewModels
 
 		}
 		/// <summary>
-		/// Exports only the rows the date filter lets through; commas in Name or Remedy are not
-		/// escaped, and the hour uses a 12-hour clock with AM/PM.
+		/// Exports only the rows the date filter lets through; Name and Remedy are quoted, and the
+		/// hour uses a 12-hour clock with AM/PM.
 		/// </summary>
 		private async Task<byte[]> DownloadLogs()
         {
@@ -253,7 +253,7 @@ namespace Tuner.ViewModels
 			foreach (var alert in alerts)
 			{
 				csv.AppendLine(
-					$"{alert.Name},{alert.Remedy}," +
+					$"\"{alert.Name?.Replace("\"", "\"\"")}\",\"{alert.Remedy?.Replace("\"", "\"\"")}\"," +
 					$"{alert.CreatedAt:yyyy/MM/dd hh:mm:ss tt}," +
 					$"{alert.Severity}");
 			}

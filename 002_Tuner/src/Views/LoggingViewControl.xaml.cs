@@ -61,7 +61,7 @@ namespace Tuner.Views
             // ListView that uses this header style.
             ListView lv = UtilityVisual.FindParent<ListView>((DependencyObject)sender);
             GridViewColumnHeader header = sender as GridViewColumnHeader;
-            if (header != null)
+            if (header?.Column != null)
             {
                 // ArrowGrid exists only inside the header template, so it is looked up on the
                 // templated header instance and shown once that column is sorted.
@@ -136,19 +136,19 @@ namespace Tuner.Views
                 var actualWidth = ((ListView)sender).ActualWidth;
                 foreach (var column in gridView.Columns)
                 {
-                    if (column.Header.ToString().Equals("Name"))
+                    if (((TextBlock)column.Header).Text.Equals("Name"))
                     {
                         column.Width = actualWidth * ColumnsRatios[0];
                         // Writing back width / actualWidth keeps each ratio in step with the width
                         // that was actually applied.
                         ColumnsRatios[0] = (column.Width / actualWidth);
                     }
-                    if (column.Header.ToString().Equals("Date"))
+                    if (((TextBlock)column.Header).Text.Equals("Date"))
                     {
                         column.Width = actualWidth * ColumnsRatios[1];
                         ColumnsRatios[1] = (column.Width / actualWidth);
                     }
-                    if (column.Header.ToString().Equals("CreatedAt"))
+                    if (((TextBlock)column.Header).Text.Equals("Type"))
                     {
                         column.Width = actualWidth * ColumnsRatios[2];
                         ColumnsRatios[2] = (column.Width / actualWidth);
