@@ -1,4 +1,7 @@
+using System.Windows;
 using System.Windows.Controls;
+using Tuner.Optimization;
+using Tuner.Windows;
 
 namespace Tuner
 {
@@ -12,6 +15,21 @@ namespace Tuner
         public BIOSEditor()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// Sends the saved profile's values to the firmware and tells the user when they take
+        /// effect only after a restart.
+        /// </summary>
+        public void ApplySettings()
+        {
+            if (Optimizer.GetInstance().ApplyBIOSSettings(Model.Profile))
+            {
+                new GenericModalWindow("Restart needed", "The BIOS changes take effect after a restart.", GenericModalWindow.ModalResult.OK)
+                {
+                    Owner = Application.Current.MainWindow
+                }.ShowDialog();
+            }
         }
     }
 }

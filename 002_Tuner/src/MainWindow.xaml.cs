@@ -203,6 +203,8 @@ namespace Tuner
             // Listeners are notified in this order on every policy change.
             PolicyListeners.Add(SettingPanel);
             PolicyListeners.Add(HomePanel);
+            PolicyListeners.Add(ApplicationCenterViewControl.AppSettingsControl);
+            PolicyListeners.Add(ConfigurationViewControl);
             PolicyListeners.Add(Optimizer.GetInstance());
 
             _policyMonitor = new RegKeyMonitor(RegistryHive.LocalMachine, ManagedSettings.POL_ROOT);
@@ -554,6 +556,7 @@ namespace Tuner
 
             // needed for AppUpdate to make sure there is an owner
             UpdateManager.Instance.CheckForAppUpdate(false);
+            UpdateManager.Instance.CheckForProfileUpdate(ConfigurationViewControl, false, "Update Profiles", "Checking for profile updates...");
             Focus();
         }
 

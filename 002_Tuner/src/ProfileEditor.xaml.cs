@@ -126,6 +126,7 @@ namespace Tuner
             if (!_model.IsGlobal && _model.Profile != null)
             {
                 PowerSettings.Instance.ApplyProfileSettingsWithOriginalScheme(_model.Profile, originalScheme, _model.App);
+                BIOSEditor.ApplySettings();
             }
 
         }

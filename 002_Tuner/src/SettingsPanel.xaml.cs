@@ -93,10 +93,6 @@ namespace Tuner
             if (!ManagedSettings.Instance.CanUserEditSettings)
                 return;
 
-            model.App = ProfileTree.SelectedApp;
-            model.Profile = ProfileTree.SelectedProfile;
-            model.IsGlobal = ProfileTree.IsSelectionGlobal();
-
             // With no profile selected, the application record is shown instead. AppView and
             // ProfileEditor share column 2 of the grid.
             if (ProfileTree.SelectedProfile == null)
@@ -109,7 +105,9 @@ namespace Tuner
                 AppView.Visibility = Visibility.Collapsed;
             }
 
-            ProfileEditor.SetSelection(model);
+            // The tree's choice goes to the editor only; the profile list keeps acting on the app
+            // that ShowApplication was given.
+            ProfileEditor.SetSelection(new EditorModel { App = ProfileTree.SelectedApp, Profile = ProfileTree.SelectedProfile, IsGlobal = ProfileTree.IsSelectionGlobal() });
         }
 
         /// <summary>

@@ -19,6 +19,7 @@ namespace Tuner.Tests
         public ulong[] GroupMasks = { 0xFF };
         public Dictionary<int, (uint Node, ulong Mask)[]> Nodes = new() { [0] = new[] { (0u, 0x0FUL), (1u, 0xF0UL) } };
         public List<string> Calls = new();
+        public bool RebootNeeded;
 
         public bool OptimizeApplication(int group, int procId, ulong tAff, ulong oAff, int plevel)
         {
@@ -35,13 +36,13 @@ namespace Tuner.Tests
         public ulong GetGroupMask(int index) => GroupMasks[index];
         public uint[] GetNUMANodes(int groupId) => Array.ConvertAll(Nodes[groupId], n => n.Node);
         public ulong GetNUMAMask(int groupId, int nodeId) => Array.Find(Nodes[groupId], n => n.Node == nodeId).Mask;
-        public bool SetNUMA(bool enabled) => true;
-        public bool SetHT(bool enabled) => true;
+        public bool SetNUMA(bool enabled) { Calls.Add($"NUMA {enabled}"); return true; }
+        public bool SetHT(bool enabled) { Calls.Add($"HT {enabled}"); return true; }
         public bool IsNumaAvailable() => false;
         public bool IsHTAvailable() => false;
         public bool IsNumaEnabled() => false;
         public bool IsHTEnabled() => false;
-        public bool IsRebootNeeded() => false;
+        public bool IsRebootNeeded() { Calls.Add("Reboot?"); return RebootNeeded; }
         public void StopOptimization() => Calls.Add("Stop");
     }
 
@@ -147,6 +148,32 @@ namespace Tuner.Tests
             }
 
             Assert.Equal(new[] { "Affinity False", "Priority False", "Restore 0" }, _service.Calls);
+        }
+
+        [Fact]
+        public void Optimizer_SendsTheProfilesBIOSValuesOtherThanDefaultOnlyWithTheBIOSSwitchOn()
+        {
+            UseFakeService();
+            _service.Calls.Clear();
+            _service.RebootNeeded = true;
+            var optimizer = Optimizer.GetInstance();
+            var bios = ManagedSettings.Instance.BIOSOptimization;
+            try
+            {
+                ManagedSettings.Instance.BIOSOptimization = true;
+                Assert.True(optimizer.ApplyBIOSSettings(new ProfileDetails { HyperT = STATE.Off, NUMA = STATE.On }));
+                Assert.True(optimizer.ApplyBIOSSettings(new ProfileDetails()));
+                Assert.Equal(new[] { "HT False", "NUMA True", "Reboot?", "Reboot?" }, _service.Calls);
+
+                _service.Calls.Clear();
+                ManagedSettings.Instance.BIOSOptimization = false;
+                Assert.False(optimizer.ApplyBIOSSettings(new ProfileDetails { HyperT = STATE.On, NUMA = STATE.On }));
+                Assert.Empty(_service.Calls);
+            }
+            finally
+            {
+                ManagedSettings.Instance.BIOSOptimization = bios;
+            }
         }
 
         [Fact]

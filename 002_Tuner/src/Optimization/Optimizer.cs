@@ -162,6 +162,28 @@ internal class Optimizer : IFocusListener, IRespondToPolicy
         _passTimer.Change(0, PassPeriodMs);
     }
 
+    /// <summary>
+    /// With the BIOS switch on, the profile's Hyper-Threading and NUMA values other than Default go
+    /// to the service. True when the service then says a restart is needed.
+    /// </summary>
+    public bool ApplyBIOSSettings(IProfileDetails profile)
+    {
+        if (ServiceFailure || !ManagedSettings.Instance.BIOSOptimization) return false;
+
+        try
+        {
+            var client = GetLPTService();
+            if (profile.HyperT != STATE.Default) client.SetHT(profile.HyperT == STATE.On);
+            if (profile.NUMA != STATE.Default) client.SetNUMA(profile.NUMA == STATE.On);
+            return client.IsRebootNeeded();
+        }
+        catch (Exception e)
+        {
+            Log.Instance.Error("Unable to send the BIOS settings to LPT Service.", e);
+            return false;
+        }
+    }
+
     public void ActiveProcessChanged(Process newfocus)
     {
         if (newfocus == null || ServiceFailure) return;

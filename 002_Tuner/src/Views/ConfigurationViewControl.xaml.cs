@@ -306,6 +306,7 @@ namespace Tuner.Views
                 if (dialog.ShowDialog() == true)
                 {
                     LocalProfiles.Instance.UpdateProfiles(profiles);
+                    LocalProfiles.Instance.Save();
                 }
             }
             else

@@ -127,6 +127,7 @@ namespace Tuner.Views
             {
                 PowerSettings.Instance.SetActivePowerSchemeGuid(_model.Profile.PowerScheme);
             }
+            BIOSEditor.ApplySettings();
             // Changes are saved => No user editing any more
             PowerEditor._userIsEditing = false;
         }
@@ -136,7 +137,11 @@ namespace Tuner.Views
             var dlg = new UpdateProfilesDialog();
             dlg.DialogTitle = "Restore Profiles";
             dlg.Owner = Window.GetWindow(this);
-            dlg.ShowDialog();
+            if (dlg.ShowDialog() == true)
+            {
+                // The global profile was replaced, so the page shows the restored one.
+                SetGlobalSettings();
+            }
         }
 
         private void MenuItem_Import_Prifel(object sender, RoutedEventArgs e)
