@@ -446,7 +446,7 @@ namespace Tuner
             {
                 data = await db.Database
                                .SqlQuery<SystemCPUAggregate>(sql, parameters.ToArray())
-                               .ToListAsync();
+                               .ToListAsync().ConfigureAwait(false);
             }
 
             // If no data, build a dummy sheet
@@ -723,7 +723,8 @@ namespace Tuner
                     foreach (var appLog in appDictByName[appName])
                     {
                         // Write the timestamp for the specific app and its details
-                        appsDataSheet.Cells[rowCount, colNum].Value = appLog.Timestamp.ToString();
+                        appsDataSheet.Cells[rowCount, colNum].Value = appLog.Timestamp.ToLocalTime().ToOADate();
+                        appsDataSheet.Cells[rowCount, colNum].Style.Numberformat.Format = "yyyy-MM-dd HH:mm";
                         appsDataSheet.Cells[rowCount, colNum + 1].Value = appLog.CPU;
                         appsDataSheet.Cells[rowCount, colNum + 2].Value = appLog.RAM;
                         appsDataSheet.Cells[rowCount, colNum + 3].Value = appLog.Disk;
@@ -957,6 +958,7 @@ namespace Tuner
                 // Timestamp_Select => "Timestamp_Notepad" if J1=Notepad
                 appsDataSheet.Cells[r, aggColCount + 2].Formula =
                     $"=INDEX({aggRange2}, ROW(), MATCH(\"Timestamp_\" & $J$1, {aggRange1}, 0))";
+                appsDataSheet.Cells[r, aggColCount + 2].Style.Numberformat.Format = "yyyy-MM-dd HH:mm";
 
                 // CPU_Select
                 appsDataSheet.Cells[r, aggColCount + 3].Formula =
@@ -1075,7 +1077,7 @@ namespace Tuner
             {
                 data = await db.Database
                                .SqlQuery<AppCpuAggregate>(sql, parameters.ToArray())
-                               .ToListAsync();
+                               .ToListAsync().ConfigureAwait(false);
             }
 
             // Compute the grand total CPU usage

@@ -32,10 +32,11 @@ namespace Tuner
 
         private void RefreshApps()
         {
-            // Each call builds a new view, so the filter and DataContext have to be applied to it
-            // again; sort descriptions are only added in SortComboBox_SelectionChanged.
+            // Each call builds a new view, so the filter, the selected sort and DataContext have to
+            // be applied to it again.
             var homesource = new CollectionViewSource { Source = LocalProfiles.Instance.GetMutableAppList() };
             FilteredView = homesource.View;
+            SortComboBox_SelectionChanged(this, null);
 
             HideApps(Properties.Settings.Default.HideUnavailableApps);
 

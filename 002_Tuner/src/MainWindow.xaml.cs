@@ -837,6 +837,7 @@ namespace Tuner
             }
             catch (Exception ex)
             {
+                Log.Instance.Error("AddMeasurement", ex);
             }
         }
 

@@ -335,6 +335,8 @@ Tuner.Properties.Settings.Default.NetworkUsageThres = (int)NetComboBox.SelectedI
                 Exit();
             } else
             {
+                enableOptimization.IsChecked = ManagedSettings.Instance.ActiveOptimization;
+                enableOptimization.IsEnabled = !ManagedSettings.Instance.HasPolicyActiveOptimization;
                 refreshOptions();
             }
         }

@@ -111,16 +111,15 @@ namespace Tuner
                 originalScheme = profile != null ? profile.PowerScheme : Guid.Empty;
             }
 
+            _model.Profile.SaveChanges();
+            LocalProfiles.Instance.Save();
+
             var notif = new GenericModalWindow("All changes have been saved", "Your settings have been saved successfully.", GenericModalWindow.ModalResult.Continue)
             {
                 Owner = Application.Current.MainWindow
             };
-            // ShowDialog blocks, so saving and applying the power plan run only after the dialog
-            // closes.
+            // ShowDialog blocks, so the power plan is applied only after the dialog closes.
             notif.ShowDialog();
-
-            _model.Profile.SaveChanges();
-            LocalProfiles.Instance.Save();
 
             // switch to profile power plan
             if (!_model.IsGlobal && _model.Profile != null)

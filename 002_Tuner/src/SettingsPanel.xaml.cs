@@ -124,7 +124,9 @@ namespace Tuner
             model.Profile = MutableProfileDetails[0];
             ProfileEditor.SetSelection(model);
 
-            // The check that some profile is active waits until the ListView has loaded.
+            // The check that some profile is active waits until the ListView has loaded; it is
+            // subscribed once, however many apps are shown.
+            ProfileListView.Loaded -= ProfileListView_Loaded;
             ProfileListView.Loaded += ProfileListView_Loaded;
         }
 
@@ -344,6 +346,12 @@ namespace Tuner
                         var profileDetails = (ProfileDetails)localFirstProfile;
                         model.App.SetActiveProfile(profileDetails);
                         model.Profile = firstProfile;
+                        ProfileEditor.SetSelection(model);
+                    }
+                    // The editor leaves a deleted profile that was not active for the first one.
+                    else if ((ProfileDetails)(MutableProfile)model.Profile == pD)
+                    {
+                        model.Profile = model.App.GetMutableProfiles()[0];
                         ProfileEditor.SetSelection(model);
                     }
 

@@ -34,14 +34,6 @@ namespace Tuner.Views
         /// <param name="sender"><see cref="object"/>.</param>
         private void buttonSave_Click(object sender, RoutedEventArgs e)
         {
-            // ShowDialog blocks until the window is closed, so the values below are written and
-            // saved only after the user dismisses the confirmation.
-            GenericModalWindow diag = new GenericModalWindow("All changes have been saved", "Your settings have been saved successfully.", GenericModalWindow.ModalResult.Continue)
-            {
-                Owner = Application.Current.MainWindow
-            };
-            diag.ShowDialog();
-
             // An indeterminate (null) check state is stored as false.
             Settings.Default.EnableAlerts = enableAlerts.IsChecked.GetValueOrDefault();
             // A box with no selection leaves its stored value unchanged. The casts unbox, so the
@@ -97,6 +89,13 @@ namespace Tuner.Views
             // UpdateSettings runs after Save so the optimizer reads the values just assigned.
             Settings.Default.Save();
             Optimizer.GetInstance().UpdateSettings();
+
+            // The confirmation is shown once the values are written and saved.
+            GenericModalWindow diag = new GenericModalWindow("All changes have been saved", "Your settings have been saved successfully.", GenericModalWindow.ModalResult.Continue)
+            {
+                Owner = Application.Current.MainWindow
+            };
+            diag.ShowDialog();
         }
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)

@@ -111,6 +111,10 @@ namespace Tuner.Views
 
         private void SaveProfileChanges_Click(object sender, RoutedEventArgs e)
         {
+            // Changes are committed to the profile before the profile store is written; in the
+            // other order the file would lack the edits.
+            _model.Profile.SaveChanges();
+            LocalProfiles.Instance.Save();
             // Prepare the message box.
             var boxHeight = new GenericModalWindow("All changes have been saved", "Your settings have been saved successfully.", GenericModalWindow.ModalResult.Continue);
             // Ensures the message box is on top of main window.
@@ -118,10 +122,6 @@ namespace Tuner.Views
             // ShowDialog blocks, so nothing below runs until the user closes the confirmation
             // window.
             boxHeight.ShowDialog();
-            // Changes are committed to the profile before the profile store is written; in the
-            // other order the file would lack the edits.
-            _model.Profile.SaveChanges();
-            LocalProfiles.Instance.Save();
             // Check if the user selected a different power plan, if so, make that active.
             if (_model.Profile.PowerScheme != Guid.Empty)
             {

@@ -289,8 +289,8 @@ namespace Tuner.Views
 		private void UserControlGenericName_IsVisibleChanged(object sender,
 			DependencyPropertyChangedEventArgs e)
 		{
-			// This handler runs on both show and hide; only the Visible state does the work.
-			if (Visibility == Visibility.Visible)
+			// This handler runs on both show and hide; only the new visible state does the work.
+			if ((bool)e.NewValue)
 			{
 				// Queued at Render priority so that it runs after the current visibility change
 				// has been handled, not inside the event. It runs again on every show.

@@ -89,10 +89,9 @@ namespace Tuner.Views
 
         private void syspanel_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            // This tests Visibility, not the new IsVisible value in e, so the monitor starts or
-            // stops only when this control's own Visibility differs from Visible. Visibility
-            // changes of its parents do not affect it.
-            if (this.Visibility == Visibility.Visible)
+            // This tests the new IsVisible value in e, so the monitor also stops while a parent,
+            // such as the main window, hides this control.
+            if ((bool)e.NewValue)
             {
                 Monitor.Start();
                 if (this.Visibility == Visibility.Visible)

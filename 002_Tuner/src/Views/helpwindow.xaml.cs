@@ -42,7 +42,8 @@ namespace Tuner.Views
             try
             {
                 // Without the runtime, creating the environment would throw. The window closes
-                // right after the message instead of showing a blank page.
+                // after the message instead of showing a blank page; the close is queued, so it
+                // comes after the caller's Show, not inside the constructor.
                 if (!IsWebView2RuntimeAvailable())
                 {
                     WinForms.MessageBox.Show(
@@ -51,17 +52,20 @@ namespace Tuner.Views
                         WinForms.MessageBoxButtons.OK,
                         WinForms.MessageBoxIcon.Error);
 
-                    this.Close();
+                    Dispatcher.BeginInvoke(new Action(Close));
                     return;
                 }
 
                 // Each window gets a fresh GUID-named data folder under the temp path, so two help
-                // windows never share or lock one WebView2 profile.
+                // windows never share or lock one WebView2 profile. The folder is deleted once the
+                // window is closed and its browser process has let go of it.
                 string userDataPath = Path.Combine(
                     Path.GetTempPath(),
                     "LPTunerUserData_" + Guid.NewGuid().ToString("N"));
 
                 var env = await CoreWebView2Environment.CreateAsync(null, userDataPath);
+                env.BrowserProcessExited += (s, e) => Directory.Delete(userDataPath, true);
+                Closed += (s, e) => webView2.Dispose();
 
                 await webView2.EnsureCoreWebView2Async(env);
 
