@@ -71,17 +71,28 @@ namespace Tuner
                 saveChangesTimer = new Timer((o) =>
                 {
                     // The timer fires on a thread-pool thread while the owning code may also be
-                    // using the context; saving only when the change tracker reports changes
-                    // avoids empty writes every tick.
-                    if (ChangeTracker.HasChanges())
+                    // using the context, so the save holds the context's lock, which its adders
+                    // take too; saving only when the change tracker reports changes avoids empty
+                    // writes every tick.
+                    lock (this)
                     {
-                        SaveChanges();
+                        if (ChangeTracker.HasChanges())
+                        {
+                            SaveChanges();
+                        }
                     }
                 }, null, Properties.Settings.Default.DBSaveFreq, Properties.Settings.Default.DBSaveFreq);
             }
 
             // Ensure database is open and add any missing columns
             if (Database.Connection.State == ConnectionState.Closed) Database.Connection.Open();
+            // OnModelCreating runs once per process, for the file database; each in-memory
+            // database is new and gets its tables and views here.
+            if (useInMemoryDB)
+            {
+                CreateTables();
+                CreateOrUpdateViews();
+            }
             UpdateDatabaseSchema();
         }
         /// <summary>
@@ -129,15 +140,18 @@ namespace Tuner
 
                 // Rows must come back in time order because the downsampling that follows treats
                 // the list as a time series.
-                sql += " ORDER BY CreatedAt ;";
-
+                sql += " ORDER BY CreatedAt";
+                if (limitRows > 0)
+                {
+                    sql += " LIMIT @limit";
+                    parameters.Add(new SQLiteParameter("@limit", limitRows));
+                }
+                sql += " ;";
 
 
                 var rawMeasurements = await tempContext.Database.SqlQuery<Measurement>(sql, parameters.ToArray()).ToListAsync();
 
-                // The sample count comes from settings parsed with int.Parse, so a non-numeric
-                // setting throws here; maxSamples and limitRows are not applied in this method.
-                var downsampledMeasurements = DownSampler.DownSample(rawMeasurements, int.Parse(Properties.Settings.Default.DownSampleCount), DownSampler.DownSamplingAlgorithm.LargestTriangleBucket);
+                var downsampledMeasurements = DownSampler.DownSample(rawMeasurements, maxSamples, DownSampler.DownSamplingAlgorithm.LargestTriangleBucket);
                 return downsampledMeasurements;
             }
         }
@@ -366,21 +380,25 @@ namespace Tuner
                     // Force Schema Refresh
                     using (var refreshCommand = Database.Connection.CreateCommand())
                     {
-                        // Writing schema_version back to itself bumps nothing but makes other
-                        // connections re-read the schema, so the new views become visible.
-                        refreshCommand.CommandText = "PRAGMA schema_version = schema_version;";
+                        // Only reads schema_version: the view changes above already bumped it, so
+                        // other connections re-read the schema and see the new views.
+                        refreshCommand.CommandText = "PRAGMA schema_version;";
                         refreshCommand.ExecuteNonQuery();
                     }
 
                     // The connection is closed and reopened so later commands on this context see
-                    // the recreated views.
-                    Database.Connection.Close();  // ✅ Force close
-                    Thread.Sleep(500);            // Ensure it's fully closed
-                    Database.Connection.Open();   // ✅ Reopen connection
+                    // the recreated views. An in-memory database would not outlive the close.
+                    if (!Database.Connection.ConnectionString.Contains(":memory:"))
+                    {
+                        Database.Connection.Close();  // ✅ Force close
+                        Thread.Sleep(500);            // Ensure it's fully closed
+                        Database.Connection.Open();   // ✅ Reopen connection
+                    }
                 }
                 catch (Exception ex)
                 {
-                    transaction.Rollback();
+                    // After the commit the transaction has no connection and cannot roll back.
+                    if (transaction.Connection != null) transaction.Rollback();
                     Console.WriteLine($"[ERROR] Failed to recreate views: {ex.Message}");
                 }
             }
@@ -396,7 +414,7 @@ namespace Tuner
                 try
                 {
                     // Commands to create tables
-                    var command = Database.Connection.CreateCommand();
+                    using var command = Database.Connection.CreateCommand();
                     command.CommandText = @"
                         CREATE TABLE IF NOT EXISTS main.SchemaVersion
                         (
@@ -435,7 +453,7 @@ namespace Tuner
                     command.ExecuteNonQuery();
 
                     // Statement to insert current schemaVersion
-                    var schemaCommand = Database.Connection.CreateCommand();
+                    using var schemaCommand = Database.Connection.CreateCommand();
                     schemaCommand.CommandText = @"
                         INSERT INTO main.SchemaVersion (version)
                         VALUES (@schema_version);   
@@ -463,7 +481,7 @@ namespace Tuner
         {
             // Returns 0 both when the SchemaVersion table is missing and when it holds no rows,
             // which makes OnModelCreating create the tables.
-            var command = Database.Connection.CreateCommand();
+            using var command = Database.Connection.CreateCommand();
 
             command.CommandText = @"
                     SELECT name FROM main.sqlite_schema
@@ -475,13 +493,13 @@ namespace Tuner
 
             if (tableCheckResult == null) return 0;
 
-            command = Database.Connection.CreateCommand();
-            command.CommandText = @"
+            using var versionCommand = Database.Connection.CreateCommand();
+            versionCommand.CommandText = @"
                     SELECT Version FROM main.SchemaVersion
                     ORDER BY InstalledAt DESC;
                 ";
 
-            var commandResult = command.ExecuteScalar();
+            var commandResult = versionCommand.ExecuteScalar();
             // SQLite returns INTEGER columns as long, so the cast matches the stored type.
             return commandResult == null ? 0L : (long)commandResult;
         }
@@ -569,7 +587,7 @@ namespace Tuner
             try
             {
                 Console.WriteLine("Refreshing SQL Views...");
-                CreateOrUpdateViews();
+                lock (this) CreateOrUpdateViews();
                 Console.WriteLine("SQL Views Updated.");
             }
             catch (Exception ex)

@@ -69,9 +69,15 @@ namespace Tuner.Tests
                 using (var context = new LPTDBContext(true))
                 {
                     var type = UsageType("RAM");
-                    context.Alert.Add(new AlertEventArgs(on, "Close apps", AlertSeverity.High).Alert);
-                    context.Measurement.Add(new Measurement { AppName = on, IsSystem = 0, Value = 42, MaxValue = 100, Type = type, GpuName = "N/A" });
-                    context.Measurement.Add(new Measurement { AppName = on, IsSystem = 0, Value = 43, MaxValue = 100, Type = type, GpuName = "N/A" });
+                    // Whoever adds to the context locks it; no save runs while the lock is held.
+                    lock (context)
+                    {
+                        context.Alert.Add(new AlertEventArgs(on, "Close apps", AlertSeverity.High).Alert);
+                        context.Measurement.Add(new Measurement { AppName = on, IsSystem = 0, Value = 42, MaxValue = 100, Type = type, GpuName = "N/A" });
+                        context.Measurement.Add(new Measurement { AppName = on, IsSystem = 0, Value = 43, MaxValue = 100, Type = type, GpuName = "N/A" });
+                        Thread.Sleep(300);
+                        Assert.True(context.ChangeTracker.HasChanges());
+                    }
                     for (int i = 0; i < 100 && context.ChangeTracker.HasChanges(); i++) Thread.Sleep(50);
                     StopSaving(context);
                 }
@@ -90,6 +96,28 @@ namespace Tuner.Tests
             finally
             {
                 Properties.Settings.Default.DBSaveFreq = saveFreq;
+            }
+        }
+
+        [Fact]
+        public void InMemoryContextHasTheTablesAndKeepsItsRowsWhenTheViewsAreRebuilt()
+        {
+            using (var context = new LPTDBContext(false, true))
+            {
+                context.Measurement.Add(new Measurement { AppName = "System", IsSystem = 1, Value = 5, Type = UsageType("CPU"), GpuName = "N/A" });
+                Assert.Equal(2, context.SaveChanges());
+                context.CreateOrUpdateViews();
+                Assert.Equal(5.0, Assert.Single(context.Measurement.ToList()).Value);
+            }
+        }
+
+        [Fact]
+        public void RebuildingTheViewsLeavesANonZeroSchemaVersion()
+        {
+            using (var context = new LPTDBContext(false))
+            {
+                context.CreateOrUpdateViews();
+                Assert.NotEqual(0L, context.Database.SqlQuery<long>("PRAGMA schema_version").Single());
             }
         }
 
@@ -173,6 +201,16 @@ namespace Tuner.Tests
             Assert.Same(first, sampled[0]);
             Assert.Same(last, sampled[target - 1]);
             Assert.Equal(sampled.OrderBy(m => m.CreatedAt), sampled);
+        }
+
+        [Theory]
+        [InlineData(102, 12, 55)]
+        [InlineData(15, 10, 12)]
+        public void DownSampleKeepsALoneDropInAFlatSeries(int count, int target, int drop)
+        {
+            var data = Enumerable.Range(0, count).Select(i => new Measurement { Value = i == drop ? 0 : 10 }).ToList();
+
+            Assert.Contains(data[drop], DownSampler.DownSample(data, target));
         }
 
         [Fact]

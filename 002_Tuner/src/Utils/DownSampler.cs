@@ -103,9 +103,9 @@ internal static class DownSampler
         var result = new List<Measurement>();
         result.Add(data[0]);
 
-        // Integer division happens before the conversion to double, so pps is a whole number.
-        // Example: 105 points, threshold 12 gives 103/10 = 10, not 10.3.
-        double pps = (data.Count - 2) / (threshold - 2);
+        // Points per middle bucket, with its fraction, so the buckets reach the last point.
+        // Example: 105 points, threshold 12 gives 103/10 = 10.3.
+        double pps = (double)(data.Count - 2) / (threshold - 2);
         var ind = 0;
         // Middle bucket ib spans indices ib * pps + 1 up to (ib + 1) * pps, so the first middle
         // bucket starts right after the first point and the last one ends before the last point.
@@ -145,7 +145,7 @@ internal static class DownSampler
             {
                 // Twice the signed triangle area from the cross product, halved, with index as x
                 // and Value as y.
-                var triangleArea = Math.Abs((D0 * (j - avgD)
+                var triangleArea = Math.Abs((D0 * (data[j].Value - avgM)
                     + j * (avgM - M0)
                     + avgD * (M0 - data[j].Value)) * 0.5);
 
