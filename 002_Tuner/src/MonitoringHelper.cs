@@ -206,12 +206,14 @@ public class AppMonitoringData
         {
             // The "GpuSpecificUsage" value is expected to be a List<ValueTuple<string, double>>
             var gpuSpecificUsage = (List<(string Name, double Usage)>)value["GpuSpecificUsage"];
-            foreach (var gpu in gpuSpecificUsage)
+            for (int i = 0; i < gpuSpecificUsage.Count; i++)
             {
+                var gpu = gpuSpecificUsage[i];
                 // Validate the Usage value of each GpuSpecificUsage item
                 // Since ValidateValue takes a ref double, we need to pass the usage value as a ref
                 double usageValue = gpu.Usage; // ValidateValue may modify the value, so we need a variable to hold the potentially modified value
                 ValidationHelper.ValidateValue($"GpuSpecificUsage[{gpu.Name}]", ref usageValue);
+                gpuSpecificUsage[i] = (gpu.Name, usageValue);
             }
             _totalGpuUsage = value;
         }
@@ -250,12 +252,14 @@ public class AppMonitoringData
         {
             // The "GpuSpecificUsage" value is expected to be a List<ValueTuple<string, double>>
             var gpuSpecificUsage = (List<(string Name, double Usage)>)value["GpuSpecificUsage"];
-            foreach (var gpu in gpuSpecificUsage)
+            for (int i = 0; i < gpuSpecificUsage.Count; i++)
             {
+                var gpu = gpuSpecificUsage[i];
                 // Validate the Usage value of each GpuSpecificUsage item
                 // Since ValidateValue takes a ref double, we need to pass the usage value as a ref
                 double usageValue = gpu.Usage; // ValidateValue may modify the value, so we need a variable to hold the potentially modified value
                 ValidationHelper.ValidateValue($"GpuSpecificUsage[{gpu.Name}]", ref usageValue);
+                gpuSpecificUsage[i] = (gpu.Name, usageValue);
             }
             _gpuAvg = value;
         }
@@ -298,6 +302,8 @@ public class AppMonitoringData
     {
         try
         {
+            // The running totals start empty as in the parameterless constructor.
+            Reset();
             ValidateAndSetValues(cpuAvg, memAvg, storAvg, netAvg, gpuAvg);
         }
         catch (ArgumentException ex)
@@ -403,9 +409,11 @@ public class AppMonitoringData
                 {"TotalGpuUsage", MinValue},
                 {"GpuSpecificUsage", new List<(string Name, double Usage)>()}
             };
-            // Each field gets its own dictionary, so key writes to one do not appear in the other.
+            // Each field gets its own dictionary and card list, so writes to one do not appear in
+            // the other.
             _gpuAvg = new Dictionary<string, object>(emptyGpuUsage);
             _totalGpuUsage = new Dictionary<string, object>(emptyGpuUsage);
+            _totalGpuUsage["GpuSpecificUsage"] = new List<(string Name, double Usage)>();
             _samplingCount = 0;
         }
         catch (Exception ex)

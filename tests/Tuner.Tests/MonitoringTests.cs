@@ -27,6 +27,25 @@ namespace Tuner.Tests
         }
 
         [Fact]
+        public void AppMonitoringData_UpdateMetrics_LeavesTheAverageCardListAlone()
+        {
+            var data = new AppMonitoringData();
+            data.UpdateMetrics(10, 10, 10, 10, Gpu(30, ("A", 30)));
+
+            Assert.Empty((List<(string Name, double Usage)>)data.GPUAvg["GpuSpecificUsage"]);
+        }
+
+        [Fact]
+        public void AppMonitoringData_FromAverages_SumsSamples()
+        {
+            var data = new AppMonitoringData(10, 20, 30, 40, Gpu(5));
+            data.UpdateMetrics(10, 10, 10, 10, Gpu(30, ("A", 30)));
+
+            Assert.Equal(1, data.SamplingCount);
+            Assert.Equal(30.0, (double)data.TotalGpuUsage["TotalGpuUsage"]);
+        }
+
+        [Fact]
         public async Task AppUsage_SamplesThisProcess_AndAveragesInTheShapeCommitAppUsageReads()
         {
             using var usage = new AppUsage();
