@@ -244,6 +244,10 @@ namespace Tuner
                 {
                     Console.WriteLine($"Error terminating {processName}.exe: {ex.Message}");
                 }
+                finally
+                {
+                    process.Dispose();
+                }
             }
         }
 
@@ -462,9 +466,9 @@ namespace Tuner
                     int pid = process.Id;
                     string processName = process.ProcessName;
                     var allGpuInstances = await GetGpuInstancesAsync(cancellationToken);
-                    // Counter instance names carry the owning process as "pid_<id>"; this is a
-                    // substring match on that text.
-                    var processInstances = allGpuInstances.Where(h => h.Contains($"pid_{pid}")).ToArray();
+                    // Counter instance names carry the owning process as "pid_<id>_"; the closing
+                    // underscore keeps pid 12 from matching pid 123.
+                    var processInstances = allGpuInstances.Where(h => h.Contains($"pid_{pid}_")).ToArray();
                     if (processInstances.Length == 0)
                     {
                         return EmptyResult();
