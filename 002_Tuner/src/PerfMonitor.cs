@@ -307,8 +307,10 @@ namespace Tuner {
                 }
             }
 
-            // Filter out GPU luids to skip
+            // Filter out GPU luids to skip, and drop them from the map so that UpdateGPUAdapterList
+            // does not add them back
             gpuNames = gpuNames.Where(luid => !luidsToSkip.Contains(luid)).ToList();
+            foreach (string luid in luidsToSkip) GpuLuid2NameMap.Remove(luid);
 
             // Initialize GPU specific usage averages in dictionary
             foreach (string gpuName in gpuNames)
@@ -534,7 +536,7 @@ namespace Tuner {
         }
 
         /// <summary>
-        /// Blocks with no timeout until the first Monitor tick has finished initialize.
+        /// Blocks with no timeout until the first Monitor tick has finished or failed initialize.
         /// </summary>
         public bool IsInitialized()
         {
@@ -559,6 +561,8 @@ namespace Tuner {
                 }
                 catch { /* no action, OK */ }
             }
+            net_bw?.Dispose();
+            net_bw = null;
 
             try
             {
@@ -1044,59 +1048,65 @@ namespace Tuner {
                     // is added after the lock.
                     systemMeasurement.UpdateSystemUsageAverage(CPUAvg.Average, MemAvg.Average, StorAvg.Average, NetAvg.Average, GPUAvg.Average);
                 }
-                catch (Exception) { }
+                // A failed initialize still releases IsInitialized callers, which then read false.
+                catch (Exception) { initializationWait.Set(); }
             }
 
             // Update GPU performance counter
-            if (GPUInfo != null)
+            // Outside the lock's catch, so caught here: nothing may escape an async void.
+            try
             {
-                int GPUCurrUsage = gpu.GetDisplayUsage(GPUInfo.Id);
-                // Negative readings are stored as 0.
-                GPUAvg.Add(Math.Max(0, GPUCurrUsage));
-
-                if (!_clearAll && Settings.Default.EnableAlerts && GPUAvg.IsFull && GPUAvg.Average > Settings.Default.GPUUsageThres)
+                if (GPUInfo != null)
                 {
-                    if (GPUAvg.Average > 70)
-                    {
-                        EventManagerService.RaiseAddAlertEvent(this, new AlertEventArgs(Resources.HighGPUUsage, Resources.HighGPUUsage_Remedy, AlertSeverity.High));
-                    }
-                    else if (GPUAvg.Average > 25 && GPUAvg.Average < 70)
-                    {
-                        EventManagerService.RaiseAddAlertEvent(this, new AlertEventArgs(Resources.MedGPUUsage, Resources.Med_Remedy, AlertSeverity.Medium));
-                    }
-                    GPUAvg.Clear();
-                }
+                    int GPUCurrUsage = gpu.GetDisplayUsage(GPUInfo.Id);
+                    // Negative readings are stored as 0.
+                    GPUAvg.Add(Math.Max(0, GPUCurrUsage));
 
-                // Get system level gpu usage
-                Dictionary<string, object> gpuUsage = await systemLevelGPU.GetSystemLevelGpuUsageAsync(default(CancellationToken));
-                // A total of exactly 0 falls back to the display reading taken above.
-                double totalGpuUsage = (double)gpuUsage["TotalGpuUsage"];
-                ((RunningAverage)GPUUsageAvg["TotalGpuUsage"]).Add(totalGpuUsage == 0 ? GPUCurrUsage : totalGpuUsage);
-
-                // Update specific gpu usages
-                var gpuSpecific = (Dictionary<string, RunningAverage>)GPUUsageAvg["GpuSpecificUsage"];
-                // Only LUIDs that already have an average are updated, and others in the result
-                // are ignored. AvailableGPUs receives keys together with gpuSpecific, so its
-                // indexer finds the same key.
-                foreach (var (gpuName, usage) in (List<(string, double)>)gpuUsage["GpuSpecificUsage"])
-                {
-                    if (gpuSpecific.ContainsKey(gpuName))
+                    if (!_clearAll && Settings.Default.EnableAlerts && GPUAvg.IsFull && GPUAvg.Average > Settings.Default.GPUUsageThres)
                     {
-                        gpuSpecific[gpuName].Add(usage);
-                        AvailableGPUs[gpuName].Add(usage);
-                        if (!_clearAll && Settings.Default.EnableAlerts && gpuSpecific[gpuName].IsFull && gpuSpecific[gpuName].Average > Settings.Default.GPUUsageThres)
+                        if (GPUAvg.Average > 70)
                         {
-                            
-                            // This check uses >= 70, so an average of exactly 70 raises High here.
-                            if (gpuSpecific[gpuName].Average >= 70) EventManagerService.RaiseAddAlertEvent(this, new AlertEventArgs(Resources.HighGPUUsage, Resources.HighGPUUsage_Remedy, AlertSeverity.High));
-                            else if (gpuSpecific[gpuName].Average > 25 && gpuSpecific[gpuName].Average < 70)EventManagerService.RaiseAddAlertEvent(this, new AlertEventArgs(Resources.MedGPUUsage, Resources.Med_Remedy, AlertSeverity.Medium));
-                            gpuSpecific[gpuName].Clear();
-                            AvailableGPUs[gpuName].Clear();
+                            EventManagerService.RaiseAddAlertEvent(this, new AlertEventArgs(Resources.HighGPUUsage, Resources.HighGPUUsage_Remedy, AlertSeverity.High));
                         }
+                        else if (GPUAvg.Average > 25 && GPUAvg.Average < 70)
+                        {
+                            EventManagerService.RaiseAddAlertEvent(this, new AlertEventArgs(Resources.MedGPUUsage, Resources.Med_Remedy, AlertSeverity.Medium));
+                        }
+                        GPUAvg.Clear();
+                    }
+
+                    // Get system level gpu usage
+                    Dictionary<string, object> gpuUsage = await systemLevelGPU.GetSystemLevelGpuUsageAsync(default(CancellationToken));
+                    // A total of exactly 0 falls back to the display reading taken above.
+                    double totalGpuUsage = (double)gpuUsage["TotalGpuUsage"];
+                    ((RunningAverage)GPUUsageAvg["TotalGpuUsage"]).Add(totalGpuUsage == 0 ? GPUCurrUsage : totalGpuUsage);
+
+                    // Update specific gpu usages
+                    var gpuSpecific = (Dictionary<string, RunningAverage>)GPUUsageAvg["GpuSpecificUsage"];
+                    // Only LUIDs that already have an average are updated, and others in the result
+                    // are ignored. AvailableGPUs receives keys together with gpuSpecific, so its
+                    // indexer finds the same key.
+                    foreach (var (gpuName, usage) in (List<(string, double)>)gpuUsage["GpuSpecificUsage"])
+                    {
+                        if (gpuSpecific.ContainsKey(gpuName))
+                        {
+                            gpuSpecific[gpuName].Add(usage);
+                            AvailableGPUs[gpuName].Add(usage);
+                            if (!_clearAll && Settings.Default.EnableAlerts && gpuSpecific[gpuName].IsFull && gpuSpecific[gpuName].Average > Settings.Default.GPUUsageThres)
+                            {
+                            
+                                // This check uses >= 70, so an average of exactly 70 raises High here.
+                                if (gpuSpecific[gpuName].Average >= 70) EventManagerService.RaiseAddAlertEvent(this, new AlertEventArgs(Resources.HighGPUUsage, Resources.HighGPUUsage_Remedy, AlertSeverity.High));
+                                else if (gpuSpecific[gpuName].Average > 25 && gpuSpecific[gpuName].Average < 70)EventManagerService.RaiseAddAlertEvent(this, new AlertEventArgs(Resources.MedGPUUsage, Resources.Med_Remedy, AlertSeverity.Medium));
+                                gpuSpecific[gpuName].Clear();
+                                AvailableGPUs[gpuName].Clear();
+                            }
                         
+                        }
                     }
                 }
             }
+            catch (Exception) { }
         }
 
         /// <summary>
@@ -1204,6 +1214,7 @@ namespace Tuner {
                 waitHandle.WaitOne(5000);
             }
             net?.Dispose();
+            net_bw?.Dispose();
             gpu?.Dispose();
             stor?.Dispose();
             appDBWriteTimer?.Dispose();
