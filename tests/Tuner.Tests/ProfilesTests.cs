@@ -122,6 +122,33 @@ namespace Tuner.Tests
         }
 
         [Fact]
+        public void MutableProfileTakesTheValuesOfAnotherProfile()
+        {
+            MutableProfile profile = new MutableProfile(new ProfileDetails { ProfileName = "P" });
+
+            profile.UpdateProfileDetails(new ProfileDetails { ProfileName = "Q", TargetAffinity = 3 });
+
+            Assert.Equal("Q", profile.ProfileName);
+            Assert.Equal(3ul, profile.TargetAffinity);
+        }
+
+        [Fact]
+        public void MutableAppDetailsActivatesTheProfileAnEditableCopyStandsFor()
+        {
+            AppDetails app = new AppDetails();
+            ProfileDetails a = new ProfileDetails { Id = Guid.NewGuid(), ProfileName = "A" };
+            ProfileDetails b = new ProfileDetails { Id = Guid.NewGuid(), ProfileName = "B" };
+            app.Profiles.Add(a);
+            app.Profiles.Add(b);
+            MutableAppDetails mutable = new MutableAppDetails(app);
+
+            mutable.MutableActiveProfile = new MutableProfile(b);
+
+            Assert.Same(b, app.ActiveProfile);
+            Assert.Equal("B", mutable.MutableActiveProfile.ProfileName);
+        }
+
+        [Fact]
         public void AppDetailsActiveProfileRules()
         {
             AppDetails app = new AppDetails();

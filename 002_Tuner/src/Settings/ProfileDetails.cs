@@ -359,9 +359,8 @@ namespace Tuner.Settings
         }
         public void UpdateProfileDetails(IProfileDetails pd)
         {
-            Init(pd, new MutableProfile(this.source));
-            // Discards local edits and reloads every property from source.
-            Init(source, this);
+            // Replaces local edits with pd's values; source is unchanged until SaveChanges.
+            Init(pd, this);
         }
     }
 
@@ -595,8 +594,8 @@ namespace Tuner.Settings
             get => new MutableProfile((ProfileDetails)_app.ActiveProfile);
             set
             {
-                // Stores the given object itself, not its source, as the active profile.
-                _app.ActiveProfile = value;
+                // Makes the copy's source, the app's own profile, the active one.
+                _app.ActiveProfile = (ProfileDetails)(MutableProfile)value;
                 NotifyPropertyChanged();
             }
         }
