@@ -272,8 +272,9 @@ namespace Tuner
                     }
                     if (name != null)
                     {
-                        if (key.OpenSubKey(name) != null)
-                            return key.OpenSubKey(name);
+                        RegistryKey subKey = key.OpenSubKey(name);
+                        if (subKey != null)
+                            return subKey;
                         else
                         {
                            // Retries the matched name in the 64-bit view of HKEY_LOCAL_MACHINE,
@@ -330,8 +331,8 @@ namespace Tuner
                                     break;
                                 ++i;
                             }
+                            continue;
                         }
-                        continue;
                     }
                 }
                 else if (arr[i] == '\\')
@@ -351,8 +352,8 @@ namespace Tuner
 
         /// <summary>
         /// Resolution order: an explicit LaunchPath, then the path cached by an earlier registry
-        /// lookup, then the registry walk. Any exception during the walk, such as a value that is
-        /// not a string, falls through to the last line. That line returns the bare ExeFilename
+        /// lookup, then the registry walk. Any exception during the walk, or a value that is not a
+        /// string, falls through to the last line. That line returns the bare ExeFilename
         /// when returnPartial is set, otherwise null.
         /// </summary>
         private string GetFinalPath(bool returnPartial)
@@ -393,7 +394,7 @@ namespace Tuner
 
                     if (key != null)
                     {
-                        string path = (string)key.GetValue(RegKeyName, "");
+                        string path = key.GetValue(RegKeyName, "") as string;
                         key.Close();
                         if (!string.IsNullOrEmpty(path))
                         {
@@ -461,7 +462,7 @@ namespace Tuner
         /// </summary>
         private string GetProcessedExePath(string path)
         {
-            if (ExeFilename.StartsWith("${") && Directory.Exists(path))
+            if (!string.IsNullOrEmpty(ExeFilename) && ExeFilename.StartsWith("${") && Directory.Exists(path))
             {
                 string key = ExeFilename.Substring("${".Length, ExeFilename.Length - "${".Length -1);
                 try

@@ -79,6 +79,10 @@ namespace Tuner
 								}
 							}
 						}
+						else
+						{
+							icon.Dispose();
+						}
 					}
 				}
 			}

@@ -227,7 +227,7 @@ namespace Tuner
                             string iface = oReturn[ITYPE].ToString().ToUpper();
                             // The model text decides between SSD and HDD, and a USB interface
                             // overrides either.
-                            s.Type = (oReturn[MODEL].ToString().ToUpper().IndexOf(SSD) > 0) ? Resources.SSD : Resources.HDD;
+                            s.Type = (oReturn[MODEL].ToString().ToUpper().IndexOf(SSD) >= 0) ? Resources.SSD : Resources.HDD;
                             if (iface == USB)
                                 s.Type = Resources.USB;
                             // Floored to whole GiB, so 500107862016 bytes gives 465.
