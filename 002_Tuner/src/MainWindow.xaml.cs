@@ -54,7 +54,6 @@ namespace Tuner
         public TrayListMenu TrayMenu;
         public NotifyIcon NotificationIcon;
         private readonly RegKeyMonitor _policyMonitor;
-        readonly object _alertsLock = new object();
         private readonly LPTDBContext _dbContext;
         public List<IRespondToPolicy> PolicyListeners = new List<IRespondToPolicy>();
         public static bool isDialogOpen;
@@ -809,8 +808,8 @@ namespace Tuner
 
         public void AddAlert(Alert alert)
         {
-            // The lock serializes adds to the shared context. Nothing here saves the changes.
-            lock (_alertsLock)
+            // The context's lock serializes adds with its auto-save. Nothing here saves the changes.
+            lock (_dbContext)
             {
                 _dbContext.Alert.Add(alert);
             }
@@ -819,21 +818,25 @@ namespace Tuner
         {
             try
             {
-                // Measurement types are matched by name, among the ones added since the last save
-                // too, so all measurements of one type share a single row.
-                MeasurementType existingMeasurementType =
-                    _dbContext.MeasurementType.Local.FirstOrDefault(mt => mt.Name.Equals(measurement.Type.Name)) ??
-                    _dbContext.MeasurementType.Where(mt => mt.Name.Equals(measurement.Type.Name)).FirstOrDefault();
-                if (existingMeasurementType == null)
+                // Under the context's lock, like AddAlert, so the auto-save never runs in between.
+                lock (_dbContext)
                 {
-                    _dbContext.MeasurementType.Add(measurement.Type);
-                }
-                else
-                {
-                    measurement.Type = existingMeasurementType;
-                }
+                    // Measurement types are matched by name, among the ones added since the last
+                    // save too, so all measurements of one type share a single row.
+                    MeasurementType existingMeasurementType =
+                        _dbContext.MeasurementType.Local.FirstOrDefault(mt => mt.Name.Equals(measurement.Type.Name)) ??
+                        _dbContext.MeasurementType.Where(mt => mt.Name.Equals(measurement.Type.Name)).FirstOrDefault();
+                    if (existingMeasurementType == null)
+                    {
+                        _dbContext.MeasurementType.Add(measurement.Type);
+                    }
+                    else
+                    {
+                        measurement.Type = existingMeasurementType;
+                    }
 
-                _dbContext.Measurement.Add(measurement);
+                    _dbContext.Measurement.Add(measurement);
+                }
             }
             catch (Exception ex)
             {
