@@ -10,7 +10,7 @@ namespace LPTService
 {
     internal class ProcessOptimizer
     {
-        private AutoResetEvent _auto;
+        private AutoResetEvent _wake;
         private Thread _thread;
         public int ProcessorCount;
         public int ProcessorGroupCount;
@@ -20,7 +20,7 @@ namespace LPTService
         private bool _priority;
         private bool _affinity;
         public BIOSSettings BIOS { get; }
-        public bool SetPriority
+        public bool PriorityEnabled
         {
             get => _priority;
             set
@@ -28,7 +28,7 @@ namespace LPTService
                 if (_priority != value)
                 {
                     _priority = value;
-                    _auto?.Set();
+                    _wake?.Set();
                 }
             }
         }
@@ -41,7 +41,7 @@ namespace LPTService
                 if (_affinity != value)
                 {
                     _affinity = value;
-                    _auto?.Set();
+                    _wake?.Set();
                 }
             }
         }
@@ -69,7 +69,7 @@ namespace LPTService
             if (_stopped)
             {
                 _stopped = false;
-                _auto = new AutoResetEvent(true);
+                _wake = new AutoResetEvent(true);
                 _thread = new Thread(ThreadProc);
                 _thread.Start(this);
             }
@@ -79,7 +79,7 @@ namespace LPTService
             if (!_stopped)
             {
                 _stopped = true;
-                _auto.Set();
+                _wake.Set();
                 _thread.Join();
             }
         }
@@ -112,7 +112,7 @@ namespace LPTService
                 if (_plan.ContainsKey(groupId))
                 {
                     _plan[groupId].RestoreGroupAffinity();
-                    _auto.Set();
+                    _wake.Set();
                 }
             }
         }
@@ -140,7 +140,7 @@ namespace LPTService
                             }
                             else
                             {
-                                _auto.Set();
+                                _wake.Set();
                             }
                             return true;
                         }
@@ -155,30 +155,30 @@ namespace LPTService
 
         public void SetPriorityEnabled(bool enabled)
         {
-            SetPriority = enabled;
+            PriorityEnabled = enabled;
         }
 
         private static void ThreadProc(object inst)
         {
             var work = (ProcessOptimizer)inst;
-            var proc = new HashSet<int>();
+            var livePids = new HashSet<int>();
             var gpsAdded = new HashSet<int>();
             var discarded = new HashSet<int>();
 
             while (!work._stopped)
             {
-                proc.Clear();
+                livePids.Clear();
                 //Catch new processes in the system that should be processed by one of the plans.
-                work._auto.WaitOne(20000);
+                work._wake.WaitOne(20000);
                 foreach (var p in Process.GetProcesses())
                 {
-                    proc.Add(p.Id);
+                    livePids.Add(p.Id);
                     if (!gpsAdded.Contains(p.Id) && !discarded.Contains(p.Id))
                     {
                         var gp = new GroupProcess(p);
-                        if (gp.IsOpen() && work._plan.ContainsKey((int)gp.GetGroup()))
+                        if (gp.IsOpen() && work._plan.ContainsKey(gp.GetGroup()))
                         {
-                            work._plan[(int)gp.GetGroup()].AddProcess(gp);
+                            work._plan[gp.GetGroup()].AddProcess(gp);
                             gpsAdded.Add(p.Id);
                         }
                         else
@@ -187,14 +187,14 @@ namespace LPTService
                         }
                     }
                 }
-                gpsAdded.IntersectWith(proc);
-                discarded.IntersectWith(proc);
+                gpsAdded.IntersectWith(livePids);
+                discarded.IntersectWith(livePids);
 
 
                 //Apply each plan to the tracked processes.
                 foreach (var plan in work._plan.Values)
                 {
-                    plan.ApplyPlan(gpsAdded, GetInstance().AffinityEnabled, GetInstance().SetPriority);
+                    plan.ApplyPlan(gpsAdded, GetInstance().AffinityEnabled, GetInstance().PriorityEnabled);
                 }
             }
             foreach (var plan in work._plan.Values)
