@@ -281,7 +281,7 @@ namespace Tuner {
             GpuLuid2NameMap = gpuLookup.GetGpuLuidToNameMap();
             
             // Initialize specific gpu averages dictionary with non duplicate keys
-            List<string> gpuNames = GpuLuid2NameMap.Keys.ToList();
+            List<string> gpuLuids = GpuLuid2NameMap.Keys.ToList();
 
             // We are only interested in gpu luids that give non-zero shared gpu usage, get those luids
             HashSet<string> responsiveLuids = new HashSet<string>(GetReliableLuidsFromPowerShell(), StringComparer.OrdinalIgnoreCase);
@@ -309,14 +309,14 @@ namespace Tuner {
 
             // Filter out GPU luids to skip, and drop them from the map so that UpdateGPUAdapterList
             // does not add them back
-            gpuNames = gpuNames.Where(luid => !luidsToSkip.Contains(luid)).ToList();
+            gpuLuids = gpuLuids.Where(luid => !luidsToSkip.Contains(luid)).ToList();
             foreach (string luid in luidsToSkip) GpuLuid2NameMap.Remove(luid);
 
             // Initialize GPU specific usage averages in dictionary
-            foreach (string gpuName in gpuNames)
+            foreach (string luid in gpuLuids)
             {
-                ((Dictionary<string,RunningAverage>)GPUUsageAvg["GpuSpecificUsage"])[gpuName] = new RunningAverage(Settings.Default.GPUUsageSpan * 1000 / Settings.Default.PerfUpdFreq);
-                AvailableGPUs[gpuName] = new RunningAverage(Settings.Default.GPUUsageSpan * 1000 / Settings.Default.PerfUpdFreq);
+                ((Dictionary<string,RunningAverage>)GPUUsageAvg["GpuSpecificUsage"])[luid] = new RunningAverage(Settings.Default.GPUUsageSpan * 1000 / Settings.Default.PerfUpdFreq);
+                AvailableGPUs[luid] = new RunningAverage(Settings.Default.GPUUsageSpan * 1000 / Settings.Default.PerfUpdFreq);
             }
             systemLevelGPU = new GPUSpecificUsage();
   
@@ -803,14 +803,14 @@ namespace Tuner {
             List<string> gpuNames = GPUSpecificUsage.GetGpuNames();
             // Every LUID in GpuLuid2NameMap without an average gets one here, in both
             // dictionaries, so their keys stay identical.
-            foreach (string gpuName in GpuLuid2NameMap.Keys)
+            foreach (string luid in GpuLuid2NameMap.Keys)
             {
                 // Skip existing gpu usages if any
                 var gpuAverages = (Dictionary<string, RunningAverage>)GPUUsageAvg["GpuSpecificUsage"];
-                if (!gpuAverages.ContainsKey(gpuName))
+                if (!gpuAverages.ContainsKey(luid))
                 {
-                    gpuAverages[gpuName] = new RunningAverage(Settings.Default.GPUUsageSpan * 1000 / Settings.Default.PerfUpdFreq);
-                    AvailableGPUs[gpuName] = new RunningAverage(Settings.Default.GPUUsageSpan * 1000 / Settings.Default.PerfUpdFreq);
+                    gpuAverages[luid] = new RunningAverage(Settings.Default.GPUUsageSpan * 1000 / Settings.Default.PerfUpdFreq);
+                    AvailableGPUs[luid] = new RunningAverage(Settings.Default.GPUUsageSpan * 1000 / Settings.Default.PerfUpdFreq);
                 }
             }
         }
@@ -904,9 +904,9 @@ namespace Tuner {
                             avg.Clear(newSpan);
                         }
 
-                        foreach (string gpuName in AvailableGPUs.Keys)
+                        foreach (string luid in AvailableGPUs.Keys)
                         {
-                            AvailableGPUs[gpuName].Clear(newSpan);
+                            AvailableGPUs[luid].Clear(newSpan);
                         }
                         MemAvg.Clear(Settings.Default.RAMUsageSpan * 1000 / Settings.Default.PerfUpdFreq);
                         _clearAll = false;
@@ -1086,20 +1086,20 @@ namespace Tuner {
                     // Only LUIDs that already have an average are updated, and others in the result
                     // are ignored. AvailableGPUs receives keys together with gpuSpecific, so its
                     // indexer finds the same key.
-                    foreach (var (gpuName, usage) in (List<(string, double)>)gpuUsage["GpuSpecificUsage"])
+                    foreach (var (luid, usage) in (List<(string, double)>)gpuUsage["GpuSpecificUsage"])
                     {
-                        if (gpuSpecific.ContainsKey(gpuName))
+                        if (gpuSpecific.ContainsKey(luid))
                         {
-                            gpuSpecific[gpuName].Add(usage);
-                            AvailableGPUs[gpuName].Add(usage);
-                            if (!_clearAll && Settings.Default.EnableAlerts && gpuSpecific[gpuName].IsFull && gpuSpecific[gpuName].Average > Settings.Default.GPUUsageThres)
+                            gpuSpecific[luid].Add(usage);
+                            AvailableGPUs[luid].Add(usage);
+                            if (!_clearAll && Settings.Default.EnableAlerts && gpuSpecific[luid].IsFull && gpuSpecific[luid].Average > Settings.Default.GPUUsageThres)
                             {
                             
                                 // This check uses >= 70, so an average of exactly 70 raises High here.
-                                if (gpuSpecific[gpuName].Average >= 70) EventManagerService.RaiseAddAlertEvent(this, new AlertEventArgs(Resources.HighGPUUsage, Resources.HighGPUUsage_Remedy, AlertSeverity.High));
-                                else if (gpuSpecific[gpuName].Average > 25 && gpuSpecific[gpuName].Average < 70)EventManagerService.RaiseAddAlertEvent(this, new AlertEventArgs(Resources.MedGPUUsage, Resources.Med_Remedy, AlertSeverity.Medium));
-                                gpuSpecific[gpuName].Clear();
-                                AvailableGPUs[gpuName].Clear();
+                                if (gpuSpecific[luid].Average >= 70) EventManagerService.RaiseAddAlertEvent(this, new AlertEventArgs(Resources.HighGPUUsage, Resources.HighGPUUsage_Remedy, AlertSeverity.High));
+                                else if (gpuSpecific[luid].Average > 25 && gpuSpecific[luid].Average < 70)EventManagerService.RaiseAddAlertEvent(this, new AlertEventArgs(Resources.MedGPUUsage, Resources.Med_Remedy, AlertSeverity.Medium));
+                                gpuSpecific[luid].Clear();
+                                AvailableGPUs[luid].Clear();
                             }
                         
                         }
