@@ -622,7 +622,7 @@ namespace Tuner {
 
         private void UpdateNetworkAdapterList()
         {
-            string[] adapterTypeArr = new PerformanceCounterCategory("Network Interface").GetInstanceNames();
+            string[] instanceNames = new PerformanceCounterCategory("Network Interface").GetInstanceNames();
             ObservableCollection<NetAdapterInfo> nets = new ObservableCollection<NetAdapterInfo>();
             using (var searcher = new ManagementObjectSearcher("SELECT Description, SettingID, IPEnabled FROM Win32_NetworkAdapterConfiguration"))
             using (var managementObjectCollection = searcher.Get())
@@ -633,7 +633,7 @@ namespace Tuner {
                     string pcname = GetPerformanceCounterName(name);
                     // Lists only adapters that have a Network Interface counter instance; a
                     // description mapping to "" is kept.
-                    if ((pcname != "") && (!adapterTypeArr.Contains(pcname)))
+                    if ((pcname != "") && (!instanceNames.Contains(pcname)))
                         continue;
 
                     nets.Add(new NetAdapterInfo(name, managementObject["SettingID"].ToString(), (bool)managementObject["IPEnabled"]));
