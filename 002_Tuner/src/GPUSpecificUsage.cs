@@ -362,15 +362,15 @@ namespace Tuner
 
                     // One adapter has many engine instances; the busiest engine stands for the
                     // whole adapter, so readings are combined by Max rather than summed.
-                    foreach (var (gpuName, value) in results.Where(r => r.Item1 != null))
+                    foreach (var (luid, value) in results.Where(r => r.Item1 != null))
                     {
-                        if (!groupedReadings.ContainsKey(gpuName))
+                        if (!groupedReadings.ContainsKey(luid))
                         {
-                            groupedReadings[gpuName] = value;
+                            groupedReadings[luid] = value;
                         }
                         else
                         {
-                            groupedReadings[gpuName] = Math.Max(groupedReadings[gpuName], value);
+                            groupedReadings[luid] = Math.Max(groupedReadings[luid], value);
                         }
                     }
 
@@ -468,7 +468,7 @@ namespace Tuner
                     var allGpuInstances = await GetGpuInstancesAsync(cancellationToken);
                     // Counter instance names carry the owning process as "pid_<id>_"; the closing
                     // underscore keeps pid 12 from matching pid 123.
-                    var processInstances = allGpuInstances.Where(h => h.Contains($"pid_{pid}_")).ToArray();
+                    var processInstances = allGpuInstances.Where(instance => instance.Contains($"pid_{pid}_")).ToArray();
                     if (processInstances.Length == 0)
                     {
                         return EmptyResult();
@@ -581,7 +581,7 @@ namespace Tuner
                     {
                         counter.NextValue();
                         await Task.Delay(10);
-                        readings.Add((double)counter.NextValue());
+                        readings.Add(counter.NextValue());
                     }
                 }
                 catch (Exception ex)
