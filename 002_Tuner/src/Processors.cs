@@ -35,8 +35,8 @@ namespace Tuner
                         UInt32[] numaNodes = client.GetNUMANodes(groupIndex);
                         foreach(UInt32 node in numaNodes)
                         {
-                            UInt64 mask2 = client.GetNUMAMask(groupIndex, (int)node);
-                            NUMANode numa = new NUMANode((int)node, mask2, processorIndex);
+                            UInt64 numaMask = client.GetNUMAMask(groupIndex, (int)node);
+                            NUMANode numa = new NUMANode((int)node, numaMask, processorIndex);
                             procGroup.NUMANodes.Add(numa);
                         }
                         processorIndex += procGroup.Cores.Count;
