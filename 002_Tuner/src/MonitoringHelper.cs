@@ -270,8 +270,8 @@ public class AppMonitoringData
         {
             // The integer is widened to a double only to reuse the shared check; the stored value
             // is the original integer.
-            double temp = value;
-            ValidationHelper.ValidateValue(nameof(SamplingCount), ref temp);
+            double asDouble = value;
+            ValidationHelper.ValidateValue(nameof(SamplingCount), ref asDouble);
             _samplingCount = value;
         }
     }
