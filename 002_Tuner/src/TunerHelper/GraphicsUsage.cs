@@ -69,8 +69,8 @@ namespace TunerHelper
                     {
                         if (!counters.TryGetValue(instance, out PerformanceCounter counter))
                             counters[instance] = counter = new PerformanceCounter("GPU Engine", "Utilization Percentage", instance, true);
-                        int eng = instance.IndexOf("engtype_", StringComparison.Ordinal);
-                        string engine = eng < 0 ? "" : instance.Substring(eng);
+                        int engtypeIndex = instance.IndexOf("engtype_", StringComparison.Ordinal);
+                        string engine = engtypeIndex < 0 ? "" : instance.Substring(engtypeIndex);
                         byEngine.TryGetValue(engine, out double sum);
                         byEngine[engine] = sum + counter.NextValue();
                     }
