@@ -78,8 +78,7 @@ internal static class DownSampler
         if (data == null || data.Count == 0) return 0;
 
         var mean = (float)data.Average(m => m.Value);
-        var sse = (float)data.Sum(m => Math.Pow(m.Value - mean, 2));
-        return sse;
+        return (float)data.Sum(m => Math.Pow(m.Value - mean, 2));
     }
 
     class Bucket
@@ -113,13 +112,13 @@ internal static class DownSampler
         {
             // The next bucket's range, clamped to the data length below, is averaged as the third
             // triangle vertex.
-            var nbr = (int)(Math.Floor((ib + 1) * pps) + 1);
-            var nen = (int)(Math.Floor((ib + 2) * pps) + 1);
-            nen = Math.Min(nen, data.Count);
+            var nextStart = (int)(Math.Floor((ib + 1) * pps) + 1);
+            var nextEnd = (int)(Math.Floor((ib + 2) * pps) + 1);
+            nextEnd = Math.Min(nextEnd, data.Count);
             double avgD = 0, avgM = 0;
 
-            var cnt = nen - nbr;
-            for (var j = nbr; j < nen; j++)
+            var cnt = nextEnd - nextStart;
+            for (var j = nextStart; j < nextEnd; j++)
             {
                 avgD += j;
                 avgM += data[j].Value;
@@ -130,18 +129,18 @@ internal static class DownSampler
 
             // Current bucket range; the point chosen from it becomes the anchor for the next
             // bucket.
-            var mbr = (int)(Math.Floor(ib * pps) + 1);
-            var men = (int)(Math.Floor((ib + 1) * pps) + 1);
-            men = Math.Min(men, data.Count - 1);
+            var bucketStart = (int)(Math.Floor(ib * pps) + 1);
+            var bucketEnd = (int)(Math.Floor((ib + 1) * pps) + 1);
+            bucketEnd = Math.Min(bucketEnd, data.Count - 1);
 
             var D0 = ind;
             var M0 = data[ind].Value;
             // Starting below zero makes the first candidate win even with zero area, so maxInd is
             // always inside the range when it is non-empty.
             double maxArea = -1;
-            var maxInd = mbr;
+            var maxInd = bucketStart;
 
-            for (var j = mbr; j < men; j++)
+            for (var j = bucketStart; j < bucketEnd; j++)
             {
                 // Twice the signed triangle area from the cross product, halved, with index as x
                 // and Value as y.
@@ -158,8 +157,8 @@ internal static class DownSampler
 
             // The chosen point takes the timestamp of its bucket's middle point, so kept points
             // sit evenly in time. This writes into the input Measurement objects.
-            var mpp = mbr + (men - mbr) / 2;
-            data[maxInd].CreatedAt = data[mpp].CreatedAt;
+            var middle = bucketStart + (bucketEnd - bucketStart) / 2;
+            data[maxInd].CreatedAt = data[middle].CreatedAt;
             result.Add(data[maxInd]);
             ind = maxInd;
         }
