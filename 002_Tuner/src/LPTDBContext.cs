@@ -151,8 +151,7 @@ namespace Tuner
 
                 var rawMeasurements = await tempContext.Database.SqlQuery<Measurement>(sql, parameters.ToArray()).ToListAsync();
 
-                var downsampledMeasurements = DownSampler.DownSample(rawMeasurements, maxSamples, DownSampler.DownSamplingAlgorithm.LargestTriangleBucket);
-                return downsampledMeasurements;
+                return DownSampler.DownSample(rawMeasurements, maxSamples, DownSampler.DownSamplingAlgorithm.LargestTriangleBucket);
             }
         }
 

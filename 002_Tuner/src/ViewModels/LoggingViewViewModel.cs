@@ -304,8 +304,7 @@ namespace Tuner.ViewModels
 				// If there's no data at all then stop the download process
 				if (!sysHasData && !appsHasData)
 				{
-					var emptyData = new byte[] { };
-					return emptyData;
+					return new byte[] { };
 				}
 				
 			    // IMPORTANT: always prepare data layout first
