@@ -128,10 +128,8 @@ namespace Tuner
             foreach (var dt in sortedKeys)
             {
                 // write the timestamp
-                double excelSerial = dt.ToOADate();
-                systemDataSheet.Cells[rowIndex, 1].Value = excelSerial;  
-                var timeFmt = "yyyy-MM-dd HH:mm";
-                systemDataSheet.Cells[rowIndex, 1].Style.Numberformat.Format = timeFmt;
+                systemDataSheet.Cells[rowIndex, 1].Value = dt.ToOADate();
+                systemDataSheet.Cells[rowIndex, 1].Style.Numberformat.Format = "yyyy-MM-dd HH:mm";
 
                 // get the dictionary for that time
                 var dictForTime = systemDict[dt.ToString("yyyy-MM-dd HH:mm")];
@@ -304,7 +302,7 @@ namespace Tuner
             BuildSystemPivot(package, systemDataSheet);
 
             // 5) Now build the Pie chart referencing the hidden SysPieData
-            BuildSystemTreemapAndPie(dashboard, package, pieRow, 0);
+            BuildSystemPie(dashboard, package, pieRow, 0);
         }
 
 
@@ -315,7 +313,7 @@ namespace Tuner
             systemDataSheet.Cells[1, 10].Value = "Resource";
             systemDataSheet.Cells[1, 11].Value = "Usage (%)";
 
-            int lastX = systemDataSheet.Dimension.End.Row;
+            int lastRow = systemDataSheet.Dimension.End.Row;
             int destRow = 2;
 
             string[] resources = new[] { "CPU", "RAM", "Disk", "Network", "GPU" };
@@ -323,7 +321,7 @@ namespace Tuner
             // Rows 2 and 3 have no value in column A (the title is in C1 and the headers are in
             // B3..F3), so the null check skips them. Only the timestamped data rows from row 4 on
             // are transformed.
-            for (int row = 2; row <= lastX; row++)
+            for (int row = 2; row <= lastRow; row++)
             {
                 var dt = systemDataSheet.Cells[row, 1].Value;
                 if (dt == null) continue;
@@ -375,7 +373,7 @@ namespace Tuner
             pivotTable.UseAutoFormatting = true;
         }
 
-        private void BuildSystemTreemapAndPie(
+        private void BuildSystemPie(
             ExcelWorksheet dashboard,
             ExcelPackage package,
             int pieRowPos,
@@ -563,10 +561,8 @@ namespace Tuner
             foreach (var dt in sortedKeys)
             {
                 // Write the time in column S
-                double excelSerial = dt.ToOADate();
-                appsDataSheet.Cells[rowIndex, 19].Value = excelSerial;
-                var timeFormat = "yyyy-MM-dd HH:mm";
-                appsDataSheet.Cells[rowIndex, 19].Style.Numberformat.Format = timeFormat; // Apply format
+                appsDataSheet.Cells[rowIndex, 19].Value = dt.ToOADate();
+                appsDataSheet.Cells[rowIndex, 19].Style.Numberformat.Format = "yyyy-MM-dd HH:mm"; // Apply format
 
                 // Distinct column for each resource => T..X
                 var rowDict = appsDict[dt.ToString("yyyy-MM-dd HH:mm")];
@@ -930,23 +926,23 @@ namespace Tuner
             // The per-app detail columns start at col=33 => "AG".
 
             // 4a) Gather detail col range
-            int aggColCount = appsDataSheet.Dimension.End.Column;
-            string aggColLetter = GetExcelColumnLetter(aggColCount);
+            int lastDetailCol = appsDataSheet.Dimension.End.Column;
+            string lastDetailColLetter = GetExcelColumnLetter(lastDetailCol);
             // The MATCH range is header row 1 from AG to the last detail column, so only the
             // per-app headers are searched.
-            string aggRange1 = $"AG$1:${aggColLetter}$1";            // e.g. "AG$1:$AK$1"
+            string detailHeaderRange = $"AG$1:${lastDetailColLetter}$1";            // e.g. "AG$1:$AK$1"
             // Whole columns are used, so INDEX(..., ROW(), ...) returns the value from the same
             // row as the formula. Row r of a selection column shows row r of the chosen app's
             // column.
-            string aggRange2 = $"AG:{aggColLetter}";              // e.g. "AG:AK"
+            string detailColumnsRange = $"AG:{lastDetailColLetter}";              // e.g. "AG:AK"
 
-            appsDataSheet.Cells[1, aggColCount + 2].Value = "Timestamp_Select";
-            appsDataSheet.Cells[1, aggColCount + 3].Value = "CPU_Select (%)";
-            appsDataSheet.Cells[1, aggColCount + 4].Value = "RAM_Select (%)";
-            appsDataSheet.Cells[1, aggColCount + 5].Value = "Disk_Select (%)";
-            appsDataSheet.Cells[1, aggColCount + 6].Value = "Network_Select (%)";
-            appsDataSheet.Cells[1, aggColCount + 7].Value = "GPU_Select (%)";
-            appsDataSheet.Cells[1, aggColCount + 8].Value = "Threshold (%)";
+            appsDataSheet.Cells[1, lastDetailCol + 2].Value = "Timestamp_Select";
+            appsDataSheet.Cells[1, lastDetailCol + 3].Value = "CPU_Select (%)";
+            appsDataSheet.Cells[1, lastDetailCol + 4].Value = "RAM_Select (%)";
+            appsDataSheet.Cells[1, lastDetailCol + 5].Value = "Disk_Select (%)";
+            appsDataSheet.Cells[1, lastDetailCol + 6].Value = "Network_Select (%)";
+            appsDataSheet.Cells[1, lastDetailCol + 7].Value = "GPU_Select (%)";
+            appsDataSheet.Cells[1, lastDetailCol + 8].Value = "Threshold (%)";
 
             // The measurement detail columns for apps are e.g. "Timestamp_Notepad", "CPU_Notepad", "RAM_Notepad", etc.
             // We only show them if $J$1 matches that appName,
@@ -956,32 +952,32 @@ namespace Tuner
             for (int r = 2; r <= detailLastRow; r++)
             {
                 // Timestamp_Select => "Timestamp_Notepad" if J1=Notepad
-                appsDataSheet.Cells[r, aggColCount + 2].Formula =
-                    $"=INDEX({aggRange2}, ROW(), MATCH(\"Timestamp_\" & $J$1, {aggRange1}, 0))";
-                appsDataSheet.Cells[r, aggColCount + 2].Style.Numberformat.Format = "yyyy-MM-dd HH:mm";
+                appsDataSheet.Cells[r, lastDetailCol + 2].Formula =
+                    $"=INDEX({detailColumnsRange}, ROW(), MATCH(\"Timestamp_\" & $J$1, {detailHeaderRange}, 0))";
+                appsDataSheet.Cells[r, lastDetailCol + 2].Style.Numberformat.Format = "yyyy-MM-dd HH:mm";
 
                 // CPU_Select
-                appsDataSheet.Cells[r, aggColCount + 3].Formula =
-                    $"=INDEX({aggRange2}, ROW(), MATCH(\"CPU_\" & $J$1, {aggRange1}, 0))";
+                appsDataSheet.Cells[r, lastDetailCol + 3].Formula =
+                    $"=INDEX({detailColumnsRange}, ROW(), MATCH(\"CPU_\" & $J$1, {detailHeaderRange}, 0))";
 
                 // RAM_Select
-                appsDataSheet.Cells[r, aggColCount + 4].Formula =
-                    $"=INDEX({aggRange2}, ROW(), MATCH(\"RAM_\" & $J$1, {aggRange1}, 0))";
+                appsDataSheet.Cells[r, lastDetailCol + 4].Formula =
+                    $"=INDEX({detailColumnsRange}, ROW(), MATCH(\"RAM_\" & $J$1, {detailHeaderRange}, 0))";
 
                 // Disk_Select
-                appsDataSheet.Cells[r, aggColCount + 5].Formula =
-                    $"=INDEX({aggRange2}, ROW(), MATCH(\"Disk_\" & $J$1, {aggRange1}, 0))";
+                appsDataSheet.Cells[r, lastDetailCol + 5].Formula =
+                    $"=INDEX({detailColumnsRange}, ROW(), MATCH(\"Disk_\" & $J$1, {detailHeaderRange}, 0))";
 
                 // Network_Select
-                appsDataSheet.Cells[r, aggColCount + 6].Formula =
-                    $"=INDEX({aggRange2}, ROW(), MATCH(\"Network_\" & $J$1, {aggRange1}, 0))";
+                appsDataSheet.Cells[r, lastDetailCol + 6].Formula =
+                    $"=INDEX({detailColumnsRange}, ROW(), MATCH(\"Network_\" & $J$1, {detailHeaderRange}, 0))";
 
                 // GPU_Select
-                appsDataSheet.Cells[r, aggColCount + 7].Formula =
-                    $"=INDEX({aggRange2}, ROW(), MATCH(\"GPU_\" & $J$1, {aggRange1}, 0))";
+                appsDataSheet.Cells[r, lastDetailCol + 7].Formula =
+                    $"=INDEX({detailColumnsRange}, ROW(), MATCH(\"GPU_\" & $J$1, {detailHeaderRange}, 0))";
 
                 // Threshold => just 80
-                appsDataSheet.Cells[r, aggColCount + 8].Value = 80;
+                appsDataSheet.Cells[r, lastDetailCol + 8].Value = 80;
             }
 
         }
@@ -1222,11 +1218,11 @@ namespace Tuner
         /// <summary>
         /// Maps "CPU","RAM","Disk","Network","GPU" => typeId in the database
         /// </summary>
-        private static int MapResourceToTypeId(string r)
+        private static int MapResourceToTypeId(string resource)
         {
             // ToLower makes the match case-insensitive. Any unknown name falls through to the
             // default.
-            switch (r.ToLower())
+            switch (resource.ToLower())
             {
                 case "cpu": return 1;
                 case "ram": return 2;
