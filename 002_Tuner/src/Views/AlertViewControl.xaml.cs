@@ -130,14 +130,14 @@ namespace Tuner.Views
         /// <param name="sender"> <see cref="object"/> </param>
         private void GenerateAccessibilityNamePercent(object sender)
         {
-            var imgs = sender as CustomComboBox;
+            var comboBox = sender as CustomComboBox;
             // Other sender types are ignored, and a box with no selection keeps its current
             // automation name.
-            if (imgs == null) return;
-            if (imgs.SelectedItem != null)
+            if (comboBox == null) return;
+            if (comboBox.SelectedItem != null)
             {
-                string percent = imgs.SelectedItem.ToString();
-                var labeledByItem = AutomationProperties.GetLabeledBy(imgs) as TextBlock;
+                string percent = comboBox.SelectedItem.ToString();
+                var labeledByItem = AutomationProperties.GetLabeledBy(comboBox) as TextBlock;
                 // Without a TextBlock label, the header part is an empty string.
                 var header = (labeledByItem == null) ? "" : labeledByItem.Text;
                 // The status word reflects the checkbox at the time of this call, so toggling
@@ -145,9 +145,9 @@ namespace Tuner.Views
                 string status = (bool)enableAlerts.IsChecked ? "Control Enabled" : "Control Disabled";
                 // For example, header "Total", item 80 and a null Tag give "Total 80  Control
                 // Enabled", because a null Tag formats as empty.
-                string name = (string.Format("{0} {1} {2} {3}", header, percent, imgs.Tag, status));
-                AutomationProperties.SetName(imgs, name);
-                var peer = System.Windows.Automation.Peers.UIElementAutomationPeer.FromElement(imgs);
+                string name = (string.Format("{0} {1} {2} {3}", header, percent, comboBox.Tag, status));
+                AutomationProperties.SetName(comboBox, name);
+                var peer = System.Windows.Automation.Peers.UIElementAutomationPeer.FromElement(comboBox);
                 if (peer != null)
                 {
                     // Raising LiveRegionChanged lets screen readers announce the new name without
@@ -162,18 +162,18 @@ namespace Tuner.Views
             // Each combo box in the visual tree is renamed so its status word matches the new
             // checkbox state.
             var items = UtilityVisual.FindVisualChildren<CustomComboBox>(this);
-            foreach (var imgs in items)
+            foreach (var comboBox in items)
             {
-                GenerateAccessibilityNamePercent(imgs);
+                GenerateAccessibilityNamePercent(comboBox);
             }
         }
 
         private void enableAlerts_Unchecked(object sender, RoutedEventArgs e)
         {
             var items = UtilityVisual.FindVisualChildren<CustomComboBox>(this);
-            foreach (var imgs in items)
+            foreach (var comboBox in items)
             {
-                GenerateAccessibilityNamePercent(imgs);
+                GenerateAccessibilityNamePercent(comboBox);
             }
         }
 
