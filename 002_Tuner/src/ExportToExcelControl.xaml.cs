@@ -159,7 +159,7 @@ namespace Tuner
         /// Time-Series, Histogram, Spike, and Pie
         /// stacked vertically on the dashboard
         /// </summary>
-        public void BuildSystemCharts2x2plus1(
+        public void BuildSystemDashboardCharts(
             ExcelWorksheet dashboard,
             ExcelWorksheet systemDataSheet,
             ExcelPackage package)
@@ -812,7 +812,7 @@ namespace Tuner
             {
                 // Offset by two rows so that SystemData row 4, the first data row, lands on
                 // Dashboard row 2, directly under the header in row 1. The chart ranges built in
-                // BuildSystemCharts2x2plus1 start at row 2 and end at SystemData End.Row - 2 for
+                // BuildSystemDashboardCharts start at row 2 and end at SystemData End.Row - 2 for
                 // the same reason.
                 dashboard.Cells[r - 2, 27].Formula = $"=SystemData!A{r}";  // time
                 dashboard.Cells[r - 2, 28].Formula = $"=SystemData!B{r}";  // Cpu
@@ -1145,10 +1145,10 @@ namespace Tuner
         }
 
         /// <summary>
-        /// The apps side of BuildSystemCharts2x2plus1, right of the system charts: time series,
+        /// The apps side of BuildSystemDashboardCharts, right of the system charts: time series,
         /// histogram and spikes over the Dashboard helper columns AL..AV, then the apps pie.
         /// </summary>
-        public void BuildAppsCharts2x2plus1(
+        public void BuildAppsDashboardCharts(
             ExcelWorksheet dashboard,
             ExcelWorksheet appsDataSheet,
             ExcelPackage package)

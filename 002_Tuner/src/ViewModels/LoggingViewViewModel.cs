@@ -318,10 +318,10 @@ namespace Tuner.ViewModels
 			    }
 
 			    // ---------------- CHARTS ----------------
-			    exportControl.BuildSystemCharts2x2plus1(dashboard, systemDataSheet, package);
+			    exportControl.BuildSystemDashboardCharts(dashboard, systemDataSheet, package);
 
 			    if (appsHasData)
-			        exportControl.BuildAppsCharts2x2plus1(dashboard, appsDataSheet, package);
+			        exportControl.BuildAppsDashboardCharts(dashboard, appsDataSheet, package);
 
 			    // ---------------- SAVE ----------------
 			    return package.GetAsByteArray();
