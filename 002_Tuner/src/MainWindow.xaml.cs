@@ -15,7 +15,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using Tuner.Common;
@@ -25,14 +24,12 @@ using Tuner.Settings;
 using Tuner.ViewModels;
 using Tuner.Views;
 using NotifyIcon = System.Windows.Forms.NotifyIcon;
-using TopLevelSettings = Tuner.Settings.LocalProfiles;
 using MessageBox = System.Windows.MessageBox;
 using Clipboard = System.Windows.Clipboard;
 using MessageBoxImage = System.Windows.MessageBoxImage;
 using TextDataFormat = System.Windows.TextDataFormat;
 using Tuner.Windows;
 using MessageBoxButton = System.Windows.MessageBoxButton;
-using Tuner.ViewModels;
 using Tuner.Controls;
 using Tuner.Services.Navigation;
 using Tuner.Properties;
@@ -40,9 +37,7 @@ using Tuner.Models;
 using Tuner.Services;
 using System.Collections;
 using SharpDX.DXGI;
-using SharpDX.DXGI;
 using System.ServiceModel.Channels;
-using MBox = System.Windows.MessageBox;
 namespace Tuner
 {
     /// <summary>
