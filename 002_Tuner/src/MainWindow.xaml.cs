@@ -72,13 +72,13 @@ namespace Tuner
             LoadTheme();
 
             // This helps to close resource dictionary bug if we launch the application by settings page.
-            Window _hostWindow = new Window() { Visibility = System.Windows.Visibility.Hidden, ShowInTaskbar = false, Width = 0, Height = 0, WindowStyle = WindowStyle.None };
-            _hostWindow.Show();
+            Window hostWindow = new Window() { Visibility = System.Windows.Visibility.Hidden, ShowInTaskbar = false, Width = 0, Height = 0, WindowStyle = WindowStyle.None };
+            hostWindow.Show();
             // ShowDialog blocks the constructor until the splash screen closes, so the hardware
             // and profile checks below run only after that.
-            SplashScreen sp = new SplashScreen() { Owner = _hostWindow };
-            sp.ShowDialog();
-            _hostWindow.Close();
+            SplashScreen splashScreen = new SplashScreen() { Owner = hostWindow };
+            splashScreen.ShowDialog();
+            hostWindow.Close();
 
             // Support needs an exact manufacturer match, compared upper-cased, and a model
             // starting with one of the two prefixes. Null SystemData, manufacturer or model leaves
@@ -218,8 +218,8 @@ namespace Tuner
             EventManagerService.ThemeChangeEvent += ThemeChangeEvent;
             EventManagerService.AppSettingsEvent += AppSettingsEvent;
 
-            sp.Close();
-            _hostWindow.Close();
+            splashScreen.Close();
+            hostWindow.Close();
 
             MainWindowViewModel = mainWindowViewModel;
             this.DataContext = MainWindowViewModel;
@@ -344,7 +344,7 @@ namespace Tuner
         }
 
 
-        private void ThemeChangeEvent(object arg1, ThemeEventArgs args)
+        private void ThemeChangeEvent(object sender, ThemeEventArgs args)
         {
             LoadTheme();
         }
@@ -423,12 +423,12 @@ namespace Tuner
             UpdateRunAtStartupKey();
 
             // Copy the listeners in case the list changes while they are notified
-            List<IRespondToPolicy> policies = new List<IRespondToPolicy>();
-            policies.AddRange(PolicyListeners);
+            List<IRespondToPolicy> listeners = new List<IRespondToPolicy>();
+            listeners.AddRange(PolicyListeners);
 
-            foreach (IRespondToPolicy policy in policies)
+            foreach (IRespondToPolicy listener in listeners)
             {
-                policy.policyChanged();
+                listener.policyChanged();
             }
         }
 
