@@ -878,7 +878,7 @@ namespace Tuner
             return false;
         }
 
-        private void RadioButton_Click(object sender, RoutedEventArgs e)
+        private void AddApplicationButton_Click(object sender, RoutedEventArgs e)
         {
             DoAddApp();
             e.Handled = true;
