@@ -110,8 +110,8 @@ namespace Tuner
             this.ConfigureServices(services);
             // Kept in a static property so code outside App can resolve services.
             ServiceProvider = services.BuildServiceProvider();
-            var mw = ServiceProvider.GetRequiredService<MainWindow>();
-            mw.Show();
+            var mainWindow = ServiceProvider.GetRequiredService<MainWindow>();
+            mainWindow.Show();
         }
 
         private void ConfigureServices(IServiceCollection services)
@@ -122,9 +122,8 @@ namespace Tuner
             services.AddSingleton<MainWindowViewModel>();
             services.AddSingleton<INavigationService, NavigationService>();
             // Resolves a view model from a runtime Type. The type must be registered and derive
-            // from ViewModelBase, or the call throws. Here the ServiceProvider parameter is the
-            // container passed in, not the static property.
-            services.AddSingleton<Func<Type, ViewModelBase>>(ServiceProvider => viewModelType => (ViewModelBase)ServiceProvider.GetRequiredService(viewModelType));
+            // from ViewModelBase, or the call throws.
+            services.AddSingleton<Func<Type, ViewModelBase>>(provider => viewModelType => (ViewModelBase)provider.GetRequiredService(viewModelType));
             services.AddSingleton<ViewModelLocator>();
             services.AddSingleton<DashboardViewViewModel>();
             services.AddSingleton<MonitorViewViewModel>();
