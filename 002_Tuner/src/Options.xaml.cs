@@ -143,13 +143,13 @@ Tuner.Properties.Settings.Default.NetworkUsageThres = (int)NetComboBox.SelectedI
                 if (key != null) {
                     using (key)
                     {
-                        bool running = (key.GetValue("EvritraPerformanceTuner") != null);
+                        bool isSet = (key.GetValue("EvritraPerformanceTuner") != null);
 
-                        if (startupLaunch.IsChecked == true && !running)
+                        if (startupLaunch.IsChecked == true && !isSet)
                         {
                             key.SetValue("EvritraPerformanceTuner", Environment.ProcessPath, RegistryValueKind.String);
                         }
-                        else if (startupLaunch.IsChecked != true && running)
+                        else if (startupLaunch.IsChecked != true && isSet)
                         {
                             key.DeleteValue("EvritraPerformanceTuner");
                         }
@@ -211,13 +211,13 @@ Tuner.Properties.Settings.Default.NetworkUsageThres = (int)NetComboBox.SelectedI
         /// discards unsaved edits to the other options in this dialog.
         /// </summary>
         private void refreshOptions() {
-            int update = ManagedSettings.Instance.UpdateCheck;
-            int profiles = ManagedSettings.Instance.UpdateProfiles;
+            int updateCheck = ManagedSettings.Instance.UpdateCheck;
+            int updateProfiles = ManagedSettings.Instance.UpdateProfiles;
             bool policyProfiles = ManagedSettings.Instance.HasPolicyUpdateProfiles;
             bool policyUpdate = ManagedSettings.Instance.HasPolicyUpdateCheck;
 
             // Check Now is disabled only when policy forces updates to Never.
-            if (policyUpdate && update == 0)
+            if (policyUpdate && updateCheck == 0)
             {
                 checkNow.IsEnabled = false;
             }
@@ -226,7 +226,7 @@ Tuner.Properties.Settings.Default.NetworkUsageThres = (int)NetComboBox.SelectedI
                 checkNow.IsEnabled = true;
             }
 
-            if (policyProfiles && profiles == 0)
+            if (policyProfiles && updateProfiles == 0)
             {
                 profileCheckNow.IsEnabled = false;
             } else
@@ -251,7 +251,7 @@ Tuner.Properties.Settings.Default.NetworkUsageThres = (int)NetComboBox.SelectedI
             ProfileCheck_Weekly.IsEnabled = !policyProfiles;
             ProfileCheck_Monthly.IsEnabled = !policyProfiles;
 
-            switch (update)
+            switch (updateCheck)
             {
                 case 0:
                     UCheck_Never.IsChecked = true;
@@ -267,7 +267,7 @@ Tuner.Properties.Settings.Default.NetworkUsageThres = (int)NetComboBox.SelectedI
                     break;
             }
 
-            switch (profiles)
+            switch (updateProfiles)
             {
                 case 0:
                     ProfileCheck_Never.IsChecked = true;
@@ -299,7 +299,7 @@ Tuner.Properties.Settings.Default.NetworkUsageThres = (int)NetComboBox.SelectedI
             if (enableOptimization.IsChecked == true)
             {
                 opt_aff.IsEnabled = !ManagedSettings.Instance.HasPolicyAffinityOptimization;
-                opt_bios.IsEnabled = !ManagedSettings.Instance.HasPolicyBIOSOptimization; ;
+                opt_bios.IsEnabled = !ManagedSettings.Instance.HasPolicyBIOSOptimization;
                 opt_gfx.IsEnabled = !ManagedSettings.Instance.HasPolicyGraphicsOptimization;
                 opt_power.IsEnabled = !ManagedSettings.Instance.HasPolicyPowerOptimization;
                 opt_priority.IsEnabled = !ManagedSettings.Instance.HasPolicyPriorityOptimization;
