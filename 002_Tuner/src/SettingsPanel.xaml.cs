@@ -152,8 +152,7 @@ namespace Tuner
                 // Set the first profile to active and then refresh the profile list
                 var firstProfile = model.App.GetMutableProfiles()[0];
                 var localFirstProfile = model.App.GetMutableProfiles()[0] as MutableProfile;
-                var profileDetails = (ProfileDetails)localFirstProfile;
-                model.App.SetActiveProfile(profileDetails);
+                model.App.SetActiveProfile((ProfileDetails)localFirstProfile);
                 model.Profile = firstProfile;
                 ProfileEditor.SetSelection(model);
                 LocalProfiles.Instance.Save();
@@ -169,7 +168,6 @@ namespace Tuner
 
                 if (listViewItem != null)
                 {
-                    var red = UtilityVisual.FindVisualChildren<RadioButton>(ProfileListView);
                     RadioButton radioButton = FindVisualChild<RadioButton>(listViewItem);
 
                     if (radioButton != null)
@@ -298,10 +296,10 @@ namespace Tuner
         }
 
         /// <summary>
-        /// Wired to Click. IsChecked is bound OneWay to IsActive, so checking a button only picks
-        /// the profile for editing and does not change which profile is active.
+        /// IsChecked is bound OneWay to IsActive, so checking a button only picks the profile for
+        /// editing and does not change which profile is active.
         /// </summary>
-        private void RadioButton_MouseDown(object sender, RoutedEventArgs e)
+        private void RadioButton_Click(object sender, RoutedEventArgs e)
         {
             RadioButton rb = sender as RadioButton;
             string buttonValue = rb.Content.ToString();
@@ -325,31 +323,30 @@ namespace Tuner
             ContextMenu contextMenu = menuItem.Parent as ContextMenu;
             RadioButton radioButton = contextMenu.PlacementTarget as RadioButton;
             MutableProfile mutableProfile = radioButton.DataContext as MutableProfile;
-            ProfileDetails pD = (ProfileDetails)mutableProfile;
+            ProfileDetails clickedProfile = (ProfileDetails)mutableProfile;
             // Deletion is offered only while the app has more than one profile, so this path never
             // leaves it with none.
             if (model.Profile != null && model.App.GetMutableProfiles().Count > 1)
             {
                 // Ask user before deleting profile
-                if (MessageBox.Show("Are you sure you want to delete the profile " + pD.ProfileName + "?", "Delete Profile",
+                if (MessageBox.Show("Are you sure you want to delete the profile " + clickedProfile.ProfileName + "?", "Delete Profile",
                     MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
-                    model.App.RemoveProfile(pD);
+                    model.App.RemoveProfile(clickedProfile);
 
                     // IsActive is read from the profile just removed. If it was the active one,
                     // the first remaining profile takes its place.
-                    if (pD.IsActive)
+                    if (clickedProfile.IsActive)
                     {
                         // Set the first profile to active and then refresh the profile list
                         var firstProfile = model.App.GetMutableProfiles()[0];
                         var localFirstProfile = model.App.GetMutableProfiles()[0] as MutableProfile;
-                        var profileDetails = (ProfileDetails)localFirstProfile;
-                        model.App.SetActiveProfile(profileDetails);
+                        model.App.SetActiveProfile((ProfileDetails)localFirstProfile);
                         model.Profile = firstProfile;
                         ProfileEditor.SetSelection(model);
                     }
                     // The editor leaves a deleted profile that was not active for the first one.
-                    else if ((ProfileDetails)(MutableProfile)model.Profile == pD)
+                    else if ((ProfileDetails)(MutableProfile)model.Profile == clickedProfile)
                     {
                         model.Profile = model.App.GetMutableProfiles()[0];
                         ProfileEditor.SetSelection(model);
@@ -428,19 +425,19 @@ namespace Tuner
             ContextMenu contextMenu = menuItem.Parent as ContextMenu;
             RadioButton radioButton = contextMenu.PlacementTarget as RadioButton;
             MutableProfile mutableProfile = radioButton.DataContext as MutableProfile;
-            ProfileDetails pD = (ProfileDetails)mutableProfile;
+            ProfileDetails clickedProfile = (ProfileDetails)mutableProfile;
 
             // Only the first profile with a matching name is made active, because of the break
             // below.
             foreach (var profile in model.App.GetMutableProfiles())
             {
-                if (profile.ProfileName.Equals(pD.ProfileName))
+                if (profile.ProfileName.Equals(clickedProfile.ProfileName))
                 {
                     model.Profile = profile;
                     ProfileEditor.SetSelection(model);
 
                     // Set the new active profile back to the manager service
-                    model.App.SetActiveProfile(pD);
+                    model.App.SetActiveProfile(clickedProfile);
                     LocalProfiles.Instance.Save();
 
                     RefreshProfileList();
