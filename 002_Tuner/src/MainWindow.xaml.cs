@@ -544,7 +544,7 @@ namespace Tuner
                 }
             };
 
-            NotificationIcon.MouseDown += nfyico_MouseDown;
+            NotificationIcon.MouseDown += NotificationIcon_MouseDown;
 
             NotificationIcon.Text = Properties.Resources.MainTitle;
 
@@ -554,7 +554,7 @@ namespace Tuner
             Focus();
         }
 
-        private void nfyico_MouseDown(object sender, System.Windows.Forms.MouseEventArgs e)
+        private void NotificationIcon_MouseDown(object sender, System.Windows.Forms.MouseEventArgs e)
         {
 
             if (e.Button == System.Windows.Forms.MouseButtons.Right)
