@@ -109,29 +109,29 @@ namespace Tuner
 				hModule = LoadLibraryEx(fileName, IntPtr.Zero, LOAD_LIBRARY_AS_DATAFILE);
 				if (hModule == IntPtr.Zero) { return null; }
 
-				var tmpData = new List<byte[]>();
+				var iconFiles = new List<byte[]>();
 				EnumResourceNames(hModule, RT_GROUP_ICON, (h, t, name, l) =>
 				{
 					var data = GetDataFromResource(hModule, RT_GROUP_ICON, name);
 
 					//icon header
-					int iconCOunt = BitConverter.ToUInt16(data, 4);
+					int iconCount = BitConverter.ToUInt16(data, 4);
 					// Group entries are 14 bytes and end in a 2-byte image ID; .ico entries are 16
 					// bytes and end in a 4-byte file offset. With 2 images, image data starts at 6
 					// + 32 = 38.
-					int len = 6 + 16 * iconCOunt;
+					int len = 6 + 16 * iconCount;
 
 					// Byte 8 of each entry holds that image's size in bytes.
-					for (int i = 0; i < iconCOunt; ++i)
+					for (int i = 0; i < iconCount; ++i)
 						len += BitConverter.ToInt32(data, 6 + 14 * i + 8);
 
 					using (var dst = new BinaryWriter(new MemoryStream(len)))
 					{
 						dst.Write(data, 0, 6);
 
-						int offset = 6 + 16 * iconCOunt;
+						int offset = 6 + 16 * iconCount;
 
-						for (int i = 0; i < iconCOunt; ++i)
+						for (int i = 0; i < iconCount; ++i)
 						{
 							// The first 12 bytes of an entry match in both formats; only the
 							// trailing ID is swapped for the offset.
@@ -141,13 +141,13 @@ namespace Tuner
 							dst.Seek(offset, SeekOrigin.Begin);
 
 							ushort id = BitConverter.ToUInt16(data, 6 + 14 * i + 12);
-							var tmpIcon = GetDataFromResource(hModule, RT_ICON, (IntPtr)id);
+							var imageData = GetDataFromResource(hModule, RT_ICON, (IntPtr)id);
 
-							dst.Write(tmpIcon, 0, tmpIcon.Length);
-							offset += tmpIcon.Length;
+							dst.Write(imageData, 0, imageData.Length);
+							offset += imageData.Length;
 						}
 
-						tmpData.Add(((MemoryStream)dst.BaseStream).ToArray());
+						iconFiles.Add(((MemoryStream)dst.BaseStream).ToArray());
 					}
 					// Returning true continues enumeration, so every group is built even when only
 					// one index is wanted.
@@ -156,9 +156,9 @@ namespace Tuner
 
 
 
-				if (index < 0 || tmpData.Count <= index) { return null; }
+				if (index < 0 || iconFiles.Count <= index) { return null; }
 
-				using (var dst = new MemoryStream(tmpData.ElementAt(index)))
+				using (var dst = new MemoryStream(iconFiles.ElementAt(index)))
 				{
 					return new Icon(dst);
 				}
