@@ -115,7 +115,7 @@ namespace Tuner
                 {
                     if (child is T && System.Windows.Media.VisualTreeHelper.GetParent(child) is ItemsPresenter) return (T)(object)child;
                     T childItem = FindItemsT<T>(child);
-                    if (childItem != null) return (T)(object)childItem;
+                    if (childItem != null) return childItem;
                 }
             }
             return default(T);
