@@ -12,7 +12,7 @@ namespace Tuner.Settings
         /// <summary>
         /// Exposes the active profile as mutable, separate from ActiveProfile.
         /// </summary>
-        new IMutableProfileDetails? MutableActiveProfile { get; set; }
+        IMutableProfileDetails? MutableActiveProfile { get; set; }
         new AppRequirements AppReqs { get; set; }
         new bool CanUpdateLaunchPath { get; set; }
         new string ExeFilename { get; set; }
@@ -30,7 +30,7 @@ namespace Tuner.Settings
         /// <summary>
         /// Yields mutable profiles for editing, unlike GetProfiles.
         /// </summary>
-        new ObservableCollection<IMutableProfileDetails> GetMutableProfiles();
+        ObservableCollection<IMutableProfileDetails> GetMutableProfiles();
         new string RegKeyName { get; set; }
         new string RegKeyPath { get; set; }
         new string RegKeyPathOld { get; set; }
