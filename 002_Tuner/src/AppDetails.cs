@@ -241,17 +241,17 @@ namespace Tuner
         /// </summary>
         private RegistryKey OpenSubKey(RegistryKey key, string keyName)
         {
-            string sk = null;
+            string pattern = null;
             if (keyName.Contains("${max}")) {
-                sk = regex.Replace(keyName, ".*");
+                pattern = regex.Replace(keyName, ".*");
             }
             else if (keyName.StartsWith("${")) {
                 // Drops the leading "${" and the final character, taken to be the closing brace.
-                sk = keyName.Substring("${".Length,  keyName.Length - "${".Length - 1);
+                pattern = keyName.Substring("${".Length,  keyName.Length - "${".Length - 1);
             }
 
-            if (sk != null) {
-                Regex regex = new Regex(sk, RegexOptions.None);
+            if (pattern != null) {
+                Regex regex = new Regex(pattern, RegexOptions.None);
                 string[] names = key.GetSubKeyNames();
                 if (names.Length > 0)
                 {
