@@ -70,10 +70,10 @@ namespace Tuner.Settings {
         public IAppDetails GetAppDetails(IProfileDetails pd) {
             // Use snapshot for read-only operations.
             List<IAppDetails> snapshot = AppListSnapshot();
-            foreach (IAppDetails appSettings in snapshot) {
-                foreach (IProfileDetails iProfileDetails in appSettings.GetProfiles()) {
-                    if (iProfileDetails.Equals(pd)) {
-                        return appSettings;
+            foreach (IAppDetails app in snapshot) {
+                foreach (IProfileDetails profile in app.GetProfiles()) {
+                    if (profile.Equals(pd)) {
+                        return app;
                     }
                 }
             }
@@ -82,8 +82,7 @@ namespace Tuner.Settings {
         }
 
         public IMutableAppDetails CreateAppDetail() {
-            MutableAppDetails retVal = new MutableAppDetails(new AppDetails() { Id = Guid.NewGuid() });
-            return retVal;
+            return new MutableAppDetails(new AppDetails() { Id = Guid.NewGuid() });
         }
 
         /// <summary>
@@ -129,15 +128,15 @@ namespace Tuner.Settings {
         }
 
         private void InitGlobalSettings() {
-            ProfileDetails gls = new ProfileDetails();
-            gls.Id = ProfileDetails.GLOBAL_GUID;
-            gls.ProfileName = "Global Settings";
-            gls.Graphics = GFXSettings.GetInstance().GetGlobalSettings();
-            gls.PowerScheme = PowerSettings.Instance.GetActivePowerSchemeGuid();
-            VisualEffectsSettings ves = new VisualEffectsSettings();
-            gls.VisualMode = ves.GetVisualMode();
-            gls.Visuals = ves.GetVisualEffectsFlags();
-            settings.GlobalSettings = gls;
+            ProfileDetails globalProfile = new ProfileDetails();
+            globalProfile.Id = ProfileDetails.GLOBAL_GUID;
+            globalProfile.ProfileName = "Global Settings";
+            globalProfile.Graphics = GFXSettings.GetInstance().GetGlobalSettings();
+            globalProfile.PowerScheme = PowerSettings.Instance.GetActivePowerSchemeGuid();
+            VisualEffectsSettings visualEffects = new VisualEffectsSettings();
+            globalProfile.VisualMode = visualEffects.GetVisualMode();
+            globalProfile.Visuals = visualEffects.GetVisualEffectsFlags();
+            settings.GlobalSettings = globalProfile;
             Save();
         }
 
@@ -150,9 +149,9 @@ namespace Tuner.Settings {
 
         public void RemoveApp(IAppDetails app) {
             lock (appListLock) {
-                foreach (AppDetails x in settings.AppList) {
-                    if (x.Id.Equals(app.Id)) {
-                        settings.AppList.Remove(x);
+                foreach (AppDetails existing in settings.AppList) {
+                    if (existing.Id.Equals(app.Id)) {
+                        settings.AppList.Remove(existing);
                         // Leaving the loop straight after Remove is required, because continuing
                         // to enumerate a list that has just changed throws. Only the first app
                         // with a matching Id is removed.
@@ -250,8 +249,7 @@ namespace Tuner.Settings {
         }
 
         public IMutableProfileDetails CreateProfile() {
-            MutableProfile profile = new MutableProfile(new ProfileDetails() { Id = Guid.NewGuid() });
-            return profile;
+            return new MutableProfile(new ProfileDetails() { Id = Guid.NewGuid() });
         }
 
         public int AppCount() {
