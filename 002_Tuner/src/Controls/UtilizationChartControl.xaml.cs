@@ -147,34 +147,34 @@ namespace Tuner.Controls
         /// </summary>
         private void NetAvg_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            RunningAverage startly = sender as RunningAverage;
+            RunningAverage average = sender as RunningAverage;
             // Rounds to one decimal, so 42.36 becomes 42.4. Math.Round rounds halves to even by
             // default, so 42.25 becomes 42.2.
-            ObservableValue5.Value = Math.Round(startly.LastValue, 1);
+            ObservableValue5.Value = Math.Round(average.LastValue, 1);
         }
 
         private void StorAvg_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            RunningAverage startly = sender as RunningAverage;
-            ObservableValue4.Value = Math.Round(startly.LastValue, 1);
+            RunningAverage average = sender as RunningAverage;
+            ObservableValue4.Value = Math.Round(average.LastValue, 1);
         }
 
         private void GPUAvg_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            RunningAverage startly = sender as RunningAverage;
-            ObservableValue3.Value = Math.Round(startly.LastValue, 1);
+            RunningAverage average = sender as RunningAverage;
+            ObservableValue3.Value = Math.Round(average.LastValue, 1);
         }
 
         private void MemAvg_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            RunningAverage startly = sender as RunningAverage;
-            ObservableValue2.Value = Math.Round(startly.LastValue, 1);
+            RunningAverage average = sender as RunningAverage;
+            ObservableValue2.Value = Math.Round(average.LastValue, 1);
         }
 
         private void CPUAvg_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            RunningAverage startly = sender as RunningAverage;
-            ObservableValue1.Value = Math.Round(startly.LastValue, 1);
+            RunningAverage average = sender as RunningAverage;
+            ObservableValue1.Value = Math.Round(average.LastValue, 1);
         }
 
         public IEnumerable<ISeries> Series { get; set; }
