@@ -40,7 +40,7 @@ namespace Tuner.Controls
                 }
 
                 // For example, 3 cores off out of 8 gives 3 / 8 * 100 = 37.5.
-                double disabledPercent = (double)disabled / totalCores * 100;
+                double disabledPercent = disabled / totalCores * 100;
             }
         }
 

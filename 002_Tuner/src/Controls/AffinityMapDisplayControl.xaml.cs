@@ -47,7 +47,7 @@ namespace Tuner.Controls
                 }
 
                 // For example, 2 cores off out of 16 gives 2 / 16 * 100 = 12.5.
-                percentDisabled = (double)disabled / totalCores * 100;
+                percentDisabled = disabled / totalCores * 100;
             }
         }
 
