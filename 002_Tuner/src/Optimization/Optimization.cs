@@ -246,8 +246,8 @@ internal class SystemPlan
         if (_doAffinity != value)
         {
             _doAffinity = value;
-            var plugin = Optimizer.GetInstance().GetLPTService();
-            if (plugin != null) plugin.SetAffinityEnabled(_doAffinity);
+            var lptService = Optimizer.GetInstance().GetLPTService();
+            if (lptService != null) lptService.SetAffinityEnabled(_doAffinity);
         }
     }
 
@@ -256,8 +256,8 @@ internal class SystemPlan
         if (_doPriority != value)
         {
             _doPriority = value;
-            var plugin = Optimizer.GetInstance().GetLPTService();
-            if (plugin != null) plugin.SetPriorityEnabled(value);
+            var lptService = Optimizer.GetInstance().GetLPTService();
+            if (lptService != null) lptService.SetPriorityEnabled(value);
         }
     }
 
