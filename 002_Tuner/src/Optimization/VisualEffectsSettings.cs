@@ -78,44 +78,44 @@ internal class VisualEffectsSettings : IOptimization
         {
             // One buffer is reused for each query; a failed call leaves its bit clear.
             uint int32 = 0;
-            var succeeded = SystemParametersInfoRef.Invoke(SPI_GETCLIENTAREAANIMATION, 0U, ref int32, 2U);
-            if (succeeded && (int)int32 == 1) vef |= 1;
+            var succeeded = SystemParametersInfoRef.Invoke(SPI_GETCLIENTAREAANIMATION, 0U, ref int32, SPIF_SENDCHANGE);
+            if (succeeded && int32 == 1) vef |= 1;
 
             var animInfo = new ANIMATIONINFO();
             animInfo.cbSize = Marshal.SizeOf(animInfo);
-            succeeded = SystemParametersInfoAnimInfo.Invoke(SPI_GETANIMATION, animInfo.cbSize, ref animInfo, 2U);
+            succeeded = SystemParametersInfoAnimInfo.Invoke(SPI_GETANIMATION, animInfo.cbSize, ref animInfo, SPIF_SENDCHANGE);
             if (succeeded && animInfo.iMinAnimate == 1) vef |= 2;
 
 
-            succeeded = SystemParametersInfoRef.Invoke(SPI_GETMENUANIMATION, 0U, ref int32, 2U);
-            if (succeeded && (int)int32 == 1) vef |= 4;
+            succeeded = SystemParametersInfoRef.Invoke(SPI_GETMENUANIMATION, 0U, ref int32, SPIF_SENDCHANGE);
+            if (succeeded && int32 == 1) vef |= 4;
 
-            succeeded = SystemParametersInfoRef.Invoke(SPI_GETTOOLTIPANIMATION, 0U, ref int32, 2U);
-            if (succeeded && (int)int32 == 1) vef |= 8;
+            succeeded = SystemParametersInfoRef.Invoke(SPI_GETTOOLTIPANIMATION, 0U, ref int32, SPIF_SENDCHANGE);
+            if (succeeded && int32 == 1) vef |= 8;
 
-            succeeded = SystemParametersInfoRef.Invoke(SPI_GETSELECTIONFADE, 0U, ref int32, 2U);
-            if (succeeded && (int)int32 == 1) vef |= 16;
+            succeeded = SystemParametersInfoRef.Invoke(SPI_GETSELECTIONFADE, 0U, ref int32, SPIF_SENDCHANGE);
+            if (succeeded && int32 == 1) vef |= 16;
 
-            succeeded = SystemParametersInfoRef.Invoke(SPI_GETCURSORSHADOW, 0U, ref int32, 2U);
-            if (succeeded && (int)int32 == 1) vef |= 32;
+            succeeded = SystemParametersInfoRef.Invoke(SPI_GETCURSORSHADOW, 0U, ref int32, SPIF_SENDCHANGE);
+            if (succeeded && int32 == 1) vef |= 32;
 
-            succeeded = SystemParametersInfoRef.Invoke(SPI_GETDROPSHADOW, 0U, ref int32, 2U);
-            if (succeeded && (int)int32 == 1) vef |= 64;
+            succeeded = SystemParametersInfoRef.Invoke(SPI_GETDROPSHADOW, 0U, ref int32, SPIF_SENDCHANGE);
+            if (succeeded && int32 == 1) vef |= 64;
 
-            succeeded = SystemParametersInfoRef.Invoke(SPI_GETDRAGFULLWINDOWS, 0U, ref int32, 2U);
-            if (succeeded && (int)int32 == 1) vef |= 128;
+            succeeded = SystemParametersInfoRef.Invoke(SPI_GETDRAGFULLWINDOWS, 0U, ref int32, SPIF_SENDCHANGE);
+            if (succeeded && int32 == 1) vef |= 128;
 
-            succeeded = SystemParametersInfoRef.Invoke(SPI_GETCOMBOBOXANIMATION, 0U, ref int32, 2U);
-            if (succeeded && (int)int32 == 1) vef |= 256;
+            succeeded = SystemParametersInfoRef.Invoke(SPI_GETCOMBOBOXANIMATION, 0U, ref int32, SPIF_SENDCHANGE);
+            if (succeeded && int32 == 1) vef |= 256;
 
-            succeeded = SystemParametersInfoRef.Invoke(SPI_GETLISTBOXSMOOTHSCROLLING, 0U, ref int32, 2U);
-            if (succeeded && (int)int32 == 1) vef |= 512;
+            succeeded = SystemParametersInfoRef.Invoke(SPI_GETLISTBOXSMOOTHSCROLLING, 0U, ref int32, SPIF_SENDCHANGE);
+            if (succeeded && int32 == 1) vef |= 512;
 
-            succeeded = SystemParametersInfoRef.Invoke(SPI_GETCLEARTYPE, 0U, ref int32, 2U);
-            if (succeeded && (int)int32 == 1) vef |= 1024;
+            succeeded = SystemParametersInfoRef.Invoke(SPI_GETCLEARTYPE, 0U, ref int32, SPIF_SENDCHANGE);
+            if (succeeded && int32 == 1) vef |= 1024;
 
-            succeeded = SystemParametersInfoRef.Invoke(SPI_GETFONTSMOOTHING, 0U, ref int32, 2U);
-            if (succeeded && (int)int32 == 1) vef |= 2048;
+            succeeded = SystemParametersInfoRef.Invoke(SPI_GETFONTSMOOTHING, 0U, ref int32, SPIF_SENDCHANGE);
+            if (succeeded && int32 == 1) vef |= 2048;
 
             // 10 is a sentinel default for a missing value; only an explicit 1 sets the bit.
             var vLSh = (int)Registry.GetValue(
@@ -272,7 +272,7 @@ internal class VisualEffectsSettings : IOptimization
                     SystemParametersInfo.Invoke(SPI_SETFONTSMOOTHING, (uint)((veFlags & 2048) > 0 ? 1 : 0), 0, SPIF_SENDCHANGE);
 
             if (((veFlags ^ ovFX) & 262144) > 0)
-                DwmEnableComposition.Invoke((uint)((veFlags & 262144) > 0 ? 1 : 0));
+                DwmEnableComposition.Invoke((veFlags & 262144) > 0 ? DWM_EC_ENABLECOMPOSITION : DWM_EC_DISABLECOMPOSITION);
 
             var broadcast = SendNotifyMessage.Invoke(new IntPtr(HWND_BROADCAST), WM_SETTINGCHANGE, UIntPtr.Zero, IntPtr.Zero);
 
@@ -304,7 +304,7 @@ internal class VisualEffectsSettings : IOptimization
         {
             // GlobalSettings is assumed non-null here, unlike in GFXSettings.
             var profile = LocalProfiles.Instance.GlobalSettings;
-            SetVisualEffectsMode((VISMODE)profile.VisualMode);
+            SetVisualEffectsMode(profile.VisualMode);
             SetVisualEffectsFlags(profile.Visuals);
         }
     }
