@@ -77,9 +77,9 @@ internal class VisualEffectsSettings : IOptimization
         try
         {
             // One buffer is reused for each query; a failed call leaves its bit clear.
-            uint int32 = 0;
-            var succeeded = SystemParametersInfoRef.Invoke(SPI_GETCLIENTAREAANIMATION, 0U, ref int32, SPIF_SENDCHANGE);
-            if (succeeded && int32 == 1) vef |= 1;
+            uint enabled = 0;
+            var succeeded = SystemParametersInfoRef.Invoke(SPI_GETCLIENTAREAANIMATION, 0U, ref enabled, SPIF_SENDCHANGE);
+            if (succeeded && enabled == 1) vef |= 1;
 
             var animInfo = new ANIMATIONINFO();
             animInfo.cbSize = Marshal.SizeOf(animInfo);
@@ -87,70 +87,70 @@ internal class VisualEffectsSettings : IOptimization
             if (succeeded && animInfo.iMinAnimate == 1) vef |= 2;
 
 
-            succeeded = SystemParametersInfoRef.Invoke(SPI_GETMENUANIMATION, 0U, ref int32, SPIF_SENDCHANGE);
-            if (succeeded && int32 == 1) vef |= 4;
+            succeeded = SystemParametersInfoRef.Invoke(SPI_GETMENUANIMATION, 0U, ref enabled, SPIF_SENDCHANGE);
+            if (succeeded && enabled == 1) vef |= 4;
 
-            succeeded = SystemParametersInfoRef.Invoke(SPI_GETTOOLTIPANIMATION, 0U, ref int32, SPIF_SENDCHANGE);
-            if (succeeded && int32 == 1) vef |= 8;
+            succeeded = SystemParametersInfoRef.Invoke(SPI_GETTOOLTIPANIMATION, 0U, ref enabled, SPIF_SENDCHANGE);
+            if (succeeded && enabled == 1) vef |= 8;
 
-            succeeded = SystemParametersInfoRef.Invoke(SPI_GETSELECTIONFADE, 0U, ref int32, SPIF_SENDCHANGE);
-            if (succeeded && int32 == 1) vef |= 16;
+            succeeded = SystemParametersInfoRef.Invoke(SPI_GETSELECTIONFADE, 0U, ref enabled, SPIF_SENDCHANGE);
+            if (succeeded && enabled == 1) vef |= 16;
 
-            succeeded = SystemParametersInfoRef.Invoke(SPI_GETCURSORSHADOW, 0U, ref int32, SPIF_SENDCHANGE);
-            if (succeeded && int32 == 1) vef |= 32;
+            succeeded = SystemParametersInfoRef.Invoke(SPI_GETCURSORSHADOW, 0U, ref enabled, SPIF_SENDCHANGE);
+            if (succeeded && enabled == 1) vef |= 32;
 
-            succeeded = SystemParametersInfoRef.Invoke(SPI_GETDROPSHADOW, 0U, ref int32, SPIF_SENDCHANGE);
-            if (succeeded && int32 == 1) vef |= 64;
+            succeeded = SystemParametersInfoRef.Invoke(SPI_GETDROPSHADOW, 0U, ref enabled, SPIF_SENDCHANGE);
+            if (succeeded && enabled == 1) vef |= 64;
 
-            succeeded = SystemParametersInfoRef.Invoke(SPI_GETDRAGFULLWINDOWS, 0U, ref int32, SPIF_SENDCHANGE);
-            if (succeeded && int32 == 1) vef |= 128;
+            succeeded = SystemParametersInfoRef.Invoke(SPI_GETDRAGFULLWINDOWS, 0U, ref enabled, SPIF_SENDCHANGE);
+            if (succeeded && enabled == 1) vef |= 128;
 
-            succeeded = SystemParametersInfoRef.Invoke(SPI_GETCOMBOBOXANIMATION, 0U, ref int32, SPIF_SENDCHANGE);
-            if (succeeded && int32 == 1) vef |= 256;
+            succeeded = SystemParametersInfoRef.Invoke(SPI_GETCOMBOBOXANIMATION, 0U, ref enabled, SPIF_SENDCHANGE);
+            if (succeeded && enabled == 1) vef |= 256;
 
-            succeeded = SystemParametersInfoRef.Invoke(SPI_GETLISTBOXSMOOTHSCROLLING, 0U, ref int32, SPIF_SENDCHANGE);
-            if (succeeded && int32 == 1) vef |= 512;
+            succeeded = SystemParametersInfoRef.Invoke(SPI_GETLISTBOXSMOOTHSCROLLING, 0U, ref enabled, SPIF_SENDCHANGE);
+            if (succeeded && enabled == 1) vef |= 512;
 
-            succeeded = SystemParametersInfoRef.Invoke(SPI_GETCLEARTYPE, 0U, ref int32, SPIF_SENDCHANGE);
-            if (succeeded && int32 == 1) vef |= 1024;
+            succeeded = SystemParametersInfoRef.Invoke(SPI_GETCLEARTYPE, 0U, ref enabled, SPIF_SENDCHANGE);
+            if (succeeded && enabled == 1) vef |= 1024;
 
-            succeeded = SystemParametersInfoRef.Invoke(SPI_GETFONTSMOOTHING, 0U, ref int32, SPIF_SENDCHANGE);
-            if (succeeded && int32 == 1) vef |= 2048;
+            succeeded = SystemParametersInfoRef.Invoke(SPI_GETFONTSMOOTHING, 0U, ref enabled, SPIF_SENDCHANGE);
+            if (succeeded && enabled == 1) vef |= 2048;
 
             // 10 is a sentinel default for a missing value; only an explicit 1 sets the bit.
-            var vLSh = (int)Registry.GetValue(
+            var listviewShadow = (int)Registry.GetValue(
                 @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced",
                 "ListviewShadow", 10);
-            if (vLSh != 10)
-                if (vLSh == 1)
+            if (listviewShadow != 10)
+                if (listviewShadow == 1)
                     vef |= 8192;
 
-            var vTA = (int)Registry.GetValue(
+            var taskbarAnimations = (int)Registry.GetValue(
                 @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "TaskbarAnimations",
                 10);
-            if (vTA != 10)
-                if (vTA == 1)
+            if (taskbarAnimations != 10)
+                if (taskbarAnimations == 1)
                     vef |= 16384;
 
-            var vLAS = (int)Registry.GetValue(
+            var listviewAlphaSelect = (int)Registry.GetValue(
                 @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced",
                 "ListviewAlphaSelect", 10);
-            if (vLAS != 10)
-                if (vLAS == 1)
+            if (listviewAlphaSelect != 10)
+                if (listviewAlphaSelect == 1)
                     vef |= 32768;
 
-            var vAHT = (int)Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\DWM",
+            var hibernateThumbnails = (int)Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\DWM",
                 "AlwaysHibernateThumbnails", 10);
-            if (vAHT != 10)
-                if (vAHT == 1)
+            if (hibernateThumbnails != 10)
+                if (hibernateThumbnails == 1)
                     vef |= 65536;
 
-            var vTH = Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\ThemeManager",
+            var themeActive = Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\ThemeManager",
                 "ThemeActive", "");
             // ThemeActive is stored as a string, so it is compared to "1". A missing key makes
             // GetValue return null and ToString throws, which ends all later checks and returns
             // the bits gathered so far.
-            if (!string.IsNullOrEmpty(vTH.ToString()) && ONE.Equals(vTH))
+            if (!string.IsNullOrEmpty(themeActive.ToString()) && ONE.Equals(themeActive))
                 vef |= 131072;
 
             DwmIsCompositionEnabled.Invoke(out var pfEnabled);
@@ -186,41 +186,41 @@ internal class VisualEffectsSettings : IOptimization
     /// </summary>
     public bool SetVisualEffectsFlags(int veFlags)
     {
-        var ovFX = GetVisualEffectsFlags();
-        if (veFlags == ovFX) return true;
+        var currentFlags = GetVisualEffectsFlags();
+        if (veFlags == currentFlags) return true;
 
         var successFull = false;
         try
         {
-            if (((veFlags ^ ovFX) & 8192) > 0)
+            if (((veFlags ^ currentFlags) & 8192) > 0)
                 Registry.SetValue(
                     @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "ListviewShadow",
                     (veFlags & 8192) > 0 ? 1 : 0, RegistryValueKind.DWord);
 
-            if (((veFlags ^ ovFX) & 16384) > 0)
+            if (((veFlags ^ currentFlags) & 16384) > 0)
                 Registry.SetValue(
                     @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced",
                     "TaskbarAnimations", (veFlags & 16384) > 0 ? 1 : 0, RegistryValueKind.DWord);
-            if (((veFlags ^ ovFX) & 32768) > 0)
+            if (((veFlags ^ currentFlags) & 32768) > 0)
                 Registry.SetValue(
                     @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced",
                     "ListviewAlphaSelect", (veFlags & 32768) > 0 ? 1 : 0, RegistryValueKind.DWord);
 
-            if (((veFlags ^ ovFX) & 65536) > 0)
+            if (((veFlags ^ currentFlags) & 65536) > 0)
                 Registry.SetValue(
                     @"HKEY_CURRENT_USER\Software\Microsoft\Windows\DWM", "AlwaysHibernateThumbnails",
                     (veFlags & 65536) > 0 ? 1 : 0, RegistryValueKind.DWord);
 
-            if (((veFlags ^ ovFX) & 131072) > 0)
+            if (((veFlags ^ currentFlags) & 131072) > 0)
                 Registry.SetValue(
                     @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\ThemeManager",
                     "ThemeActive", (veFlags & 131072) > 0 ? ONE : ZERO, RegistryValueKind.String);
 
-            if (((veFlags ^ ovFX) & 1) > 0)
+            if (((veFlags ^ currentFlags) & 1) > 0)
                 successFull = SystemParametersInfo.Invoke(SPI_SETCLIENTAREAANIMATION, 0, (uint)((veFlags & 1) > 0 ? 1 : 0),
                     SPIF_SENDCHANGE);
 
-            if (((veFlags ^ ovFX) & 2) > 0)
+            if (((veFlags ^ currentFlags) & 2) > 0)
             {
                 var animInfo = new ANIMATIONINFO();
                 animInfo.cbSize = Marshal.SizeOf(animInfo);
@@ -230,48 +230,48 @@ internal class VisualEffectsSettings : IOptimization
                     SystemParametersInfoAnimInfo.Invoke(SPI_SETANIMATION, animInfo.cbSize, ref animInfo, SPIF_SENDCHANGE);
             }
 
-            if (((veFlags ^ ovFX) & 4) > 0)
+            if (((veFlags ^ currentFlags) & 4) > 0)
                 successFull = SystemParametersInfo.Invoke(SPI_SETMENUANIMATION, 0, (uint)((veFlags & 4) > 0 ? 1 : 0),
                     SPIF_SENDCHANGE);
 
-            if (((veFlags ^ ovFX) & 8) > 0)
+            if (((veFlags ^ currentFlags) & 8) > 0)
                 successFull = SystemParametersInfo.Invoke(SPI_SETTOOLTIPANIMATION, 0, (uint)((veFlags & 8) > 0 ? 1 : 0),
                     SPIF_SENDCHANGE);
 
-            if (((veFlags ^ ovFX) & 16) > 0)
+            if (((veFlags ^ currentFlags) & 16) > 0)
                 successFull = SystemParametersInfo.Invoke(SPI_SETSELECTIONFADE, 0, (uint)((veFlags & 16) > 0 ? 1 : 0),
                     SPIF_SENDCHANGE);
 
-            if (((veFlags ^ ovFX) & 32) > 0)
+            if (((veFlags ^ currentFlags) & 32) > 0)
                 successFull = SystemParametersInfo.Invoke(SPI_SETCURSORSHADOW, 0, (uint)((veFlags & 32) > 0 ? 1 : 0),
                     SPIF_SENDCHANGE);
 
-            if (((veFlags ^ ovFX) & 64) > 0)
+            if (((veFlags ^ currentFlags) & 64) > 0)
                 successFull = SystemParametersInfo.Invoke(SPI_SETDROPSHADOW, 0, (uint)((veFlags & 64) > 0 ? 1 : 0),
                     SPIF_SENDCHANGE);
 
             // Drag-full-windows and font smoothing take their value in the uiParam argument, not
             // pvParam.
-            if (((veFlags ^ ovFX) & 128) > 0)
+            if (((veFlags ^ currentFlags) & 128) > 0)
                 successFull =
                     SystemParametersInfo.Invoke(SPI_SETDRAGFULLWINDOWS, (uint)((veFlags & 128) > 0 ? 1 : 0), 0, SPIF_SENDCHANGE);
 
-            if (((veFlags ^ ovFX) & 256) > 0)
+            if (((veFlags ^ currentFlags) & 256) > 0)
                 successFull = SystemParametersInfo.Invoke(SPI_SETCOMBOBOXANIMATION, 0, (uint)((veFlags & 256) > 0 ? 1 : 0),
                     SPIF_SENDCHANGE);
 
-            if (((veFlags ^ ovFX) & 512) > 0)
+            if (((veFlags ^ currentFlags) & 512) > 0)
                 successFull = SystemParametersInfo.Invoke(SPI_SETLISTBOXSMOOTHSCROLLING, 0, (uint)((veFlags & 512) > 0 ? 1 : 0),
                     SPIF_SENDCHANGE);
 
-            if (((veFlags ^ ovFX) & 1024) > 0)
+            if (((veFlags ^ currentFlags) & 1024) > 0)
                 successFull = SystemParametersInfo.Invoke(SPI_SETCLEARTYPE, 0, (uint)((veFlags & 1024) > 0 ? 1 : 0), SPIF_SENDCHANGE);
 
-            if (((veFlags ^ ovFX) & 2048) > 0)
+            if (((veFlags ^ currentFlags) & 2048) > 0)
                 successFull =
                     SystemParametersInfo.Invoke(SPI_SETFONTSMOOTHING, (uint)((veFlags & 2048) > 0 ? 1 : 0), 0, SPIF_SENDCHANGE);
 
-            if (((veFlags ^ ovFX) & 262144) > 0)
+            if (((veFlags ^ currentFlags) & 262144) > 0)
                 DwmEnableComposition.Invoke((veFlags & 262144) > 0 ? DWM_EC_ENABLECOMPOSITION : DWM_EC_DISABLECOMPOSITION);
 
             var broadcast = SendNotifyMessage.Invoke(new IntPtr(HWND_BROADCAST), WM_SETTINGCHANGE, UIntPtr.Zero, IntPtr.Zero);
