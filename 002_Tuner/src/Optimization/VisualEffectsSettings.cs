@@ -274,7 +274,7 @@ internal class VisualEffectsSettings : IOptimization
             if (((veFlags ^ currentFlags) & 262144) > 0)
                 DwmEnableComposition.Invoke((veFlags & 262144) > 0 ? DWM_EC_ENABLECOMPOSITION : DWM_EC_DISABLECOMPOSITION);
 
-            var broadcast = SendNotifyMessage.Invoke(new IntPtr(HWND_BROADCAST), WM_SETTINGCHANGE, UIntPtr.Zero, IntPtr.Zero);
+            SendNotifyMessage.Invoke(new IntPtr(HWND_BROADCAST), WM_SETTINGCHANGE, UIntPtr.Zero, IntPtr.Zero);
 
             successFull = true;
         }
