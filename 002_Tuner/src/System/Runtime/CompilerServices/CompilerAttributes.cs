@@ -8,9 +8,9 @@ namespace System.Runtime.CompilerServices
         /// <summary>
         /// The flag byte applies to every member of the marked scope.
         /// </summary>
-        public NullableContextAttribute(byte c)
+        public NullableContextAttribute(byte flag)
         {
-            Flag = c;
+            Flag = flag;
         }
     }
 
@@ -20,17 +20,17 @@ namespace System.Runtime.CompilerServices
         /// <summary>
         /// A single byte is wrapped in a one-element array.
         /// </summary>
-        public NullableAttribute(byte c)
+        public NullableAttribute(byte flag)
         {
-            NullableFlags = new byte[]{c};
+            NullableFlags = new byte[]{flag};
         }
 
         /// <summary>
         /// Holds one flag per part of a nested or generic type.
         /// </summary>
-        public NullableAttribute(byte[] c)
+        public NullableAttribute(byte[] flags)
         {
-            NullableFlags = c;
+            NullableFlags = flags;
         }
     }
 }
