@@ -24,12 +24,12 @@ namespace Tuner.Controls
         /// </summary>
         public static void FillAlertBoxes(params ComboBox[] boxes)
         {
-            var s = Properties.Settings.Default;
+            var settings = Properties.Settings.Default;
             int[] current =
             {
-                s.CPUUsageThres, s.CPUUsageSpan, s.SingleCoreUsageThres, s.SingleCoreUsageSpan,
-                s.RAMUsageThres, s.RAMUsageSpan, s.StorUsageThres, s.StorUsageSpan,
-                s.GPUUsageThres, s.GPUUsageSpan, s.NetworkUsageThres, s.NetworkUsageSpan
+                settings.CPUUsageThres, settings.CPUUsageSpan, settings.SingleCoreUsageThres, settings.SingleCoreUsageSpan,
+                settings.RAMUsageThres, settings.RAMUsageSpan, settings.StorUsageThres, settings.StorUsageSpan,
+                settings.GPUUsageThres, settings.GPUUsageSpan, settings.NetworkUsageThres, settings.NetworkUsageSpan
             };
             for (int i = 0; i < boxes.Length; i++)
             {
