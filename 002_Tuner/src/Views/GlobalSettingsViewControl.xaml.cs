@@ -116,12 +116,12 @@ namespace Tuner.Views
             _model.Profile.SaveChanges();
             LocalProfiles.Instance.Save();
             // Prepare the message box.
-            var boxHeight = new GenericModalWindow("All changes have been saved", "Your settings have been saved successfully.", GenericModalWindow.ModalResult.Continue);
+            var dialog = new GenericModalWindow("All changes have been saved", "Your settings have been saved successfully.", GenericModalWindow.ModalResult.Continue);
             // Ensures the message box is on top of main window.
-            boxHeight.Owner = Application.Current.MainWindow;
+            dialog.Owner = Application.Current.MainWindow;
             // ShowDialog blocks, so nothing below runs until the user closes the confirmation
             // window.
-            boxHeight.ShowDialog();
+            dialog.ShowDialog();
             // Check if the user selected a different power plan, if so, make that active.
             if (_model.Profile.PowerScheme != Guid.Empty)
             {
@@ -144,7 +144,7 @@ namespace Tuner.Views
             }
         }
 
-        private void MenuItem_Import_Prifel(object sender, RoutedEventArgs e)
+        private void MenuItem_Import_Profile(object sender, RoutedEventArgs e)
         {
             var openFileDialog = new Microsoft.Win32.OpenFileDialog
             {
@@ -162,9 +162,9 @@ namespace Tuner.Views
                     // A null result and a thrown exception both show the same import error.
                     if (importedProfiles != null)
                     {
-                        var newProfilesNotImportedDlg = new ImportDialog(importedProfiles);
-                        newProfilesNotImportedDlg.Owner = Window.GetWindow(this);
-                        newProfilesNotImportedDlg.ShowDialog();
+                        var importDlg = new ImportDialog(importedProfiles);
+                        importDlg.Owner = Window.GetWindow(this);
+                        importDlg.ShowDialog();
                     }
                     else
                     {
