@@ -49,11 +49,11 @@ namespace Tuner.Views
             int updateChecker = ManagedSettings.Instance.UpdateCheck;
             int updateProfiles = ManagedSettings.Instance.UpdateProfiles;
             bool profilePolicy = ManagedSettings.Instance.HasPolicyUpdateProfiles;
-            bool upadtePolicy = ManagedSettings.Instance.HasPolicyUpdateCheck;
+            bool updatePolicy = ManagedSettings.Instance.HasPolicyUpdateCheck;
 
             // Check now is greyed out only when a policy forces the interval to Never; a policy
             // with any other interval still allows a manual check.
-            if (upadtePolicy && updateChecker == 0)
+            if (updatePolicy && updateChecker == 0)
             {
                 checkNow.IsEnabled = false;
             }
@@ -85,10 +85,10 @@ namespace Tuner.Views
             startupLaunch.IsChecked = false;
 
             //Update options disabling
-            UCheck_Never.IsEnabled = !upadtePolicy;
-            UCheck_Daily.IsEnabled = !upadtePolicy;
-            UCheck_Weekly.IsEnabled = !upadtePolicy;
-            UCheck_Monthly.IsEnabled = !upadtePolicy;
+            UCheck_Never.IsEnabled = !updatePolicy;
+            UCheck_Daily.IsEnabled = !updatePolicy;
+            UCheck_Weekly.IsEnabled = !updatePolicy;
+            UCheck_Monthly.IsEnabled = !updatePolicy;
 
             ProfileCheck_Never.IsEnabled = !profilePolicy;
             ProfileCheck_Daily.IsEnabled = !profilePolicy;
