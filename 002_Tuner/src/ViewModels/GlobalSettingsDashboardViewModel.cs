@@ -61,7 +61,7 @@ namespace Tuner.ViewModels
 		{
 			GetDefaultPowerScheme();
 			GetVisualEffectsMode();
-			GetBioState();
+			GetBiosState();
 		}
 		/// <summary>
 		/// A non-blank parameter is passed on so the settings page can open on that property; null
@@ -104,7 +104,7 @@ namespace Tuner.ViewModels
 		/// Either feature enabled counts as Enabled, both disabled counts as Disabled, and any
 		/// other mix, such as one Default and one Disabled, gives Default.
 		/// </summary>
-		private void GetBioState()
+		private void GetBiosState()
 		{
 			// Left this redundant but as a warning towards any future changes
 			// If hyperT or Numa are enabled then it means bios is in enabled state
