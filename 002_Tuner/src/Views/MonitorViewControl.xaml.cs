@@ -211,18 +211,18 @@ namespace Tuner.Views
 		{
 			foreach (var gpuEntry in PerfMonitor.Default.AvailableGPUs)
 			{
-				// 1.  LUID  (“0x00002008”)
+				// LUID  (“0x00002008”)
 				string luidHex = gpuEntry.Key;
 
-				// 2.  Human-readable name captured by PerfMonitor
+				// Human-readable name captured by PerfMonitor
 				string gpuName =
 					PerfMonitor.Default.GpuLuid2NameMap
-								 .TryGetValue(luidHex, out var nm) ? nm : "Unknown GPU";
+								 .TryGetValue(luidHex, out var mappedName) ? mappedName : "Unknown GPU";
 
-				// 3.  Final device text shown on the gauge
+				// Final device text shown on the gauge
 				string deviceTxt = $"{gpuName} {luidHex}";
 
-				// 4.  Bindings and gauge creation
+				// Bindings and gauge creation
 				var percentBinding = new Binding
 				{
 					Source = gpuEntry,
