@@ -217,8 +217,8 @@ namespace Tuner.Views
 
         private void AffinnityStringControlDisplay_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            Controls.AffinnityStringControlDisplay binder = (Controls.AffinnityStringControlDisplay)sender;
-            Tuner.Windows.AffinityMapWindow wndAffinityMap = new Tuner.Windows.AffinityMapWindow(binder.DisplayString, binder.GroupAffinity, binder.AppAffinity);
+            Controls.AffinnityStringControlDisplay affinityDisplay = (Controls.AffinnityStringControlDisplay)sender;
+            Tuner.Windows.AffinityMapWindow wndAffinityMap = new Tuner.Windows.AffinityMapWindow(affinityDisplay.DisplayString, affinityDisplay.GroupAffinity, affinityDisplay.AppAffinity);
             wndAffinityMap.Owner = MainWindow.GetMainWindow();
             wndAffinityMap.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             wndAffinityMap.ShowDialog();
