@@ -107,7 +107,7 @@ namespace Tuner
             get => GetBool(nameof(OptimizeForeground), Properties.Settings.Default.OptimizeForeground);
             set { Properties.Settings.Default.OptimizeForeground = value; Save(); }
         }
-        public bool HasPolicyOptimizateForeGround => HasPolicy(nameof(OptimizeForeground));
+        public bool HasPolicyOptimizeForeground => HasPolicy(nameof(OptimizeForeground));
 
         public bool RunAtStartup
         {

@@ -304,7 +304,7 @@ Tuner.Properties.Settings.Default.NetworkUsageThres = (int)NetComboBox.SelectedI
                 opt_power.IsEnabled = !ManagedSettings.Instance.HasPolicyPowerOptimization;
                 opt_priority.IsEnabled = !ManagedSettings.Instance.HasPolicyPriorityOptimization;
                 opt_visual.IsEnabled = !ManagedSettings.Instance.HasPolicyVisualOptimization;
-                foregroundOptimization.IsEnabled = !ManagedSettings.Instance.HasPolicyOptimizateForeGround;
+                foregroundOptimization.IsEnabled = !ManagedSettings.Instance.HasPolicyOptimizeForeground;
             } else
             {
                 opt_aff.IsEnabled = false;

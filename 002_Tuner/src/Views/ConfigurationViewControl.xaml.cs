@@ -158,7 +158,7 @@ namespace Tuner.Views
                 opt_power.IsHitTestVisible = !ManagedSettings.Instance.HasPolicyPowerOptimization;
                 opt_priority.IsHitTestVisible = !ManagedSettings.Instance.HasPolicyPriorityOptimization;
                 opt_visual.IsHitTestVisible = !ManagedSettings.Instance.HasPolicyVisualOptimization;
-                foregroundOptimization.IsHitTestVisible = !ManagedSettings.Instance.HasPolicyOptimizateForeGround;
+                foregroundOptimization.IsHitTestVisible = !ManagedSettings.Instance.HasPolicyOptimizeForeground;
             }
             else
             {

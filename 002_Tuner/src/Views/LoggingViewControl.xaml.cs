@@ -96,11 +96,11 @@ namespace Tuner.Views
                 // Hides the arrows on the other headers so that only the sorted column shows one.
                 UpdateArrows(header, lv);
                 // Runs after the Tag toggle so the announced state matches the new direction.
-                GenerateAccessibilityNamePercent(header);
+                GenerateHeaderAccessibilityName(header);
             }
         }
 
-        private static void GenerateAccessibilityNamePercent(GridViewColumnHeader header)
+        private static void GenerateHeaderAccessibilityName(GridViewColumnHeader header)
         {
             // Produces, for example, "Name Column Header Descending", so screen readers hear the
             // column and its new order.

@@ -175,7 +175,7 @@ namespace Tuner.Views
                         dataView.Refresh();
 
                         UpdateArrows(gvch, lv);
-                        GenerateAccessibilityNamePercent(gvch);
+                        GenerateHeaderAccessibilityName(gvch);
                     }
                 }
             }
@@ -185,7 +185,7 @@ namespace Tuner.Views
             }
         }
 
-        private static void GenerateAccessibilityNamePercent(GridViewColumnHeader header)
+        private static void GenerateHeaderAccessibilityName(GridViewColumnHeader header)
         {
             // The name ends with the header's Tag, "Ascending" or "Descending", so screen readers
             // hear the direction just applied. Raising LiveRegionChanged makes them announce it
